@@ -1,0 +1,9 @@
+[System.Serializable]
+public struct LeaderboardParticipant
+{
+    public int rank;
+    public int score;
+    public string displayName;
+    public string id;
+    public bool isLocalPlayer;
+}

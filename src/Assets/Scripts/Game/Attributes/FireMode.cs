@@ -1,0 +1,8 @@
+namespace Client.Game.Attributes
+{
+    public enum FireMode
+    {
+        Auto,
+        Semi
+    }
+}

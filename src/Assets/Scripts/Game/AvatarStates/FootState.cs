@@ -1,0 +1,8 @@
+namespace Client.Game.AvatarStates
+{
+	internal enum FootState: byte
+	{
+		Normal = 0,
+		Crouch
+	}
+}

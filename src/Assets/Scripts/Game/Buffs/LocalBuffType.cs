@@ -1,0 +1,12 @@
+namespace Client.Game.Buffs
+{
+	public enum LocalBuffType: byte
+	{
+		None = 0,
+		Withdraw,
+		Coward,
+		Ambush,
+		Evolve,
+		Count
+	}
+}

@@ -1,0 +1,11 @@
+namespace Client.Game
+{
+    public enum FinishingAnimWeapon
+    {
+        Unique,
+        Rifle,
+        Minigun,
+        Pistol,
+        Uzi
+    }
+}

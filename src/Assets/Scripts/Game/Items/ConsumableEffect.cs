@@ -1,0 +1,14 @@
+namespace Client.Game.Items
+{
+	public enum ConsumableEffect
+	{
+		Damage,
+		Healing,
+		Scanning,
+		Mine,
+		Turret,
+		Gush,
+		Puddle,
+		Drone
+	}
+}

@@ -1,0 +1,9 @@
+namespace Client.Game.Items
+{
+	public enum ConsumableTarget
+	{
+		Self,
+		Point,
+		Direction
+	}
+}

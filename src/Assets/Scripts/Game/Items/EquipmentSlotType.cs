@@ -1,0 +1,11 @@
+namespace Client.Game.Items
+{
+	public enum EquipmentSlotType
+	{
+		PrimaryWeapon,
+		MeleeWeapon,
+		Drone,
+		SecondaryWeapon,
+		None
+	}
+}

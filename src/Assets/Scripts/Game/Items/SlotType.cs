@@ -1,0 +1,14 @@
+namespace Client.Game.Items
+{
+	public enum SlotType
+	{
+		Armor,
+		PrimaryWeapon,
+
+		Consumables,
+		MeleeWeapon,
+
+		PassiveConsumables,
+		Drone
+	}
+}

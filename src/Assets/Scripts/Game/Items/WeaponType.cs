@@ -1,0 +1,12 @@
+namespace Client.Game.Items
+{
+	public enum WeaponType
+	{
+		Machete,
+		Pistol,
+		Rifle,
+		SniperRifle,
+		Minigun,
+		DoubleGun
+	}
+}

@@ -1,0 +1,8 @@
+namespace Client.Game
+{
+    public struct RNGState
+    {
+        public ulong s0;
+        public ulong s1;
+    }
+}

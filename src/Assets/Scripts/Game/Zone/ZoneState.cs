@@ -1,0 +1,10 @@
+namespace Client.Game.Zone
+{
+    public enum ZoneState
+    {
+        Blue,
+        BlueRedStatic,
+        BlueRedDynamic,
+        ZoneLimited
+    }
+}

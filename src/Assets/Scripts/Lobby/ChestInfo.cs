@@ -1,0 +1,10 @@
+namespace Client.Lobby
+{
+    [System.Serializable]
+    public struct ChestInfo
+    {
+        public string name;
+        public float crackingTime;
+        public RewardInfo reward;
+    }
+}

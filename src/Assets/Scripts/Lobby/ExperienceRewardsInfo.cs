@@ -1,0 +1,8 @@
+namespace Client.Lobby
+{
+    [System.Serializable]
+    public struct ExperienceRewardsInfo
+    {
+        public ExpRewardInfo[] rewards;
+    }
+}

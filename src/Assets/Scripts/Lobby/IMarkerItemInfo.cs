@@ -1,0 +1,10 @@
+namespace Client.Lobby
+{
+    public interface IMarkerItemInfo
+    {
+        int Id { get; }
+        float LastCount { get; }
+        float CurrentCount { get; }
+        bool IsNew { get; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Client.MainMenu
+{
+    public enum AnimationPose
+    {
+        Inspection,
+        Preparation,
+        Unlocked
+    }
+}

@@ -1,0 +1,12 @@
+namespace Client.MainMenu.UI
+{
+	public enum ButtonTheme
+	{
+		Messages,
+		Shop,
+		Characters,
+		Friends,
+		Inventory,
+		Tasks
+	}
+}

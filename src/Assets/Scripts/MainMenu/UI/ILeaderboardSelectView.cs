@@ -1,0 +1,7 @@
+namespace Client.MainMenu.UI
+{
+    internal interface ILeaderboardSelectView
+    {
+        void Select(int index);
+    }
+}

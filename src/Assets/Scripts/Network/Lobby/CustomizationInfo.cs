@@ -1,0 +1,8 @@
+namespace Client.Network.Lobby
+{
+    [System.Serializable]
+    public struct CustomizationInfo
+    {
+        public _CharCustomizationInfo data;
+    }
+}

@@ -1,0 +1,8 @@
+namespace Client.Network.Lobby
+{
+    [System.Serializable]
+    public struct _CharCustomizationInfo
+    {
+        public _CharCustomizationElements[] characters;
+    }
+}

@@ -1,0 +1,8 @@
+namespace Client.UI.AnimatedProgressbar
+{
+    public enum Mode
+    {
+        DiffDecrease,
+        DiffIncreaseAndStay
+    }
+}

@@ -1,0 +1,15 @@
+using UnityEngine.UI;
+
+namespace Client.UI.Concealers
+{
+    internal interface IObjectConcealer
+    {
+        bool IsVisible { get; }
+        
+        void Show();
+        void Hide();
+
+        Button.ButtonClickedEvent OnShownUp { get; }
+        Button.ButtonClickedEvent OnHiddenDown { get; }
+    }
+}

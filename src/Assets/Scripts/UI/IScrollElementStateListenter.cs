@@ -1,0 +1,7 @@
+namespace Client.UI
+{
+    public interface IScrollElementStateListenter
+    {
+        void OnElementActive( SkillImage image );
+    }
+}

@@ -1,0 +1,8 @@
+namespace Client.Game
+{
+    public class ResourcesInfo
+    {
+        public static string itemsPrefabsPath = "Prefabs/Items";
+        public static string characterRagdollPrefabPath = "Prefabs/CharacterRagdoll";
+    }
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace Client.MonoBehaviours
+{
+    public class ColliderParent : MonoBehaviour
+    {
+        public GameObject parent;
+    }
+}

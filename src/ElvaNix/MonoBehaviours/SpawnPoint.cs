@@ -1,0 +1,10 @@
+using UnityEngine;
+
+namespace Client.MonoBehaviours
+{
+    public class SpawnPoint : MonoBehaviour
+    {
+        public int zoneId;
+    }
+    
+}

@@ -1,0 +1,26 @@
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+
+namespace Client.UI
+{
+	public class ScrollRectExtention : ScrollRect
+	{
+		public bool Dragging
+		{
+			get;
+			private set;
+		}
+
+		public override void OnBeginDrag(PointerEventData eventData)
+		{
+			base.OnBeginDrag(eventData);
+			Dragging = true;
+		}
+
+		public override void OnEndDrag(PointerEventData eventData)
+		{
+			base.OnEndDrag(eventData);
+			Dragging = false;
+		}
+	}
+}

@@ -1,0 +1,10 @@
+namespace Client.Lobby.CharCustomization
+{
+	public enum ItemType
+	{
+		Knife,
+		CorseStroke,
+		Parachute,
+		Skin
+	}
+}

@@ -1,0 +1,10 @@
+namespace Client.Lobby.CharCustomization
+{
+	public enum Rarity
+	{
+		Gray,
+		Green,
+		Blue,
+		Purple
+	}
+}

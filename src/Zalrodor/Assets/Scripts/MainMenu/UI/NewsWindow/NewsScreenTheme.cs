@@ -1,0 +1,11 @@
+namespace Client.MainMenu.UI.NewsWindow
+{
+	public enum NewsScreenTheme
+	{
+		RatingSystem,
+		News,
+		NewCharacters,
+		NewSession,
+		FastLoading
+	}
+}

@@ -1,0 +1,9 @@
+namespace Client.Network.Game
+{
+	public enum GameNetworkStatus: byte
+	{
+		Disconnected,
+		Connecting,
+		Connected
+	}
+}

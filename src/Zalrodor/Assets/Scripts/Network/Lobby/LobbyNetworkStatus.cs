@@ -1,0 +1,8 @@
+namespace Client.Network.Lobby
+{
+	public enum LobbyNetworkStatus: byte
+	{
+		Disconnected,
+		Connected
+	}
+}

@@ -1,0 +1,11 @@
+namespace Client.Network.Lobby
+{
+	public enum MatchMakingStatus: byte
+	{
+		Inactive,
+		InProgress,
+		MatchFound,
+		MatchNotFound,
+		Failed
+	}
+}

@@ -1,0 +1,9 @@
+namespace Client.Network.Lobby
+{
+	public enum PassiveAbilityType
+	{
+		MaxHP,
+		MaxAP,
+		StartArmor
+	}
+}

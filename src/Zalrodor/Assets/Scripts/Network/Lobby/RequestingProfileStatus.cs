@@ -1,0 +1,10 @@
+namespace Client.Network.Lobby
+{
+	public enum RequestingProfileStatus: byte
+	{
+		Inactive,
+		InProgress,
+		Failed,
+		Success
+	}
+}

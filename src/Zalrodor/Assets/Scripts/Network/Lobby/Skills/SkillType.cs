@@ -1,0 +1,8 @@
+namespace Client.Network.Lobby.Skills
+{
+	public enum SkillType
+	{
+		Active,
+		Passive
+	}
+}

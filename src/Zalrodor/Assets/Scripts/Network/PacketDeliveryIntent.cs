@@ -1,0 +1,9 @@
+namespace Client.Network.Game
+{
+	public enum PacketDeliveryIntent
+	{
+		Reliable,
+		Unreliable,
+		UnreliableSequenced
+	}
+}

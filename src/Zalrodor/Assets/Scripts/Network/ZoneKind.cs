@@ -1,0 +1,8 @@
+namespace Client.Network.Game
+{
+	public enum ZoneKind
+	{
+		Blue,
+		Red
+	}
+}

@@ -1,0 +1,8 @@
+namespace Client.UI
+{
+    public interface IMenuView
+    {
+        void Show();
+        void Hide();
+    }
+}
