@@ -25,6 +25,15 @@ namespace UnityEngine
             get { return new Rect(-pivot.x * sizeDelta.x, -pivot.y * sizeDelta.y, sizeDelta.x, sizeDelta.y); }
         }
 
+        public void GetWorldCorners(Vector3[] fourCornersArray)
+        {
+            var r = rect;
+            fourCornersArray[0] = TransformPoint(new Vector3(r.x, r.y, 0f));
+            fourCornersArray[1] = TransformPoint(new Vector3(r.x, r.y + r.height, 0f));
+            fourCornersArray[2] = TransformPoint(new Vector3(r.x + r.width, r.y + r.height, 0f));
+            fourCornersArray[3] = TransformPoint(new Vector3(r.x + r.width, r.y, 0f));
+        }
+
         public void SetSizeWithCurrentAnchors(Axis axis, float size)
         {
             sizeDelta = axis == Axis.Horizontal ? new Vector2(size, sizeDelta.y) : new Vector2(sizeDelta.x, size);

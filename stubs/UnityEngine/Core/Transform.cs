@@ -133,7 +133,12 @@ namespace UnityEngine
 
         public void LookAt(Transform target)
         {
-            var direction = target.position - position;
+            LookAt(target.position);
+        }
+
+        public void LookAt(Vector3 worldPosition)
+        {
+            var direction = worldPosition - position;
             if (direction != Vector3.zero)
                 rotation = Quaternion.LookRotation(direction, Vector3.up);
         }
