@@ -1,6 +1,7 @@
 namespace Client.MonoBehaviours
 {
 	using UI;
+	using Client.UI;
 	using UnityEngine;
 
 	/// <summary>

@@ -343,7 +343,7 @@ namespace Client.Game
                         victimPeer = avatar.id,
                         weaponId = mine.item,
                         damage = (int)damage,
-                        buffApplied = consumable.buff != SlotType.None
+                        buffApplied = consumable.buff != Buffs.BuffType.None
                     });
                 }
             }

@@ -1,18 +1,15 @@
-using Client.MonoBehaviours.Settings;
+using Client.MonoBehaviours;
 using System;
 using System.Linq;
 using Client.Game.Buffs;
 using UnityStandardAssets.CrossPlatformInput;
 using Client.Game;
-using Client.Utils;
-using Client.Game.Weather;
 using UnityEngine;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;
 using Client.Game.Attributes;
 using Client.Game.Weapons;
 using Client.Game.Items;
-using Client.Game.Abilities;
 using Client.MonoBehaviours.UI;
 
 namespace Client.Game
@@ -131,7 +128,7 @@ namespace Client.Game
             shotBot1 = SpawnAvatar(GameObject.Find("ShotBot" + 1).transform, 1);
 
             shotBot2 = SpawnAvatar(GameObject.Find("ShotBot" + 2).transform, 2);
-            shotBot1.AddBuff(BuffType.FinishingAdrenaline, 10000, 1);
+            shotBot1.AddBuff(BuffType.FinishingAdrenaline, 10000, 1, Settings.Instance.kneeStateSettings.adrenalineBuffAmount, Settings.Instance.kneeStateSettings.adrenalineBuffAmount);
 
             shotBotControlPoint = GameObject.Find("ShotBotControlPoint").transform;
 

@@ -160,7 +160,7 @@ namespace Client.Game
             particleSystem.Emit(count);
         }
 
-        internal void Emit(string name, Vector3 position, Quaternion rotation, int count)
+        internal void Emit(string name, Vector3 position, Quaternion rotation, int count = 1)
         {
             if (string.IsNullOrEmpty(name)) { return; }
             var cameraPosition = camera.transform.position;

@@ -2,7 +2,6 @@ using Client.Game.Items;
 using Client.MonoBehaviours;
 using UnityEngine;
 using System.Collections.Generic;
-using NetworkPackets.ServerPackets;
 
 namespace Client.Game
 {

@@ -84,7 +84,7 @@ namespace Client.Game
                   avatar.Equipment.EquipItem(weaponId, EquipmentSlotType.None);
                   avatar.CalculateAttributes();
                   avatar.Inventory[weaponId] = 1000;
-                  avatar.ResetWeapon(spawnMode : false);
+                  avatar.ResetWeapon(isSwitch : false);
                   if(i==0)
                   {
                      avatar.attributes.RemoveBaseAttributeValue(AttributeType.MaxHealth, avatar.attributes.GetCalculatedValue(AttributeType.MaxHealth));

@@ -1,18 +1,15 @@
-using Client.MonoBehaviours.Settings;
+using Client.MonoBehaviours;
 using System;
 using System.Linq;
 using Client.Game.Buffs;
 using UnityStandardAssets.CrossPlatformInput;
 using Client.Game;
-using Client.Utils;
-using Client.Game.Weather;
 using UnityEngine;
 using UnityEngine.UI;
 using Object = UnityEngine.Object;
 using Client.Game.Attributes;
 using Client.Game.Weapons;
 using Client.Game.Items;
-using Client.Game.Abilities;
 using Client.MonoBehaviours.UI;
 
 namespace Client.Game
@@ -221,7 +218,7 @@ namespace Client.Game
                     switch (ability.target)
                     {
                         case ConsumableTarget.Self:
-                            if (ability.effect == Buff.BuffEffect.Instant)
+                            if (ability.effect != ConsumableEffect.StealthExplosion)
                                 gameManager.consumablesManger.Consume(shotBot1);
                             else
                                 gameManager.consumablesManger.UseChosenConsumable(shotBot1);

@@ -1,4 +1,3 @@
-using Client.Map;
 using UnityEngine;
 
 namespace Client.Game

@@ -1,4 +1,5 @@
 using Client.Game;
+using Client.Game.Weapons;
 using UnityEngine;
 
 namespace Client.MonoBehaviours

@@ -2,6 +2,7 @@ using System;
 using Client.Lobby.CharLevel;
 using Client.MainMenu.UI.Level;
 using Client.MainMenu.UI.Rating;
+using Client.UI;
 
 using UnityEngine;
 using UnityEngine.UI;

@@ -559,7 +559,7 @@ namespace Client.Game
 
         private void CreateBotDeathItems(BotController bot)
         {
-            gameManager.RequestChestDrop(Rarity.Player, bot.avatarController.character.transform.position + bot.avatarController.character.transform.forward,
+            gameManager.RequestChestDrop(Items.Rarity.Player, bot.avatarController.character.transform.position + bot.avatarController.character.transform.forward,
                 bot.avatarController.Equipment.PeekItem(EquipmentSlotType.PrimaryWeapon), bot.avatarController.Equipment.PeekItem(EquipmentSlotType.SecondaryWeapon));
         }
 

@@ -50,6 +50,9 @@ namespace UnityEngine
             set => m_Height = value;
         }
 
+        public float xMin => m_XMin;
+        public float yMin => m_YMin;
+
         public Vector2 size
         {
             get => new Vector2(m_Width, m_Height);

@@ -5,7 +5,6 @@ using Client.Game.Items;
 using Client.MonoBehaviours;
 using Client.Network.Game;
 using Client.Network.Lobby;
-using UI;
 using UnityEngine;
 
 namespace Client.Game

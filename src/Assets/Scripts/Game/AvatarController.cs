@@ -7,6 +7,7 @@ using Client.Game.AvatarStates;
 using Client.Game.Buffs;
 using Client.Game.Items;
 using Client.Game.Vehicle;
+using Client.Game.Weapons;
 using Client.MonoBehaviours;
 
 using UnityEngine;
@@ -107,7 +108,13 @@ namespace Client.Game
             Roll = 7,
             Parachute = 8,
             Knee = 9,
-            Finishing = 10
+            Finishing = 10,
+            None = 11,
+            Despawned = 12,
+            Editing = 13,
+            Hidden = 14,
+            Initial = 15,
+            Networking = 16
         }
 
         public enum WeaponState : byte
@@ -118,7 +125,8 @@ namespace Client.Game
             Ready = 3,
             Reload = 4,
             SwitchDisarment = 5,
-            SwitchPreparation = 6
+            SwitchPreparation = 6,
+            None = 7
         }
 
         internal enum WeaponType : byte

@@ -6,6 +6,7 @@ namespace Client.Game
         None = 0,
         Fire = 1,
         Melee = 2,
-        Seat = 4
+        Seat = 4,
+        PrimaryPressed = 8
     }
 }

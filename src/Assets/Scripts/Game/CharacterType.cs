@@ -5,6 +5,7 @@ namespace Client.Game
         BigGuy,
         SpecialForce,
         Scout,
-        Bandit
+        Bandit,
+        Heavy
     }
 }

@@ -6,6 +6,7 @@ namespace Client.Game
         Rifle,
         Minigun,
         Pistol,
-        Uzi
+        Uzi,
+        Knife
     }
 }

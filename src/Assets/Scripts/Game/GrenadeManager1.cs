@@ -5,6 +5,7 @@ namespace Client.Game
     using System.Collections.Generic;
     using Items;
     using Attributes;
+    using Buffs;
     using MonoBehaviours;
     using UnityEngine;
     using Vehicle;
@@ -251,7 +252,7 @@ namespace Client.Game
             {
                 case ConsumableEffect.Damage:
                 case ConsumableEffect.Puddle:
-                    if (gameManager.gameMode != GameMode.SingleRace)
+                    if (gameManager.gameMode != GameManager.GameMode.SingleRace)
                     {
                         foreach (var avatar in gameManager.AvatarManager.avatars)
                         {

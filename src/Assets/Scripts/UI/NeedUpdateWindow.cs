@@ -1,4 +1,3 @@
-using Client.UI.Windows;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -79,6 +79,11 @@ namespace Client.UI
             return component;
         }
 
+        public static TComp FindChildComponent<TComp>(this MonoBehaviour go, string path)
+        {
+            return go.transform.FindChildComponent<TComp>(path);
+        }
+
         public static void SwapSprites(this Image image1, Image image2)
         {
             Sprite temp = image1.sprite;

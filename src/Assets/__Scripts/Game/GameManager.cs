@@ -20,6 +20,12 @@ namespace Client.Game
             BalanceTest,
             SoundTest,
             Tutorial,
+            Battle,
+            Endless,
+            LocalMultiplayer,
+            SinglePlayer,
+            Singleplayer,
+            SingleRace,
         }
         internal readonly GameMode gameMode;
 

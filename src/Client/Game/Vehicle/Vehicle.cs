@@ -210,7 +210,7 @@ namespace Client.Game.Vehicle {
 
 
             if (vehicleManager.gameManager.AvatarManager.LocalAvatarId == driverId ||
-                vehicleManager.gameManager.gameMode != GameMode.Battle) {
+                vehicleManager.gameManager.gameMode != GameManager.GameMode.Battle) {
                 IsEnabledLocalSimulation = true;
 
                 botCrushTimer += Time.deltaTime;

@@ -1,6 +1,6 @@
 using Client.Game;
 using Client.Game.Items;
-using Client.MonoBehaviours.Settings;
+using Client.MonoBehaviours;
 using UnityEngine;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-using Client.Utils;
 using UnityEngine;
 
 namespace Client.Lobby

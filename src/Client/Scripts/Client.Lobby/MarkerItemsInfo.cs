@@ -1,4 +1,3 @@
-using Client.MonoBehaviours.Common;
 using UnityEngine;
 
 namespace Client.Lobby

@@ -14,7 +14,9 @@ namespace Client.MonoBehaviours
 		public enum SideOrientation
 		{
 			Left,
-			Right
+			Right,
+			left = Left,
+			right = Right
 		}
 
 		private SideOrientation side;

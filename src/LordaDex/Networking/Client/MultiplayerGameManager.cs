@@ -7,25 +7,13 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Client.Network.Lobby;
-using Client.Network.Steam;
-using Client.Network.Steam.Protocol;
-using Client.MonoBehaviours.Taunting;
 using Client.Game.Attributes;
 using Client.Game.Buffs;
 using Client.Game.Vehicle;
 using Client.Game.Items;
 using Client.Game;
-using Client.MonoBehaviours.GUISystem.ExchangeTimerGUI;
 
 using RoboRyanTron.SceneReference;
-using Client.MonoBehaviours.GUISystem.UniversalModalWindowGUI;
-using Client.Extensions;
-using Client.Scene;
-using Client.MonoBehaviours.GUISystem.GameRejectInfoWindowGUI;
-using Client.MonoBehaviours.GUISystem;
-using Client.Network.Game.Event;
-using Client.MonoBehaviours.ScriptableObjects.Common;
-using Client.Network.Game.Analytic;
 
 namespace Client.Game
 {

@@ -1,4 +1,3 @@
-using Client.UI.Helpers;
 using UnityEngine;
 
 #region

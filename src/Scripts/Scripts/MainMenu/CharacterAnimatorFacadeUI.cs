@@ -2,6 +2,7 @@ using System;
 using Client.MonoBehaviours;
 using UnityEngine;
 using Client.Game;
+using Client.Game.Weapons;
 using Debug = UnityEngine.Debug;
 
 namespace Client.MainMenu

@@ -1,6 +1,4 @@
-using Client.Core;
 using Client.UI.Concealers;
-using Client.UI.Wrappers;
 using UnityEngine;
 using UnityEngine.Events;
 using Debug = UnityEngine.Debug;
@@ -92,7 +90,7 @@ namespace Client.UI.Concealers
             }
         }
 
-        public void SetUpdater(IObservable<IUpdatable> updater)
+        public override void SetUpdater(IObservable<IUpdatable> updater)
         {
             if (this.updater != null)
                 this.updater.RemoveObserver(this);

@@ -1,5 +1,6 @@
 namespace Client.MainMenu.UI {
     using System;
+    using Client.UI;
     using UnityEngine;
     using UnityEngine.Events;
     using UnityEngine.UI;

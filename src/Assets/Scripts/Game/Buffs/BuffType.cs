@@ -18,6 +18,20 @@ namespace Client.Game.Buffs
 		KneeStateRegen,
 		FinishingAdrenaline,
 		DamageReduction,
-		Count
+		Count,
+		BuffNone = None,
+		SlowDown = Slow,
+		SpeedUp = Speed,
+		Stealth = Invisibility,
+		Protect = Shield,
+		Weakening = Shield,
+		Trauma = Injury,
+		Damaging = Berserk,
+		Inspiration = Bloodthirst,
+		Rolling = DefenceMode,
+		Web = Stun,
+		Adrenaline = FinishingAdrenaline,
+		PlayerDamageReduce = DamageReduction,
+		Last = Count
 	}
 }

@@ -7,6 +7,10 @@ namespace Client.Game.Buffs
 		Coward,
 		Ambush,
 		Evolve,
-		Count
+		Count,
+		VelocityAdd = Withdraw,
+		Rush = Coward,
+		Adrelin = Evolve,
+		MedKit = Evolve
 	}
 }

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Client.GameLogic;
 using Client.MonoBehaviours;
 using UnityEngine;
 using Object = UnityEngine.Object;

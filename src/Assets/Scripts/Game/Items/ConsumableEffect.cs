@@ -9,6 +9,12 @@ namespace Client.Game.Items
 		Turret,
 		Gush,
 		Puddle,
-		Drone
+		Drone,
+		Activate,
+		Grenade,
+		Invisible,
+		Invisible2,
+		LightObfuscator,
+		StealthExplosion
 	}
 }

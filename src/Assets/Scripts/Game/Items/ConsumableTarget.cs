@@ -4,6 +4,7 @@ namespace Client.Game.Items
 	{
 		Self,
 		Point,
-		Direction
+		Direction,
+		None
 	}
 }

@@ -7,6 +7,7 @@ namespace Client.Game.Items
 		Rare,
 		Epic,
 		Legendary,
-		Player
+		Player,
+		Usual
 	}
 }

@@ -9,6 +9,7 @@ namespace Client.Game.Items
 		MeleeWeapon,
 
 		PassiveConsumables,
-		Drone
+		Drone,
+		None
 	}
 }

@@ -7,6 +7,7 @@ namespace Client.Game.Items
 		Rifle,
 		SniperRifle,
 		Minigun,
-		DoubleGun
+		DoubleGun,
+		Error
 	}
 }

@@ -5,6 +5,9 @@ namespace Client.Game.Zone
         Blue,
         BlueRedStatic,
         BlueRedDynamic,
-        ZoneLimited
+        ZoneLimited,
+        Default,
+        MergedZone,
+        Preparing
     }
 }

@@ -89,7 +89,7 @@ namespace Client.Game.HUD.WeaponSlots
 			primaryItemId = secondaryItemId = hud.gameManager.ItemManager.knifeItemId;
 
 			var gameCanvas = hudView.canvas;
-			var prefab = Resources.Load<Transform>(ResourcesInfo.weaponSlotsViewPrefab);
+			var prefab = Resources.Load<Transform>(Client.UI.ResourcesInfo.weaponSlotsViewPrefab);
 			transform = UnityEngine.Object.Instantiate(prefab);
 			canvasGroup = transform.GetComponent<CanvasGroup>();
 

@@ -11,6 +11,8 @@ namespace Client.MainMenu.UI
 		Character,
         
         // Bacgkrounds for window animation box (the big one)
-        NoCharacter
+        NoCharacter,
+        Menu,
+        Shop
 	}
 }

@@ -7,6 +7,7 @@ namespace Client.MainMenu.UI
 		Characters,
 		Friends,
 		Inventory,
-		Tasks
+		Tasks,
+		Back
 	}
 }

@@ -8,6 +8,7 @@ namespace Client.UI.Concealers
         
         void Show();
         void Hide();
+        void SetUpdater(IObservable<IUpdatable> updater);
 
         Button.ButtonClickedEvent OnShownUp { get; }
         Button.ButtonClickedEvent OnHiddenDown { get; }

@@ -45,5 +45,9 @@ namespace Client.UI.Concealers
             gameObject.SetActive(false);
             
         }
+
+        public virtual void SetUpdater(IObservable<IUpdatable> updater)
+        {
+        }
     }
 }

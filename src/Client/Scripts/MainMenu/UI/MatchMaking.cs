@@ -40,7 +40,7 @@ namespace Client.MainMenu.UI
 			if (matchMakingStatus == MatchMakingStatus.MatchFound)
 			{
 				Main.ConnectToGamesparksRT();
-				if (fakeState == FakeState.Search && stateTime >= Settings.Instance.matchMakingTime + 1)
+				if (fakeState == FakeState.Search && stateTime >= Client.MonoBehaviours.Settings.Instance.matchMakingTime + 1)
 				{
 					fakeState = FakeState.Found;
 					stateTime = 0;

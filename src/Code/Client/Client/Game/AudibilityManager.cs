@@ -151,7 +151,7 @@ namespace Client.Game
                 if (avatar.isLocalAvatar) { continue; }
                 if (avatar.CurrentState == AvatarController.State.Dead) { continue; }
                 if (avatar.Health <= 0) { continue; }
-                if (avatar.buffs[(int)Buff.Type.Camouflage].isActive) { continue; }
+                if (avatar.buffs[(int)Buffs.BuffType.Invisibility].isActive) { continue; }
                 if (avatar.Visible) { continue; }
                 if (!avatar.Audible && Time.time - avatar.LastVisibleTime >= 1) { continue; }
                 if (avatar.VisibleOnMap) { continue; }

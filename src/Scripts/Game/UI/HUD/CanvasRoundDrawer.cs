@@ -15,7 +15,7 @@ namespace Client.Game.HUD
         {
             this.canvas = canvas;
             this.camera = camera;
-            roundPrefab = Resources.Load<Transform>(ResourcesInfo.roundPrefabPath);
+            roundPrefab = Resources.Load<Transform>(Client.UI.ResourcesInfo.roundPrefabPath);
         }
 
         public void Update()

@@ -9,10 +9,10 @@ namespace Client.Game.HUD
     {
         protected override Transform DownloadPrefab()
         {
-            Transform prefab = Resources.Load<Transform>(ResourcesInfo.objNamePopupPrefabPath);
+            Transform prefab = Resources.Load<Transform>(Client.UI.ResourcesInfo.objNamePopupPrefabPath);
             if (prefab == null)
             {
-                Debug.LogWarning("Can not find prefab at path: " + ResourcesInfo.objNamePopupPrefabPath);
+                Debug.LogWarning("Can not find prefab at path: " + Client.UI.ResourcesInfo.objNamePopupPrefabPath);
             }
             return prefab;
         }

@@ -198,7 +198,7 @@ namespace Client.Game.HUD
 
         private void AddTargetHighlight()
         {
-            Transform root = UnityEngine.Object.Instantiate(Resources.Load<Transform>(ResourcesInfo.lootPickupViewPrefabPath));
+            Transform root = UnityEngine.Object.Instantiate(Resources.Load<Transform>(Client.UI.ResourcesInfo.lootPickupViewPrefabPath));
             root.SetParent(hud.canvas.transform, false);
             Transform objNameRoot = root.Find("ObjectName").transform;
             var objNameLabel = objNameRoot.FindChildComponent<ITextMeshProUGUIAdapter>("Text");

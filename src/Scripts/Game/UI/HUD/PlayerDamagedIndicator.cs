@@ -14,7 +14,7 @@ namespace Client.Game.HUD
 
         public PlayerDamagedIndicator(HUDView hud)
         {
-            var prefab = Resources.Load<CanvasGroup>(ResourcesInfo.playerDamagedImgPrefabPath);
+            var prefab = Resources.Load<CanvasGroup>(Client.UI.ResourcesInfo.playerDamagedImgPrefabPath);
             effectCanvasGroup = UnityEngine.Object.Instantiate(prefab, hud.canvas.transform, false);
             effectCanvasGroup.name = prefab.name;
         }

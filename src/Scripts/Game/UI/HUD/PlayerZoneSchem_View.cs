@@ -29,7 +29,7 @@ namespace Client.Game.HUD
 
         public PlayerZoneSchemеView(AvatarManager avatarManager, Transform canvasTransform, ConcealerBuilder concealerBuilder)
         {
-            var root = Object.Instantiate(Resources.Load<Transform>(ResourcesInfo.playerZoneSchemePrefabPath));
+            var root = Object.Instantiate(Resources.Load<Transform>(Client.UI.ResourcesInfo.playerZoneSchemePrefabPath));
             root.transform.SetParent(canvasTransform, false);
 
             this.redZoneScrollbar = root.FindChildComponent<Scrollbar>("Scrollbar");

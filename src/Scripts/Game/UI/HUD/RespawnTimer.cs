@@ -20,7 +20,7 @@ namespace Client.Game.HUD
 
         public RespawnTimer(HUDView hud)
         {
-            var root = UnityEngine.Object.Instantiate(Resources.Load<Transform>(ResourcesInfo.respawnTimerPrefabPath), hud.canvas.transform, false);
+            var root = UnityEngine.Object.Instantiate(Resources.Load<Transform>(Client.UI.ResourcesInfo.respawnTimerPrefabPath), hud.canvas.transform, false);
             youKilledByLabel = root.FindChildComponent<Text>("KilledBy");
             timeLeftLabel = root.FindChildComponent<Text>("RespawnTimer");
 

@@ -33,7 +33,7 @@ namespace Client.Game.HUD
         {
             Sensitivity = 7;
 
-            var prefab = Resources.Load<Transform>(ResourcesInfo.steerJoystickPrefabPath);
+            var prefab = Resources.Load<Transform>(Client.UI.ResourcesInfo.steerJoystickPrefabPath);
             var transform = UnityEngine.Object.Instantiate(prefab, hud.canvas.transform.Find("Joysticks"), false);
             transform.name = prefab.name;
             originTransform = transform.Find("Origin");

@@ -33,7 +33,7 @@ namespace Client.Game.Airdrop
         {
             this.gameManager = gameManager;
 
-            if (gameManager.gameMode != GameMode.LocalMultiplayer) return;
+            if (gameManager.gameMode != GameManager.GameMode.LocalMultiplayer) return;
 
             var parent = GameObject.Find("AirdropSpawnPoints").transform;
             airdropSpawnPoints = new Vector3[parent.childCount];
@@ -54,7 +54,7 @@ namespace Client.Game.Airdrop
 
         internal void Update()
         {
-            if (gameManager.gameMode != GameMode.LocalMultiplayer) return;
+            if (gameManager.gameMode != GameManager.GameMode.LocalMultiplayer) return;
 
             var player = gameManager.AvatarManager.LocalAvatar;
 
@@ -249,7 +249,7 @@ namespace Client.Game.Airdrop
             {
                 if (avatarController.IsBot)
                 {
-                    gameManager.RequestHitBot(avatarController.id, avatarController.id, -5, 500, WeaponType.Error, false);
+                    gameManager.RequestHitBot(avatarController.id, avatarController.id, -5, 500, (int)WeaponType.Error, false);
                 }
                 else
                 {

@@ -5,22 +5,15 @@ using UnityEngine.UI;
 using System.Collections;
 using Client.Game.Items;
 using Client.Game.Vehicle;
-using Shared.Match;
 using Client.MonoBehaviours;
 using Client.MonoBehaviours.ProgressBar;
+using Client.MonoBehaviours.UI;
 using Client.UI;
 using Client.UI.Concealers;
 using Client.UI.Concealers.Builders;
 using Client.Game.HUD.WeaponSlots;
 using Client.Game.HUD.MatchFinished;
-using Client.Game.HUD.ActiveSkills.RespawnBeacon;
-using Client.MonoBehaviours.Skills;
-using Client.Avatar.Skins;
 using Client.Game.Map;
-using Client.MonoBehaviours.Effects;
-using Client.Skills;
-using Client.Game.HUD.ActiveSkills.Vortex;
-using SharedLogic.Skills;
 using Client.Game.Zone;
 
 namespace Client.Game.HUD
@@ -308,8 +301,8 @@ namespace Client.Game.HUD
 
             statsBg = GameObject.Instantiate(Resources.Load<GameObject>("Prefabs/UI/HUD/StatsBg"), canvas.transform, false);
 
-            killsCounterLabel = GameObject.Instantiate(Resources.Load<GameObject>(ResourcesInfo.killsCounterLabelPrefab), canvas.transform, false).GetComponent<ITextMeshProUGUIAdapter>();
-            playersLeftLabel = GameObject.Instantiate(Resources.Load<GameObject>(ResourcesInfo.playersLeftLabel), canvas.transform, false).GetComponent<ITextMeshProUGUIAdapter>();
+            killsCounterLabel = GameObject.Instantiate(Resources.Load<GameObject>(Client.UI.ResourcesInfo.killsCounterLabelPrefab), canvas.transform, false).GetComponent<ITextMeshProUGUIAdapter>();
+            playersLeftLabel = GameObject.Instantiate(Resources.Load<GameObject>(Client.UI.ResourcesInfo.playersLeftLabel), canvas.transform, false).GetComponent<ITextMeshProUGUIAdapter>();
 
             killsDiffAnimator = killsCounterLabel.GameObject.GetComponent<Animator>();
             playersDiffLabel = playersLeftLabel.GameObject.transform.Find<ITextMeshProUGUIAdapter>("Diff");
@@ -970,7 +963,7 @@ namespace Client.Game.HUD
 
                 aimImage2.rectTransform.sizeDelta = new Vector2(recoilScale, aimImageDefaultWidth * 1.3f);
 
-                if (localAvatar.CurrentState != AvatarController.State.Foot || localAvatar.CurWeaponType != WeaponController.WeaponType.Gun)
+                if (localAvatar.CurrentState != AvatarController.State.Foot || localAvatar.CurWeaponType != AvatarController.WeaponType.Shoot)
                 {
                     aimEnabled = false;
                 }

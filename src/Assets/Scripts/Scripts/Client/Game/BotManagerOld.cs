@@ -181,7 +181,7 @@ namespace Client.Game {
 				BotTest test = null;
 
 				for (int i = 0; i < BotTest.tests.Length; i++) {
-					if (gameManager.gameMode == GameMode.Singleplayer && UnityEngine.Input.GetKey((UnityEngine.KeyCode)(49 + i))) {
+					if (gameManager.gameMode == GameManager.GameMode.Singleplayer && UnityEngine.Input.GetKey((UnityEngine.KeyCode)(49 + i))) {
 						test = BotTest.tests[i];
 						break;
 					}

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Text;
-using Client.UI.Windows;
 using UnityEngine;
 using UnityEngine.UI;
 

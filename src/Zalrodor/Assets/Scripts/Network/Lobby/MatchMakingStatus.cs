@@ -6,6 +6,7 @@ namespace Client.Network.Lobby
 		InProgress,
 		MatchFound,
 		MatchNotFound,
-		Failed
+		Failed,
+		Idle = Inactive
 	}
 }

@@ -5,6 +5,7 @@ namespace Client.Network.Lobby
 		Inactive,
 		InProgress,
 		Failed,
-		Success
+		Success,
+		NotRequested = Inactive
 	}
 }

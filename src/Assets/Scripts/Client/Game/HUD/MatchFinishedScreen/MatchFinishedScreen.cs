@@ -35,7 +35,7 @@ namespace Client.Game.HUD.MatchFinished
 
         public MatchFinishedScreen()
         {
-            Transform transform = Object.Instantiate(Resources.Load<Transform>(ResourcesInfo.matchFinishedScreenPrefab), null, false);
+            Transform transform = Object.Instantiate(Resources.Load<Transform>(Client.UI.ResourcesInfo.matchFinishedScreenPrefab), null, false);
             transform.name = "MatchFinishedScreenCanvas";
             rootObj = transform.gameObject;
             gameObject = transform.gameObject;

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
-using Client.Common.Logic;
 using Client.Game.Attributes;
 using Client.Game.Buffs;
 using Client.Game.Items;
+using Client.Game.Weapons;
 using Client.MonoBehaviours;
 using Client.Network.Lobby.Skills;
 using UnityEngine;
@@ -366,7 +366,7 @@ namespace Client.Game
             return null;
         }
 
-        internal AvatarController AddAvatar(int avatarId, int peerId, CharacterType characterType, SkillSet activeSklls, SkillSet passiveSkills)
+        internal AvatarController AddAvatar(int avatarId, int peerId, CharacterType characterType, SkillSet activeSklls = null, SkillSet passiveSkills = null)
         {
             AvatarController avatar = PopAvatarController(characterType);
             avatar.Initialize(avatarId, peerId, activeSklls, passiveSkills);

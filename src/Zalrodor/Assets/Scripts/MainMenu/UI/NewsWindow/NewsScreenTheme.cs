@@ -6,6 +6,7 @@ namespace Client.MainMenu.UI.NewsWindow
 		News,
 		NewCharacters,
 		NewSession,
-		FastLoading
+		FastLoading,
+		WeeklyEvent
 	}
 }

@@ -1,0 +1,9 @@
+using System.Net;
+
+namespace Client
+{
+    internal static class ProxyAddress
+    {
+        internal static IPEndPoint addressServerEndPoint;
+    }
+}
