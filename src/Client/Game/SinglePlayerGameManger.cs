@@ -6,10 +6,7 @@ using Client.Game.Buffs;
 using Client.Game.Items;
 using Client.MonoBehaviours;
 using Client.Game.Vehicle;
-using Client.Utils;
 using UnityEngine;
-using UnityEngine.Analytics;
-using UnityEngine.SocialPlatforms.Impl;
 using Object = UnityEngine.Object;
 
 namespace Client.Game

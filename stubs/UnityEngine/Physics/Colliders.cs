@@ -169,4 +169,17 @@ namespace UnityEngine
             this.name = name;
         }
     }
+
+    public class WheelCollider : Collider
+    {
+        public float steerAngle { get; set; }
+        public float motorTorque { get; set; }
+        public float brakeTorque { get; set; }
+
+        public void GetWorldPose(out Vector3 pos, out Quaternion quat)
+        {
+            pos = transform.position;
+            quat = transform.rotation * Quaternion.Euler(0f, steerAngle, 0f);
+        }
+    }
 }

@@ -11,8 +11,18 @@ namespace UnityEngine
         RightHand = 3
     }
 
+    public struct AnimatorStateInfo
+    {
+        public float normalizedTime;
+    }
+
     public class Animator : Behaviour
     {
+        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
+        {
+            return new AnimatorStateInfo();
+        }
+
         private Dictionary<int, float> floats = new Dictionary<int, float>();
         private Dictionary<int, int> integers = new Dictionary<int, int>();
         private Dictionary<int, bool> bools = new Dictionary<int, bool>();

@@ -11,7 +11,6 @@ using Client.Game.Vehicle;
 
 using Client.MonoBehaviours;
 
-using UDK;
 
 using UnityEngine;
 using UnityEngine.EventSystems;
