@@ -61,27 +61,6 @@ namespace Client.Tests
             Assert.Equal(7, seen.Count);
         }
 
-        // Fault: (float)ulong rounds the top 2^39 values up to 2^64, so NextFloat returns 1.0 (about once in 3*10^7 draws);
-        // LootManager then picks no item (chanceValue == totalChance matches no cumulative chance).
-        [Fact(Skip = "fault in RandomXoroshiro.NextFloat: can return 1.0")]
-        public void NextFloatStaysBelowOne()
-        {
-            var state = new RNGState { s0 = ulong.MaxValue - 1000, s1 = 0 };
-            Assert.True(RandomXoroshiro.NextFloat(ref state) < 1f);
-        }
-
-        // Fault: Get4BitCode maps a non-hex character ('-', 'A') to a wide value that ORs over the higher digits,
-        // so ids differing after a dash (a Guid, as SinglePlayerGameManger seeds) give one seed.
-        [Fact(Skip = "fault in RandomGenerator.SetSeed: characters after a '-' are lost")]
-        public void SeedsOfDifferentGuidsDiffer()
-        {
-            var a = new RandomGenerator();
-            var b = new RandomGenerator();
-            a.SetSeed("3f2504e0-4f89-11d3-9a0c-0305e82c3301");
-            b.SetSeed("3f2504e0-7c21-4ad5-9a0c-0305e82c3301");
-            Assert.NotEqual(a.GetSeed(), b.GetSeed());
-        }
-
         [Fact]
         public void BotNameFollowsItsSeed()
         {

@@ -45,7 +45,7 @@ namespace Client.MainMenu
         private float backgroundFade = 1.0f;
         private float backgroundFadeTarget = 1.0f;
 
-        public void LookAtCharacter(bool zoomed, Vector3 offset = default(Vector3))
+        public void LookAtCharacter(bool zoomed = false, Vector3 offset = default(Vector3))
         {
             if (zoomed)
             {

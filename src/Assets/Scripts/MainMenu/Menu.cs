@@ -134,7 +134,7 @@ namespace Client.MainMenu
             headView.OnLevelBlockClick += ShowLevelsMap;
             newsManager = new NewsManager(this);
             matchStartErrorScreen = new MatchStartErrorScreen(canvasTransform);
-            if (Main.MatchValidationStatus != Lobby.MatchValidationInfo.Status.Valid)
+            if (Main.MatchValidationStatus != Main.ValidatMatchStatus.Default)
             {
                 matchStartErrorScreen.Show();
             }

@@ -276,7 +276,7 @@ namespace Client.MonoBehaviours
     public class NewsItem : MonoBehaviour
     {
         public ClickAction clickAction;
-        public NewsWindow.NewsScreenTheme associationTheme;
+        public Client.MainMenu.UI.NewsWindow.NewsScreenTheme associationTheme;
         public bool bigGuyNotBought;
         public bool scoutNotBought;
 

@@ -22,7 +22,7 @@ namespace Client.MainMenu.UI {
             this.currentType = (int)type;
         }
 
-        public void SetBlackRectOpacity(float opacity) {
+        public void SetBlackRectOpacity(float opacity = 0) {
             if(opacity != 0 && !blackRect.gameObject.activeSelf) {
                 blackRect.gameObject.SetActive(true);
             }

@@ -12,7 +12,7 @@ namespace Client.MainMenu.UI
     internal class MatchSearchingScreen : MonoBehaviour, IMenuView
     {
         [SerializeField]
-        private AnimationInfo mainAnimInfo = null;
+        private AnimationInfo mainAnimInfo = default;
 
         [SerializeField]
         private AnimationInfo[] idleStateAnimations  = null;

@@ -54,7 +54,7 @@ namespace Client.UI
         {
             nameText.text      = LocalizationManager.GetLocalizedValue("skillName" + skill.Name);
             descText.Text      = LocalizationManager.GetLocalizedValue("skillDesc" + skill.Name);
-            image.SetSkill(skill);
+            image.SetSkill(skill, false);
         }
         public void OnSkillImageClick(Skill skill)
         {

@@ -53,7 +53,7 @@ namespace Client.MainMenu.UI
             openForFreeObj.GetComponent<Button>().onClick.AddListener(OnOpenForFreeClicked);
         }
 
-        public void Init(ChestSlotInfo slotInfo, bool newChest)
+        public void Init(ChestSlotInfo slotInfo, bool newChest = false)
         {
             this.slotInfo = slotInfo;
             isNewChest = newChest;
