@@ -119,6 +119,8 @@ namespace UnityEngine
             var component = (Component)Activator.CreateInstance(type, true);
             component.gameObjectValue = this;
             components.Add(component);
+            if (blank)
+                BlankPrefab.FillReferences(component);
             if (activeInHierarchy)
                 EngineLoop.Awaken(component);
             return component;

@@ -75,6 +75,11 @@ namespace UnityEngine
                 return GameObject.CreateBlankAsset(Path.GetFileName(path));
             if (typeof(Component).IsAssignableFrom(type) || type.IsInterface)
                 return GameObject.CreateBlankAsset(Path.GetFileName(path)).GetComponent(type);
+            return Placeholder(type, Path.GetFileName(path));
+        }
+
+        internal static Object Placeholder(Type type, string name)
+        {
             Object placeholder;
             try
             {
@@ -84,7 +89,7 @@ namespace UnityEngine
             {
                 placeholder = (Object)RuntimeHelpers.GetUninitializedObject(type);
             }
-            placeholder.name = Path.GetFileName(path);
+            placeholder.name = name;
             return placeholder;
         }
     }
