@@ -88,7 +88,7 @@ namespace Client.MainMenu
                 {
                     if (stateDownloadAsyncOperation == null)
                     {
-                        var www = UnityWebRequest.Get("http://state.game.example:10000/" + Main.StateServerStack + "/state/");
+                        var www = UnityWebRequest.Get(Main.proxyListCheckerUrl);
                         www.timeout = 5;
                         stateDownloadAsyncOperation = www.SendWebRequest();
                     }

@@ -59,7 +59,7 @@ namespace Client.Network.Lobby
         void OpenChestRequest(int slot, bool forcibly, System.Action<OpenChestResponse> callback);
 
         void UpgradeSkill(string skill, System.Action<SkillResponse> callback);
-        void SetSkillSlot(Skill skill, int slotIndex, System.Action<SkillResponse> callback);
+        void SetSkillSlot(Skill skill, int slotIndex, System.Action<SkillResponse> callback = null);
 
         void GetVirtualGoods(string category, System.Action<VirtualGood[]> callback);
         void BuyVirtualGood(string code, System.Action<BuyVirtualGoodResponse> callback);

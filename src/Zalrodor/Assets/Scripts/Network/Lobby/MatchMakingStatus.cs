@@ -3,6 +3,7 @@ namespace Client.Network.Lobby
 	public enum MatchMakingStatus: byte
 	{
 		Inactive,
+		Idle = Inactive,
 		InProgress,
 		MatchFound,
 		MatchNotFound,

@@ -1,0 +1,7 @@
+namespace Client.Network.Profile
+{
+    public enum LinkedAccount
+    {
+        Vk
+    }
+}

@@ -1,0 +1,9 @@
+using Client.Lobby;
+
+namespace Client.Network.Responses.Lobby
+{
+    public class BuyVirtualGoodResponse : LobbyResponse
+    {
+        public RewardInfo rewardInfo;
+    }
+}

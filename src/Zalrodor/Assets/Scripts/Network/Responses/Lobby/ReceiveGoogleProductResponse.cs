@@ -1,0 +1,6 @@
+namespace Client.Network.Responses.Lobby
+{
+    public class ReceiveGoogleProductResponse : LobbyResponse
+    {
+    }
+}
