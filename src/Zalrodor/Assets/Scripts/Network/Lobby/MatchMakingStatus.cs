@@ -3,7 +3,6 @@ namespace Client.Network.Lobby
 	public enum MatchMakingStatus: byte
 	{
 		Inactive,
-		Idle = Inactive,
 		InProgress,
 		MatchFound,
 		MatchNotFound,
