@@ -23,7 +23,6 @@ namespace GameServer
 {
     public sealed class LobbyServer : IMatchDirectory
     {
-        public const string VkTokenPrefix = "vkstub-";
         public const string TutorialMatchType = "TutorialMatch";
 
         public sealed class Options
@@ -474,8 +473,8 @@ namespace GameServer
 
         private static string VkId(string token)
         {
-            return token != null && token.StartsWith(VkTokenPrefix) && token.Length > VkTokenPrefix.Length
-                ? token.Substring(VkTokenPrefix.Length)
+            return token != null && token.StartsWith(VkApi.TokenPrefix) && token.Length > VkApi.TokenPrefix.Length
+                ? token.Substring(VkApi.TokenPrefix.Length)
                 : null;
         }
 

@@ -577,7 +577,7 @@ namespace Client.Network.Lobby
         {
             if (MatchMakingStatus == MatchMakingStatus.InProgress)
                 Send("CancelMatchMaking", null);
-            MatchMakingStatus = MatchMakingStatus.Idle;
+            MatchMakingStatus = MatchMakingStatus.Inactive;
             MatchInfo = null;
         }
 
@@ -601,7 +601,7 @@ namespace Client.Network.Lobby
             Send("Logout", null);
             authToken = null;
             IsAuthorized = false;
-            MatchMakingStatus = MatchMakingStatus.Idle;
+            MatchMakingStatus = MatchMakingStatus.Inactive;
             MatchInfo = null;
             ResetProfile();
         }
@@ -647,7 +647,7 @@ namespace Client.Network.Lobby
         {
             if (MatchMakingStatus != MatchMakingStatus.InProgress)
                 return;
-            MatchMakingStatus = MatchMakingStatus.Idle;
+            MatchMakingStatus = MatchMakingStatus.Inactive;
             Send("CancelMatchMaking", null);
         }
 
