@@ -21,6 +21,7 @@ namespace Client.Tests
 
         public LobbyNetworkTests()
         {
+            EngineLoop.Reset();
             Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "lobby-tests-" + Guid.NewGuid().ToString("N"));
             server = new LobbyServer(new IPEndPoint(IPAddress.Loopback, 0), new IPEndPoint(IPAddress.Loopback, 20000),
                 new LobbyServer.Options { MatchSize = 2, MatchWait = TimeSpan.FromMilliseconds(200) });
