@@ -6,10 +6,7 @@ using Client.Game.Buffs;
 using Client.Game.Items;
 using Client.MonoBehaviours;
 using Client.Game.Vehicle;
-using Client.Utils;
 using UnityEngine;
-using UnityEngine.Analytics;
-using UnityEngine.SocialPlatforms.Impl;
 using Object = UnityEngine.Object;
 
 namespace Client.Game
@@ -84,7 +81,7 @@ namespace Client.Game
                   avatar.Equipment.EquipItem(weaponId, EquipmentSlotType.None);
                   avatar.CalculateAttributes();
                   avatar.Inventory[weaponId] = 1000;
-                  avatar.ResetWeapon(spawnMode : false);
+                  avatar.ResetWeapon(isSwitch : false);
                   if(i==0)
                   {
                      avatar.attributes.RemoveBaseAttributeValue(AttributeType.MaxHealth, avatar.attributes.GetCalculatedValue(AttributeType.MaxHealth));
