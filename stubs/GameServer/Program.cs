@@ -50,7 +50,7 @@ namespace GameServer
             // var realtime = new RealtimeServer(realtimeEndPoint, lobby); realtime.Start();
 
             Console.WriteLine("Lobby server (JSON lines over TCP): " + lobby.EndPoint);
-            Console.WriteLine("Realtime server: " + realtimeEndPoint);
+            Console.WriteLine("Realtime server (the address matches are handed): " + realtimeEndPoint);
             Console.WriteLine("State server: " + state.Url + "state/  (analytics events: " + state.Url + "analytics/)");
             Console.WriteLine("Game version: " + version);
 
