@@ -1,0 +1,8 @@
+namespace Client.Lobby
+{
+    public class MatchInfo
+    {
+        public string matchId;
+        public bool isTutorial;
+    }
+}
