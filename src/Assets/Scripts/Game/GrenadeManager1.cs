@@ -563,6 +563,20 @@ namespace Client.Game
             public int itemId;
         }
 
+        internal struct DelayedGrenadeHit
+        {
+            public int culprit;
+            public int victimAvatar;
+            public int damage;
+            public bool buff;
+            public int itemId;
+
+            public static implicit operator DelayedGrenadeHit(PendingDamage pending)
+            {
+                return new DelayedGrenadeHit { culprit = pending.culprit, victimAvatar = pending.victimAvatar, damage = pending.damage, buff = pending.buff, itemId = pending.itemId };
+            }
+        }
+
         internal struct PendingInterruption
         {
             public int projectileId;
