@@ -1,31 +1,17 @@
 using Client.MonoBehaviours;
 using Client.Network;
 using Client.Network.Game;
-using Photon.Realtime;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using Client.Network.Lobby;
-using Client.Network.Steam;
-using Client.Network.Steam.Protocol;
-using Client.MonoBehaviours.Taunting;
 using Client.Game.Attributes;
 using Client.Game.Buffs;
 using Client.Game.Vehicle;
 using Client.Game.Items;
 using Client.Game;
-using Client.MonoBehaviours.GUISystem.ExchangeTimerGUI;
-
-using RoboRyanTron.SceneReference;
-using Client.MonoBehaviours.GUISystem.UniversalModalWindowGUI;
-using Client.Extensions;
-using Client.Scene;
-using Client.MonoBehaviours.GUISystem.GameRejectInfoWindowGUI;
-using Client.MonoBehaviours.GUISystem;
-using Client.Network.Game.Event;
-using Client.MonoBehaviours.ScriptableObjects.Common;
-using Client.Network.Game.Analytic;
+using Client.Lobby;
 
 namespace Client.Game
 {
@@ -391,7 +377,7 @@ namespace Client.Game
                         Vector3 velocity = packet.ReadVector3();
                         int controls = packet.ReadInt();
 
-                        Vehicle vehicle = VehicleManager.GetVehicle(vehicleId);
+                        Vehicle.Vehicle vehicle = VehicleManager.GetVehicle(vehicleId);
 
                         if (avatarController.CurrentState == AvatarController.State.InVehicle
                                 && avatarController.VehicleId != vehicleId)
@@ -844,7 +830,7 @@ namespace Client.Game
                 {
                     if (avatarController != null)
                     {
-                        Vehicle vehicle = VehicleManager.GetVehicle(avatarController.VehicleId);
+                        Vehicle.Vehicle vehicle = VehicleManager.GetVehicle(avatarController.VehicleId);
                         if (vehicle != null)
                         {
                             vehicle.health = vehicleHealth;
@@ -980,7 +966,7 @@ namespace Client.Game
                     for (int j  = 0; j < AvatarManager.LocalAvatar.passiveSkills.Count; j++)
                     {
                         if (Settings.Instance.itemSettings.Items[AvatarManager.LocalAvatar.passiveSkills[j]].data is PassiveSkill passiveSkill 
-                            && passiveSkill.condition == PassiveSkill.Condition.Kill && passiveSkill.localBuffType != BuffType.None)
+                            && passiveSkill.condition == PassiveSkill.Condition.Kill && passiveSkill.localBuffType != LocalBuffType.None)
                         {
                             AvatarManager.LocalAvatar.AddLocalBuff(passiveSkill.localBuffType);
                         }
@@ -1333,7 +1319,7 @@ namespace Client.Game
 
         void SendVehicleCollision(int vehicleId, float magnitude)
         {
-            Vehicle vehicle = VehicleManager.GetVehicle(vehicleId);
+            Vehicle.Vehicle vehicle = VehicleManager.GetVehicle(vehicleId);
             if (AvatarManager.LocalAvatar != null && vehicle != null && vehicle.DriverId == AvatarManager.LocalAvatar.id)
             {
                 PacketTemplates.SendVehicleCollisionPacket(gameNetwork, vehicleId, magnitude);
@@ -1406,7 +1392,7 @@ namespace Client.Game
                 if (isAvatarPresent)
                 {
                     Buttons hiddenButtons = lac.Buttons;
-                    if (lac.CurWeaponState != AvatarController.WeaponState.Ready) hiddenButtons &= ~Buttons.PrimaryPressed;
+                    if (lac.CurWeaponState != AvatarController.WeaponState.Ready) hiddenButtons &= ~Buttons.Fire;
                     controlState |= (byte)lac.CurrentState;
                     controlState |= ((int)hiddenButtons << 4);
                     controlState |= Mathf.RoundToInt(lac.Protection * 255) << 7;
@@ -1414,7 +1400,7 @@ namespace Client.Game
                     controlState |= (lac.IsSprint ? 1 : 0) << 16;
                 }
 
-                IOutgoingPacket packet = gameNetwork.CreatePacket(PacketKind.AvatarState, PacketDeliveryIntent.UnreliableSequenced, reliable: true);
+                IOutgoingPacket packet = gameNetwork.CreatePacket(PacketKind.AvatarState, PacketDeliveryIntent.Reliable);
                 packet.WriteFloat(GameTime);
                 packet.WriteInt(controlState);
 
@@ -1449,7 +1435,7 @@ namespace Client.Game
 
                         if (lac.VehicleSeatId == 1)
                         {
-                            Vehicle vehicle = VehicleManager.GetVehicle(lac.VehicleId);
+                            Vehicle.Vehicle vehicle = VehicleManager.GetVehicle(lac.VehicleId);
                             PacketTemplates.WriteWorldPosition(packet, vehicle.gameObject.transform.position, MapOffset);
                             packet.WriteVector3(vehicle.rigidBody.rotation.eulerAngles);
                             packet.WriteVector3(vehicle.rigidBody.velocity);
@@ -1655,7 +1641,7 @@ namespace Client.Game
             for (int i = 0; i < mineManager.pendingMines.Count; i++)
             {
                 MineManager.Mine mine = mineManager.pendingMines[i];
-                IOutgoingPacket packet = gameNetwork.CreatePacket(PacketKind.Mine, PacketDeliveryIntent.UnreliableSequenced, reliable: true);
+                IOutgoingPacket packet = gameNetwork.CreatePacket(PacketKind.Mine, PacketDeliveryIntent.Reliable);
                 packet.WriteInt(mine.id);
                 packet.WriteFloat(mine.startTime);
                 packet.WriteVector3(mine.transform.localPosition);
@@ -1666,7 +1652,7 @@ namespace Client.Game
 
             for (int i = 0; i < mineManager.pendingMineExplosion.Count; i++)
             {
-                IOutgoingPacket packet = gameNetwork.CreatePacket(PacketKind.MineExplosion, PacketDeliveryIntent.UnreliableSequenced, reliable: true);
+                IOutgoingPacket packet = gameNetwork.CreatePacket(PacketKind.MineExplosion, PacketDeliveryIntent.Reliable);
                 packet.WriteInt(mineManager.pendingMineExplosion[i].mineId);
                 packet.WriteFloat(mineManager.pendingMineExplosion[i].explosionTime);
                 SendSecurePacket(packet, 2);
@@ -1676,7 +1662,7 @@ namespace Client.Game
             for (int i = 0; i < grenadeManager.pendingProjectiles.Count; i++)
             {
                 GrenadeManager.Projectile throwable = grenadeManager.pendingProjectiles[i];
-                IOutgoingPacket packet = gameNetwork.CreatePacket(PacketKind.Grenade, PacketDeliveryIntent.UnreliableSequenced, reliable: true);
+                IOutgoingPacket packet = gameNetwork.CreatePacket(PacketKind.Grenade, PacketDeliveryIntent.Reliable);
                 packet.WriteInt(throwable.id);
                 packet.WriteFloat(throwable.startTime);
                 packet.WriteVector4(new Vector4(
@@ -1697,7 +1683,7 @@ namespace Client.Game
 
             for (int i = 0; i < grenadeManager.pendingInterruption.Count; i++)
             {
-                IOutgoingPacket packet = gameNetwork.CreatePacket(PacketKind.GrenadeInterruption, PacketDeliveryIntent.UnreliableSequenced, reliable: true);
+                IOutgoingPacket packet = gameNetwork.CreatePacket(PacketKind.GrenadeInterruption, PacketDeliveryIntent.Reliable);
                 packet.WriteInt(grenadeManager.pendingInterruption[i].projectileId);
                 packet.WriteVector3(grenadeManager.pendingInterruption[i].position);
                 SendSecurePacket(packet, 2);
@@ -1779,7 +1765,7 @@ namespace Client.Game
             int itemId = base.RequestItemPickup(instanceId);
             if (itemId >= 0)
             {
-                IOutgoingPacket packet = gameNetwork.CreatePacket(PacketKind.LootState, PacketDeliveryIntent.UnreliableSequenced, reliable: true);
+                IOutgoingPacket packet = gameNetwork.CreatePacket(PacketKind.LootState, PacketDeliveryIntent.Reliable);
                 packet.WriteInt(0);
                 packet.WriteInt(instanceId << 16 | itemId);
                 packet.WriteInt(serverPacketNumber++);
@@ -1822,7 +1808,7 @@ namespace Client.Game
                 LootManager.ApplyParabolicTrajectory(instanceId);
             }
 
-            IOutgoingPacket packet = gameNetwork.CreatePacket(PacketKind.LootState, PacketDeliveryIntent.UnreliableSequenced, reliable: true);
+            IOutgoingPacket packet = gameNetwork.CreatePacket(PacketKind.LootState, PacketDeliveryIntent.Reliable);
             packet.WriteInt((1 << 16) | (applyParabolicTrajectory ? 0x1 : 0x0));
             packet.WriteInt(instanceId << 16 | itemId);
             packet.WriteVector3(position);
@@ -1918,7 +1904,7 @@ namespace Client.Game
             packed1 |= damage << 1;
             packed1 |= buffApplied ? 1 : 0;
 
-            IOutgoingPacket packet = gameNetwork.CreatePacket(PacketKind.RemoteBotHit, PacketDeliveryIntent.UnreliableSequenced, avatar.peerId);
+            IOutgoingPacket packet = gameNetwork.CreatePacket(PacketKind.RemoteBotHit, PacketDeliveryIntent.UnreliableSequenced, new[] { avatar.peerId });
             packet.WriteInt(packed1);
             packet.WriteInt(weaponId);
             packet.WriteInt(shooterId);

@@ -36,8 +36,8 @@ namespace Client.Game
 			this.multiplayerGameManager = multiplayerGameManager;
 		}
 
-		internal void UpdateAvatarNetworkData(int avatarId, float time, Vector3 position, Vector3 wishDirection, Vector3 velocity,
-			Buttons buttons, AvatarController.State state)
+		internal void UpdateAvatarNetworkData(int avatarId, float packetTime, Vector3 position, Vector3 wishDir, Vector3 velocity,
+			Buttons avatarHiddenButtons, AvatarController.State avatarState)
 		{
 			AvatarController avatar = multiplayerGameManager.AvatarManager.GetAvatar(avatarId);
 			
@@ -68,11 +68,11 @@ namespace Client.Game
 			}
 			
 			data[avatarId].history[ps].networkPos = position;
-			data[avatarId].history[ps].networkWishDirection = wishDirection;
+			data[avatarId].history[ps].networkWishDirection = wishDir;
 			data[avatarId].history[ps].networkVelocity = velocity;
-			data[avatarId].history[ps].time = time;
-			data[avatarId].history[ps].buttons = buttons;
-			data[avatarId].history[ps].state = state;
+			data[avatarId].history[ps].time = packetTime;
+			data[avatarId].history[ps].buttons = avatarHiddenButtons;
+			data[avatarId].history[ps].state = avatarState;
 		}
 
 		internal void Update()
