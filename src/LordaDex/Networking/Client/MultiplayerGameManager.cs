@@ -11,7 +11,6 @@ using Client.Game.Buffs;
 using Client.Game.Vehicle;
 using Client.Game.Items;
 using Client.Game;
-using Client.Lobby;
 
 namespace Client.Game
 {

@@ -1,8 +1,0 @@
-namespace Client.Lobby
-{
-    public class MatchInfo
-    {
-        public string matchId;
-        public bool isTutorial;
-    }
-}
