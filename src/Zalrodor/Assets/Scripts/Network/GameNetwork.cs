@@ -13,7 +13,8 @@ using UnityEngine;
 
 namespace Client.Network.Game
 {
-    // The realtime client: length-prefixed binary frames over one TCP connection to ProxyAddress.addressServerEndPoint.
+    // The realtime client: length-prefixed binary frames over one TCP connection to ProxyAddress.addressServerEndPoint
+    // (every PacketDeliveryIntent goes over that one stream).
     // The socket is read and written on background threads; what arrives is handed to the game in a frame (GameNetworkDispatcher).
     public class GameNetwork : IGameNetwork
     {
