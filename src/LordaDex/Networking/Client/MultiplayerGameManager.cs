@@ -1391,7 +1391,7 @@ namespace Client.Game
                 if (isAvatarPresent)
                 {
                     Buttons hiddenButtons = lac.Buttons;
-                    if (lac.CurWeaponState != AvatarController.WeaponState.Ready) hiddenButtons &= ~Buttons.Fire;
+                    if (lac.CurWeaponState != AvatarController.WeaponState.Ready) hiddenButtons &= ~Buttons.PrimaryPressed;
                     controlState |= (byte)lac.CurrentState;
                     controlState |= ((int)hiddenButtons << 4);
                     controlState |= Mathf.RoundToInt(lac.Protection * 255) << 7;
