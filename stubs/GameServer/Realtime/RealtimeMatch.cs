@@ -5,7 +5,10 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
+using Client.Game;
+using Client.Game.Attributes;
 using Client.Lobby;
+using Client.MonoBehaviours;
 using Client.Network.Game;
 using UnityEngine;
 
@@ -13,17 +16,15 @@ namespace GameServer
 {
     internal sealed class RealtimeMatch
     {
-        // A player's health at spawn (SinglePlayerGameManger.SpawnAvatar starts an avatar at 300).
-        private const int PlayerHealth = 300;
-        // Zone centers sent in Init: at least the game's zoneSettings.zoneSteps; the map is not known here, so all at the map's origin.
-        private const int ZoneCenterCount = 16;
         private const int StateIntervalMs = 100;
 
         private sealed class Player
         {
             public string ProfileId;
             public RealtimePeer Peer;
-            public int Health = PlayerHealth;
+            public CharacterType CharacterType;
+            public int MaxHealth;
+            public int Health;
             public int Kills;
             public int Damage;
             public int KillerWeapon;
@@ -34,6 +35,7 @@ namespace GameServer
 
         private readonly MatchRecord record;
         private readonly IMatchDirectory directory;
+        private readonly Settings settings;
         private readonly Stopwatch clock = Stopwatch.StartNew();
         private readonly SortedDictionary<int, Player> players = new SortedDictionary<int, Player>();
         private readonly List<int> deathLog = new List<int>();
@@ -41,10 +43,11 @@ namespace GameServer
         private int clientStateNumber;
         private bool stopped;
 
-        internal RealtimeMatch(MatchRecord record, IMatchDirectory directory)
+        internal RealtimeMatch(MatchRecord record, IMatchDirectory directory, Settings settings)
         {
             this.record = record;
             this.directory = directory;
+            this.settings = settings;
             stateTimer = new Timer(_ => { lock (this) { if (!stopped) SendState(); } }, null, StateIntervalMs, StateIntervalMs);
         }
 
@@ -65,14 +68,23 @@ namespace GameServer
             {
                 Player player;
                 if (!players.TryGetValue(peer.Id, out player))
-                    players[peer.Id] = player = new Player { ProfileId = peer.ProfileId };
+                {
+                    // The health of a player at spawn: the MaxHealth of the character's abilities in the game's settings.
+                    int maxHealth = (int)settings.GetCharacterSettings(peer.CharacterType).passiveAbilities.baseAttributeValues
+                        .First(a => a.attributeType == AttributeType.MaxHealth).value;
+                    players[peer.Id] = player = new Player { ProfileId = peer.ProfileId, CharacterType = peer.CharacterType, MaxHealth = maxHealth, Health = maxHealth };
+                }
                 player.Peer?.Close();
                 player.Peer = peer;
                 var welcome = new RealtimeFrame.Writer(RealtimeFrame.WelcomeKind, 0).Int(peer.Id).Int(record.ProfileIds.Count);
                 for (int i = 0; i < record.ProfileIds.Count; i++)
-                    welcome.Int(i + 1).String(directory.DisplayName(record.ProfileIds[i]));
+                {
+                    Player other;
+                    welcome.Int(i + 1).String(directory.DisplayName(record.ProfileIds[i]))
+                        .Int(players.TryGetValue(i + 1, out other) ? (int)other.CharacterType : 0);
+                }
                 peer.Send(welcome.ToArray());
-                SendToOthers(peer, new RealtimeFrame.Writer(RealtimeFrame.PlayerConnectedKind, 0).Int(peer.Id).ToArray());
+                SendToOthers(peer, new RealtimeFrame.Writer(RealtimeFrame.PlayerConnectedKind, 0).Int(peer.Id).Int((int)peer.CharacterType).ToArray());
             }
         }
 
@@ -99,8 +111,10 @@ namespace GameServer
                 switch ((PacketKind)frame.Kind)
                 {
                     case PacketKind.Init:
-                        var init = new RealtimeFrame.Writer((int)PacketKind.Init, 0).Int(ZoneCenterCount);
-                        for (int i = 0; i < ZoneCenterCount; i++)
+                        // A zone center for each of the game's zone steps; the map is not known here, so all at the map's origin.
+                        int zoneCount = settings.zoneSettings.zoneSteps.Length;
+                        var init = new RealtimeFrame.Writer((int)PacketKind.Init, 0).Int(zoneCount);
+                        for (int i = 0; i < zoneCount; i++)
                             init.Vector2(Vector2.zero);
                         peer.Send(init.Int(0).ToArray());
                         return;
@@ -120,7 +134,7 @@ namespace GameServer
                     case PacketKind.Medkit:
                         Player healed = players[peer.Id];
                         if (healed.Health > 0 && healed.HandledPackets.Add(frame.ReadInt()))
-                            healed.Health = Math.Min(PlayerHealth, healed.Health + frame.ReadInt());
+                            healed.Health = Math.Min(healed.MaxHealth, healed.Health + frame.ReadInt());
                         break;
                 }
                 Relay(peer, frame);

@@ -2,6 +2,7 @@
 using System;
 using System.IO;
 using System.Net.Sockets;
+using Client.Game;
 
 namespace GameServer
 {
@@ -10,15 +11,17 @@ namespace GameServer
         private readonly TcpClient client;
         private readonly object sendLock = new object();
 
-        internal RealtimePeer(int id, string profileId, TcpClient client)
+        internal RealtimePeer(int id, string profileId, CharacterType characterType, TcpClient client)
         {
             Id = id;
             ProfileId = profileId;
+            CharacterType = characterType;
             this.client = client;
         }
 
         internal int Id { get; private set; }
         internal string ProfileId { get; private set; }
+        internal CharacterType CharacterType { get; private set; }
 
         internal void Send(byte[] frame)
         {

@@ -6,12 +6,15 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using Client.Game;
+using Client.MonoBehaviours;
 
 namespace GameServer
 {
     public sealed class RealtimeServer
     {
         private readonly IMatchDirectory matches;
+        private readonly Settings settings = Settings.Instance;
         private readonly TcpListener listener;
         private readonly Dictionary<string, RealtimeMatch> running = new Dictionary<string, RealtimeMatch>();
         private volatile bool stopped;
@@ -62,7 +65,7 @@ namespace GameServer
             }
         }
 
-        // The first frame presents the match id and the profile id; the peer id is the player's place in the match, from 1.
+        // The first frame presents the match id, the profile id and the character type; the peer id is the player's place in the match, from 1.
         private void Serve(TcpClient client)
         {
             RealtimeMatch match = null;
@@ -76,6 +79,7 @@ namespace GameServer
                     return;
                 string matchId = hello.ReadString();
                 string profileId = hello.ReadString();
+                var characterType = (CharacterType)hello.ReadInt();
                 MatchRecord record = matchId == null ? null : matches.FindMatch(matchId);
                 int index = record == null ? -1 : record.ProfileIds.IndexOf(profileId);
                 if (index < 0)
@@ -88,9 +92,9 @@ namespace GameServer
                     if (stopped)
                         return;
                     if (!running.TryGetValue(matchId, out match))
-                        running[matchId] = match = new RealtimeMatch(record, matches);
+                        running[matchId] = match = new RealtimeMatch(record, matches, settings);
                 }
-                peer = new RealtimePeer(index + 1, profileId, client);
+                peer = new RealtimePeer(index + 1, profileId, characterType, client);
                 match.Join(peer);
                 RealtimeFrame frame;
                 while ((frame = RealtimeFrame.Read(reader)) != null)

@@ -7,6 +7,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using Client.Analytics;
+using Client.Game;
 using Client.Lobby;
 using Client.Network.Lobby;
 using UnityEngine;
@@ -72,6 +73,7 @@ namespace Client.Network.Game
             IOutgoingPacket hello = CreatePacket((PacketKind)HelloKind, PacketDeliveryIntent.Reliable);
             hello.WriteString(data.matchId);
             hello.WriteString(lobbyNetwork.LocalProfile.id);
+            hello.WriteInt((int)lobbyNetwork.LocalProfile.curCharacterType);
             hello.Send();
         }
 
@@ -182,7 +184,7 @@ namespace Client.Network.Game
                     var players = new PlayerInfo[packet.ReadInt()];
                     for (int i = 0; i < players.Length; i++)
                     {
-                        players[i] = new PlayerInfo { peerId = packet.ReadInt(), name = packet.ReadString() };
+                        players[i] = new PlayerInfo { peerId = packet.ReadInt(), name = packet.ReadString(), characterType = (CharacterType)packet.ReadInt() };
                     }
                     MatchPlayers = players;
                     GameNetworkStatus = GameNetworkStatus.Connected;
@@ -190,9 +192,10 @@ namespace Client.Network.Game
                 case PlayerConnectedKind:
                     int peerId = packet.ReadInt();
                     PlayerInfo player = MatchPlayers == null ? null : MatchPlayers.FirstOrDefault(p => p.peerId == peerId);
-                    if (player != null && onPlayerConnect != null)
+                    if (player != null)
                     {
-                        onPlayerConnect(player);
+                        player.characterType = (CharacterType)packet.ReadInt();
+                        onPlayerConnect?.Invoke(player);
                     }
                     return;
                 case PlayerDisconnectedKind:
