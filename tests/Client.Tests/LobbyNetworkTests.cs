@@ -79,8 +79,8 @@ namespace Client.Tests
             Assert.True(lobby.IsAuthorized);
             Assert.Equal(RequestingProfileStatus.Success, lobby.RequestingProfileStatus);
             Assert.False(string.IsNullOrEmpty(lobby.LocalProfile.id));
-            Assert.Equal(Catalog.StartGold, lobby.LocalProfile.gold);
-            Assert.Equal(Catalog.StartSilver, lobby.LocalProfile.silver);
+            Assert.Equal(Catalog.StartGold, (int)lobby.LocalProfile.gold);
+            Assert.Equal(Catalog.StartSilver, (int)lobby.LocalProfile.silver);
             Assert.Equal(1, lobby.LocalProfile.levelInfo.level);
             Assert.Equal(Catalog.Levels.Length, lobby.LevelsInfo.MaxLevel);
             Assert.True(lobby.LocalProfile.ChestSlotsInfo.Slots[0].IsEmpty);
@@ -99,20 +99,20 @@ namespace Client.Tests
             server.ReportResult(match.matchId, match.playerId, new MatchResultInfo { place = 1 });
             RunFramesUntil(() => chestsUpdated == 1);
             var rare = lobby.LocalProfile.ChestSlotsInfo.Slots[0];
-            Assert.True(rare.GetCrackingCost() > lobby.LocalProfile.gold);
+            Assert.True(rare.GetCrackingCost() > (int)lobby.LocalProfile.gold);
             var refused = Wait<OpenChestResponse>(cb => lobby.OpenChestRequest(0, true, cb));
             Assert.Equal(OpenChestResponse.Status.NotEnoughGold, refused.status);
-            Assert.Equal(Catalog.StartGold, lobby.LocalProfile.gold);
+            Assert.Equal(Catalog.StartGold, (int)lobby.LocalProfile.gold);
 
             match = Matched(lobby);
             server.ReportResult(match.matchId, match.playerId, new MatchResultInfo { place = 7 });
             RunFramesUntil(() => chestsUpdated == 2);
             var common = lobby.LocalProfile.ChestSlotsInfo.Slots[1];
             var cost = common.GetCrackingCost();
-            Assert.InRange(cost, 1, lobby.LocalProfile.gold);
+            Assert.InRange(cost, 1, (int)lobby.LocalProfile.gold);
             var opened = Wait<OpenChestResponse>(cb => lobby.OpenChestRequest(1, true, cb));
             Assert.Equal(OpenChestResponse.Status.Success, opened.status);
-            Assert.Equal(Catalog.StartGold - cost, lobby.LocalProfile.gold);
+            Assert.Equal(Catalog.StartGold - cost, (int)lobby.LocalProfile.gold);
             Assert.True(lobby.LocalProfile.ChestSlotsInfo.Slots[1].IsEmpty);
             Assert.False(lobby.LocalProfile.ChestSlotsInfo.Slots[0].IsEmpty);
         }
@@ -145,7 +145,7 @@ namespace Client.Tests
             var response = Wait<ReceiveGoogleProductResponse>(cb => lobby.ReceiveGoogleProductRequest("signature", "{\"productId\":\"gold_pack_1\"}", cb));
 
             Assert.True(response.HasError);
-            Assert.Equal(Catalog.StartGold, lobby.LocalProfile.gold);
+            Assert.Equal(Catalog.StartGold, (int)lobby.LocalProfile.gold);
         }
     }
 }

@@ -5,9 +5,6 @@ using Client.MonoBehaviours;
 using UnityEngine;
 using Xunit;
 
-// The game's state is static (Settings, localization, the engine loop and clock): the tests run one at a time.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace Client.Tests
 {
     public class SettingsTests

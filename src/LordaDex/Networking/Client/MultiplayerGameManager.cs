@@ -1,7 +1,6 @@
 using Client.MonoBehaviours;
 using Client.Network;
 using Client.Network.Game;
-using Photon.Realtime;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,8 +11,6 @@ using Client.Game.Buffs;
 using Client.Game.Vehicle;
 using Client.Game.Items;
 using Client.Game;
-
-using RoboRyanTron.SceneReference;
 
 namespace Client.Game
 {
@@ -379,7 +376,7 @@ namespace Client.Game
                         Vector3 velocity = packet.ReadVector3();
                         int controls = packet.ReadInt();
 
-                        Vehicle vehicle = VehicleManager.GetVehicle(vehicleId);
+                        Vehicle.Vehicle vehicle = VehicleManager.GetVehicle(vehicleId);
 
                         if (avatarController.CurrentState == AvatarController.State.InVehicle
                                 && avatarController.VehicleId != vehicleId)
@@ -832,7 +829,7 @@ namespace Client.Game
                 {
                     if (avatarController != null)
                     {
-                        Vehicle vehicle = VehicleManager.GetVehicle(avatarController.VehicleId);
+                        Vehicle.Vehicle vehicle = VehicleManager.GetVehicle(avatarController.VehicleId);
                         if (vehicle != null)
                         {
                             vehicle.health = vehicleHealth;
@@ -968,7 +965,7 @@ namespace Client.Game
                     for (int j  = 0; j < AvatarManager.LocalAvatar.passiveSkills.Count; j++)
                     {
                         if (Settings.Instance.itemSettings.Items[AvatarManager.LocalAvatar.passiveSkills[j]].data is PassiveSkill passiveSkill 
-                            && passiveSkill.condition == PassiveSkill.Condition.Kill && passiveSkill.localBuffType != BuffType.None)
+                            && passiveSkill.condition == PassiveSkill.Condition.Kill && passiveSkill.localBuffType != LocalBuffType.None)
                         {
                             AvatarManager.LocalAvatar.AddLocalBuff(passiveSkill.localBuffType);
                         }
@@ -1321,7 +1318,7 @@ namespace Client.Game
 
         void SendVehicleCollision(int vehicleId, float magnitude)
         {
-            Vehicle vehicle = VehicleManager.GetVehicle(vehicleId);
+            Vehicle.Vehicle vehicle = VehicleManager.GetVehicle(vehicleId);
             if (AvatarManager.LocalAvatar != null && vehicle != null && vehicle.DriverId == AvatarManager.LocalAvatar.id)
             {
                 PacketTemplates.SendVehicleCollisionPacket(gameNetwork, vehicleId, magnitude);
@@ -1402,7 +1399,7 @@ namespace Client.Game
                     controlState |= (lac.IsSprint ? 1 : 0) << 16;
                 }
 
-                IOutgoingPacket packet = gameNetwork.CreatePacket(PacketKind.AvatarState, PacketDeliveryIntent.UnreliableSequenced, reliable: true);
+                IOutgoingPacket packet = gameNetwork.CreatePacket(PacketKind.AvatarState, PacketDeliveryIntent.Reliable);
                 packet.WriteFloat(GameTime);
                 packet.WriteInt(controlState);
 
@@ -1437,7 +1434,7 @@ namespace Client.Game
 
                         if (lac.VehicleSeatId == 1)
                         {
-                            Vehicle vehicle = VehicleManager.GetVehicle(lac.VehicleId);
+                            Vehicle.Vehicle vehicle = VehicleManager.GetVehicle(lac.VehicleId);
                             PacketTemplates.WriteWorldPosition(packet, vehicle.gameObject.transform.position, MapOffset);
                             packet.WriteVector3(vehicle.rigidBody.rotation.eulerAngles);
                             packet.WriteVector3(vehicle.rigidBody.velocity);
@@ -1643,7 +1640,7 @@ namespace Client.Game
             for (int i = 0; i < mineManager.pendingMines.Count; i++)
             {
                 MineManager.Mine mine = mineManager.pendingMines[i];
-                IOutgoingPacket packet = gameNetwork.CreatePacket(PacketKind.Mine, PacketDeliveryIntent.UnreliableSequenced, reliable: true);
+                IOutgoingPacket packet = gameNetwork.CreatePacket(PacketKind.Mine, PacketDeliveryIntent.Reliable);
                 packet.WriteInt(mine.id);
                 packet.WriteFloat(mine.startTime);
                 packet.WriteVector3(mine.transform.localPosition);
@@ -1654,7 +1651,7 @@ namespace Client.Game
 
             for (int i = 0; i < mineManager.pendingMineExplosion.Count; i++)
             {
-                IOutgoingPacket packet = gameNetwork.CreatePacket(PacketKind.MineExplosion, PacketDeliveryIntent.UnreliableSequenced, reliable: true);
+                IOutgoingPacket packet = gameNetwork.CreatePacket(PacketKind.MineExplosion, PacketDeliveryIntent.Reliable);
                 packet.WriteInt(mineManager.pendingMineExplosion[i].mineId);
                 packet.WriteFloat(mineManager.pendingMineExplosion[i].explosionTime);
                 SendSecurePacket(packet, 2);
@@ -1664,7 +1661,7 @@ namespace Client.Game
             for (int i = 0; i < grenadeManager.pendingProjectiles.Count; i++)
             {
                 GrenadeManager.Projectile throwable = grenadeManager.pendingProjectiles[i];
-                IOutgoingPacket packet = gameNetwork.CreatePacket(PacketKind.Grenade, PacketDeliveryIntent.UnreliableSequenced, reliable: true);
+                IOutgoingPacket packet = gameNetwork.CreatePacket(PacketKind.Grenade, PacketDeliveryIntent.Reliable);
                 packet.WriteInt(throwable.id);
                 packet.WriteFloat(throwable.startTime);
                 packet.WriteVector4(new Vector4(
@@ -1685,7 +1682,7 @@ namespace Client.Game
 
             for (int i = 0; i < grenadeManager.pendingInterruption.Count; i++)
             {
-                IOutgoingPacket packet = gameNetwork.CreatePacket(PacketKind.GrenadeInterruption, PacketDeliveryIntent.UnreliableSequenced, reliable: true);
+                IOutgoingPacket packet = gameNetwork.CreatePacket(PacketKind.GrenadeInterruption, PacketDeliveryIntent.Reliable);
                 packet.WriteInt(grenadeManager.pendingInterruption[i].projectileId);
                 packet.WriteVector3(grenadeManager.pendingInterruption[i].position);
                 SendSecurePacket(packet, 2);
@@ -1767,7 +1764,7 @@ namespace Client.Game
             int itemId = base.RequestItemPickup(instanceId);
             if (itemId >= 0)
             {
-                IOutgoingPacket packet = gameNetwork.CreatePacket(PacketKind.LootState, PacketDeliveryIntent.UnreliableSequenced, reliable: true);
+                IOutgoingPacket packet = gameNetwork.CreatePacket(PacketKind.LootState, PacketDeliveryIntent.Reliable);
                 packet.WriteInt(0);
                 packet.WriteInt(instanceId << 16 | itemId);
                 packet.WriteInt(serverPacketNumber++);
@@ -1810,7 +1807,7 @@ namespace Client.Game
                 LootManager.ApplyParabolicTrajectory(instanceId);
             }
 
-            IOutgoingPacket packet = gameNetwork.CreatePacket(PacketKind.LootState, PacketDeliveryIntent.UnreliableSequenced, reliable: true);
+            IOutgoingPacket packet = gameNetwork.CreatePacket(PacketKind.LootState, PacketDeliveryIntent.Reliable);
             packet.WriteInt((1 << 16) | (applyParabolicTrajectory ? 0x1 : 0x0));
             packet.WriteInt(instanceId << 16 | itemId);
             packet.WriteVector3(position);
@@ -1906,7 +1903,7 @@ namespace Client.Game
             packed1 |= damage << 1;
             packed1 |= buffApplied ? 1 : 0;
 
-            IOutgoingPacket packet = gameNetwork.CreatePacket(PacketKind.RemoteBotHit, PacketDeliveryIntent.UnreliableSequenced, avatar.peerId);
+            IOutgoingPacket packet = gameNetwork.CreatePacket(PacketKind.RemoteBotHit, PacketDeliveryIntent.UnreliableSequenced, new[] { avatar.peerId });
             packet.WriteInt(packed1);
             packet.WriteInt(weaponId);
             packet.WriteInt(shooterId);

@@ -441,8 +441,8 @@ namespace Client.Network.Lobby
             var profile = LocalProfile;
             profile.id = data.id;
             profile.displayName = data.displayName;
-            profile.gold = data.gold;
-            profile.silver = data.silver;
+            profile.gold = (uint)data.gold;
+            profile.silver = (uint)data.silver;
             profile.linkedAccounts = data.linkedAccounts ?? new LinkedAccount[0];
             profile.levelInfo = data.levelInfo;
             PlayedMatchCount = data.playedMatchCount;

@@ -11,8 +11,8 @@ namespace Client.Network.Lobby
     {
         public string id;
         public string displayName;
-        public int gold;
-        public int silver;
+        public uint gold;
+        public uint silver;
         public CharacterType curCharacterType;
         public LinkedAccount[] linkedAccounts = new LinkedAccount[0];
         public ProfileLevelInfo levelInfo;
