@@ -29,17 +29,39 @@ namespace UnityEngine
 
         private static void Fill(object target, Transform owner, int nesting)
         {
-            for (var type = target.GetType(); type != null && type.Assembly != typeof(Object).Assembly && type != typeof(object); type = type.BaseType)
+            for (var type = target.GetType(); type != null && type.Assembly != typeof(Object).Assembly && type != typeof(object) && type != typeof(ValueType); type = type.BaseType)
             {
                 foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (field.IsInitOnly || field.IsNotSerialized || (!field.IsPublic && !field.IsDefined(typeof(SerializeField), true)) || field.GetValue(target) != null)
+                    if (field.IsInitOnly || field.IsNotSerialized || (!field.IsPublic && !field.IsDefined(typeof(SerializeField), true)))
                         continue;
-                    var value = Make(field.FieldType, field.Name, owner, nesting);
-                    if (value != null)
-                        field.SetValue(target, value);
+                    var value = field.GetValue(target);
+                    var filled = value == null ? Make(field.FieldType, field.Name, owner, nesting) : Complete(value, field.Name, owner, nesting);
+                    if (filled != null && !ReferenceEquals(filled, value))
+                        field.SetValue(target, filled);
                 }
             }
+        }
+
+        // An array that the class itself sizes gets its elements, and a serializable class or struct its references.
+        private static object Complete(object value, string name, Transform owner, int nesting)
+        {
+            if (value is Array array)
+            {
+                var elementType = array.GetType().GetElementType();
+                for (var i = 0; i < array.Length; i++)
+                {
+                    var element = array.GetValue(i);
+                    var filled = element == null ? Make(elementType, name + i, owner, nesting) : Complete(element, name + i, owner, nesting);
+                    if (filled != null)
+                        array.SetValue(filled, i);
+                }
+                return array;
+            }
+            var type = value.GetType();
+            if (nesting < 3 && type.Assembly != typeof(Object).Assembly && !type.IsPrimitive && !type.IsEnum && !(value is Object) && type.IsDefined(typeof(SerializableAttribute), false))
+                Fill(value, owner, nesting + 1);
+            return value;
         }
 
         private static object Make(Type type, string name, Transform owner, int nesting)

@@ -98,7 +98,7 @@ namespace UnityEngine
             lock (printLock)
             {
                 if (Application.printLog)
-                    Console.WriteLine(type == LogType.Log ? text : type + ": " + text);
+                    Console.WriteLine(type == LogType.Log ? text : type == LogType.Exception ? type + ": " + text + "\n" + stackTrace : type + ": " + text);
             }
             Application.RaiseLog(text, stackTrace ?? "", type);
         }

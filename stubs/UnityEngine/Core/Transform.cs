@@ -145,6 +145,8 @@ namespace UnityEngine
 
         public Transform GetChild(int index)
         {
+            while (gameObject.blank && index >= children.Count)
+                Find(children.Count.ToString());
             return children[index];
         }
 

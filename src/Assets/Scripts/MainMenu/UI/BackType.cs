@@ -12,7 +12,7 @@ namespace Client.MainMenu.UI
         
         // Bacgkrounds for window animation box (the big one)
         NoCharacter,
-        Menu,
-        Shop
+        Menu = Character,
+        Shop = NoCharacter
 	}
 }
