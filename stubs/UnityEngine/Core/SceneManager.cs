@@ -4,11 +4,23 @@ using System.Linq;
 
 namespace UnityEngine.SceneManagement
 {
+    public enum LoadSceneMode
+    {
+        Single,
+        Additive
+    }
+
+    public struct Scene
+    {
+        public string name { get; internal set; }
+    }
+
     public static class SceneManager
     {
         private static string pendingScene;
 
-        public static string ActiveSceneName { get; private set; } = "";
+        /// <summary>Raised when a scene has loaded: a test lays out there the scene objects that the game looks up.</summary>
+        public static event Events.UnityAction<Scene, LoadSceneMode> sceneLoaded;
 
         public static void LoadScene(string sceneName)
         {
@@ -23,15 +35,14 @@ namespace UnityEngine.SceneManagement
             pendingScene = null;
             foreach (var go in EngineLoop.LiveObjects.Where(go => go.transform.parent == null && !go.keptOnLoad).ToArray())
                 EngineLoop.DestroyNow(go);
-            ActiveSceneName = sceneName;
             Time.LevelLoaded();
             Debug.Log("Scene loaded: " + sceneName);
+            sceneLoaded?.Invoke(new Scene { name = sceneName }, LoadSceneMode.Single);
         }
 
         internal static void ResetScenes()
         {
             pendingScene = null;
-            ActiveSceneName = "";
         }
     }
 }
