@@ -43,14 +43,22 @@ namespace GameServer
 
             var realtimeEndPoint = new IPEndPoint(IPAddress.Loopback, realtimePort);
             var lobby = new LobbyServer(new IPEndPoint(IPAddress.Loopback, lobbyPort), realtimeEndPoint, options);
-            lobby.Start();
             var state = new StateServer(new IPEndPoint(IPAddress.Loopback, statePort), version, lobby);
-            state.Start();
-            // TODO(lead): start the realtime part once stubs/GameServer/Realtime is merged:
-            // var realtime = new RealtimeServer(realtimeEndPoint, lobby); realtime.Start();
+            var realtime = new RealtimeServer(realtimeEndPoint, lobby);
+            try
+            {
+                lobby.Start();
+                state.Start();
+                realtime.Start();
+            }
+            catch (Exception e) when (e is System.Net.Sockets.SocketException || e is HttpListenerException)
+            {
+                Console.Error.WriteLine("Cannot listen (a port in use? see the options): " + e.Message);
+                return 1;
+            }
 
             Console.WriteLine("Lobby server (JSON lines over TCP): " + lobby.EndPoint);
-            Console.WriteLine("Realtime server (the address matches are handed): " + realtimeEndPoint);
+            Console.WriteLine("Realtime server: " + realtime.EndPoint);
             Console.WriteLine("State server: " + state.Url + "state/  (analytics events: " + state.Url + "analytics/)");
             Console.WriteLine("Game version: " + version);
 
@@ -62,6 +70,7 @@ namespace GameServer
             };
             exit.WaitOne();
             state.Stop();
+            realtime.Stop();
             lobby.Stop();
             return 0;
         }
