@@ -87,6 +87,7 @@ namespace UnityEngine
         private bool enabledValue = true;
         internal bool awoken;
         internal bool started;
+        internal bool seen;
 
         public bool enabled
         {
@@ -107,6 +108,7 @@ namespace UnityEngine
         {
             awoken = false;
             started = false;
+            seen = false;
         }
     }
 

@@ -35,6 +35,7 @@ namespace UnityEngine
             }
             Run(behaviours, "Update");
             Run(behaviours, "LateUpdate");
+            SendVisibility(behaviours);
             foreach (var pending in pendingDestroys.Where(p => p.Value <= Time.time).ToArray())
             {
                 pendingDestroys.Remove(pending);
@@ -48,6 +49,24 @@ namespace UnityEngine
             foreach (var behaviour in behaviours)
                 if (behaviour && behaviour.started && behaviour.isActiveAndEnabled)
                     SendMessage(behaviour, message);
+        }
+
+        // As Unity does when it renders: the scripts of an object whose renderer comes into a live camera's view get OnBecameVisible,
+        // and OnBecameInvisible when it leaves it. A blank object has the renderer that a look-up would give it.
+        private static void SendVisibility(MonoBehaviour[] behaviours)
+        {
+            foreach (var behaviour in behaviours)
+            {
+                if (!behaviour || (FindMessage(behaviour.GetType(), "OnBecameVisible") == null && FindMessage(behaviour.GetType(), "OnBecameInvisible") == null))
+                    continue;
+                var go = behaviour.gameObject;
+                var seen = go.activeInHierarchy && (go.blank || go.components.OfType<Renderer>().Any(r => r && r.enabled))
+                    && Camera.SeesPoint(go.transform.position);
+                if (seen == behaviour.seen)
+                    continue;
+                behaviour.seen = seen;
+                SendMessage(behaviour, seen ? "OnBecameVisible" : "OnBecameInvisible");
+            }
         }
 
         /// <summary>Destroys every object and sets the clock back, as a new start of the player.</summary>

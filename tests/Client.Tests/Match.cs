@@ -1,0 +1,110 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Client.Game;
+using Client.MonoBehaviours;
+using UnityEngine;
+using Xunit;
+
+namespace Client.Tests
+{
+    /// <summary>
+    /// A match played alone, as Main plays one: the test lays out the scene objects the game looks up, a SinglePlayerGameManger is
+    /// driven through Load() until InitComplete, and then a scene object updates it each frame. Every exception logged is kept.
+    /// </summary>
+    internal sealed class Match : IDisposable
+    {
+        private readonly List<string> exceptions = new List<string>();
+
+        internal Match(GameManager.GameMode mode, Action layOutScene = null)
+        {
+            EngineLoop.Reset();
+            Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "match-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Application.persistentDataPath);
+            Application.logMessageReceived += OnLog;
+
+            // The camera rig of the match scene, and the vehicle prefab laid out with one seat (a blank prefab would answer every SeatN).
+            var camera = new GameObject("Main Camera", typeof(Camera)) { tag = "MainCamera" };
+            camera.transform.SetParent(new GameObject("CameraRig").transform);
+            Resources.Add("Prefabs/Vehicles/Suv", Suv());
+            layOutScene?.Invoke();
+
+            Game = new SinglePlayerGameManger(mode);
+            while (!Game.InitComplete)
+                Game.Load();
+            new GameObject("Main").AddComponent<Driver>().game = Game;
+        }
+
+        internal SinglePlayerGameManger Game { get; }
+        internal AvatarController Local => Game.AvatarManager.LocalAvatar;
+
+        /// <summary>Runs frames of the given length for the given time.</summary>
+        internal void Run(float seconds, float frame = 1f / 30f)
+        {
+            for (var t = 0f; t < seconds; t += frame)
+                EngineLoop.Step(frame);
+        }
+
+        /// <summary>Runs frames until the condition holds, failing after the given game time.</summary>
+        internal void RunUntil(Func<bool> done, float maxSeconds, float frame = 1f / 30f)
+        {
+            for (var t = 0f; !done(); t += frame)
+            {
+                Assert.True(t < maxSeconds, "not within " + maxSeconds + " s of game time");
+                EngineLoop.Step(frame);
+            }
+        }
+
+        internal void AssertNoException()
+        {
+            Assert.True(exceptions.Count == 0, string.Join("\n\n", exceptions));
+        }
+
+        internal static GameObject Place(string name, Vector3 position, float yaw = 0f)
+        {
+            var go = new GameObject(name);
+            go.transform.SetPositionAndRotation(position, Quaternion.Euler(0f, yaw, 0f));
+            return go;
+        }
+
+        public void Dispose()
+        {
+            Application.logMessageReceived -= OnLog;
+            EngineLoop.Reset();
+        }
+
+        private void OnLog(string condition, string stackTrace, LogType type)
+        {
+            if (type == LogType.Exception)
+                exceptions.Add(condition + "\n" + stackTrace);
+        }
+
+        private static GameObject Suv()
+        {
+            var suv = new GameObject("Suv", typeof(Rigidbody), typeof(CollisionDetector));
+            foreach (var name in new[] { "EngineSound", "EnterSound", "ExitSound", "CollisionSound" })
+                new GameObject(name, typeof(AudioSource)).transform.SetParent(suv.transform, false);
+            foreach (var name in new[] { "CenterOfMass", "Center", "DamagePoints", "Seat1", "Exit1", "Light" })
+                new GameObject(name).transform.SetParent(suv.transform, false);
+            new GameObject("Front").transform.SetParent(suv.transform.Find("DamagePoints"), false);
+            return suv;
+        }
+
+        /// <summary>Updates the game in the player loop, as Main does in the Game state.</summary>
+        private sealed class Driver : MonoBehaviour
+        {
+            internal GameManager game;
+
+            private void Update()
+            {
+                game.Update();
+            }
+
+            private void LateUpdate()
+            {
+                game.LateUpdate();
+            }
+        }
+    }
+}
