@@ -81,6 +81,58 @@ namespace Client.Tests
         }
 
         [Fact]
+        public void AVehicleCrashDamagesItByItsSpeed()
+        {
+            using (var match = BalanceTest(new Vector3(0f, 0f, 8f), new Vector3(40f, 0f, 0f), new Vector3(-40f, 0f, 0f)))
+            {
+                var settings = Settings.Instance.vehicleSettings;
+                var vehicle = match.Game.VehicleManager.CreateVehicle(1, new Vector3(20f, 0f, 20f), Quaternion.identity, settings.maxHealth);
+                match.Run(0.5f);
+
+                Match.Collide(vehicle.gameObject, new Vector3(1.5f, 0f, 0f));
+                Assert.Equal(settings.maxHealth, vehicle.health);
+                Match.Collide(vehicle.gameObject, new Vector3(0f, 0f, 10f));
+                Assert.Equal(settings.maxHealth - (int)(10f * settings.recievedCollisionDamage), vehicle.health);
+                Match.Collide(vehicle.gameObject, new Vector3(0f, 0f, -25f));
+                Assert.Equal(settings.maxHealth - (int)(35f * settings.recievedCollisionDamage), vehicle.health);
+                match.Run(0.5f);
+                match.AssertNoException();
+            }
+        }
+
+        [Fact]
+        public void ABotTargetsTheLocalPlayerAndShootsAtHim()
+        {
+            using (var match = new Match(GameManager.GameMode.BalanceTest, () =>
+            {
+                Match.Place("ShotBot1", new Vector3(40f, 0f, 0f));
+                Match.Place("ShotBot2", new Vector3(-40f, 0f, 0f));
+                Match.Place("InactiveBot", new Vector3(0f, 0f, -40f));
+                Ground();
+                var wayPoints = new GameObject("BotWayPoints").transform;
+                Match.Place("WayPoint", new Vector3(15f, 0f, 0f)).transform.SetParent(wayPoints);
+            }))
+            {
+                var game = match.Game;
+                game.BotManager.BotCount = 1;
+                match.RunUntil(() => game.BotManager.bots.Count == 1, 60f);
+                var bot = game.BotManager.bots[0];
+                Assert.True(bot.avatarController.IsBot);
+                // Armed as the bots spawned later in a match are (the bot's knife hits on an animation event, which the stand-in does not raise).
+                var rifle = game.ItemManager.assaultRifleItemId;
+                bot.avatarController.Inventory[rifle] = 5;
+                bot.avatarController.Equipment.EquipItem(rifle);
+                bot.avatarController.CalculateAttributes();
+                bot.avatarController.ResetWeapon();
+
+                match.RunUntil(() => match.Local.Health < match.Local.MaxHealth, 30f);
+                Assert.Equal(match.Local.id, bot.targetId);
+                Assert.True((bot.avatarController.Buttons & Buttons.Fire) != 0);
+                match.AssertNoException();
+            }
+        }
+
+        [Fact]
         public void ShotsLowerAnAvatarsHealthThenPutItOnItsKneesThenKillIt()
         {
             using (var match = BalanceTest(new Vector3(0f, 0f, 8f), new Vector3(40f, 0f, 0f), new Vector3(-40f, 0f, 0f)))

@@ -23,6 +23,7 @@ namespace Client.Tests
             Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "match-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Application.persistentDataPath);
             Application.logMessageReceived += OnLog;
+            UnityEngine.Random.InitState(7);
 
             // The camera rig of the match scene, and the vehicle prefab laid out with one seat (a blank prefab would answer every SeatN).
             var camera = new GameObject("Main Camera", typeof(Camera)) { tag = "MainCamera" };
@@ -66,6 +67,15 @@ namespace Client.Tests
             var go = new GameObject(name);
             go.transform.SetPositionAndRotation(position, Quaternion.Euler(0f, yaw, 0f));
             return go;
+        }
+
+        /// <summary>What the physics engine does when a body hits something: it hands the collision to the body's scripts.</summary>
+        internal static void Collide(GameObject body, Vector3 relativeVelocity)
+        {
+            var collision = new Collision(relativeVelocity, new ContactPoint { point = body.transform.position, normal = -relativeVelocity.normalized });
+            foreach (var script in body.GetComponents<MonoBehaviour>())
+                script.GetType().GetMethod("OnCollisionEnter", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)
+                    ?.Invoke(script, new object[] { collision });
         }
 
         public void Dispose()
