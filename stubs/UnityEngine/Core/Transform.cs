@@ -7,6 +7,7 @@ namespace UnityEngine
 {
     public class Transform : Component, IEnumerable
     {
+        private const int MaxNumberedBlankChildren = 32;
         internal Transform parentValue;
         internal List<Transform> children = new List<Transform>();
         private Vector3 localPositionValue;
@@ -146,7 +147,7 @@ namespace UnityEngine
         public Transform GetChild(int index)
         {
             while (gameObject.blank && index >= children.Count)
-                Find(children.Count.ToString());
+                MakeBlankChild(children.Count.ToString());
             return children[index];
         }
 
@@ -158,19 +159,33 @@ namespace UnityEngine
                 var next = current.children.FirstOrDefault(c => c.gameObject.name == part);
                 if (next == null)
                 {
-                    if (!gameObject.blank)
+                    // A blank object makes up what is looked up on it; of numbered names (Seat1, Seat2...) a few, so that a loop probing for them ends.
+                    if (!gameObject.blank || NumberedLookups(current, part) >= MaxNumberedBlankChildren)
                         return null;
-                    var go = new GameObject(part, gameObject.isAsset);
-                    go.blank = true;
-                    next = go.transform;
-                    next.parentValue = current;
-                    current.children.Add(next);
-                    if (!gameObject.isAsset)
-                        go.ActivateTree();
+                    next = current.MakeBlankChild(part);
                 }
                 current = next;
             }
             return current;
+        }
+
+        private static int NumberedLookups(Transform parent, string name)
+        {
+            var prefix = name.TrimEnd('0', '1', '2', '3', '4', '5', '6', '7', '8', '9');
+            if (prefix.Length == name.Length)
+                return 0;
+            return parent.children.Count(c => c.gameObject.name.StartsWith(prefix) && c.gameObject.name.Length > prefix.Length && c.gameObject.name.Substring(prefix.Length).All(char.IsDigit));
+        }
+
+        private Transform MakeBlankChild(string name)
+        {
+            var go = new GameObject(name, gameObject.isAsset);
+            go.blank = true;
+            go.transform.parentValue = this;
+            children.Add(go.transform);
+            if (!gameObject.isAsset)
+                go.ActivateTree();
+            return go.transform;
         }
 
         public void DetachChildren()
