@@ -412,6 +412,7 @@ namespace Client.Network.Lobby
                         ResetProfile();
                     authToken = session.authToken;
                     IsAuthorized = true;
+                    Debug.Log(type + ": signed in as profile " + session.profileId);
                 }
                 if (callback != null)
                     callback(response);
@@ -494,6 +495,8 @@ namespace Client.Network.Lobby
             profile.curWeeklyEventInfo = data.curWeeklyEventInfo;
             profile.lastWeeklyEventInfo = data.lastWeeklyEventInfo;
 
+            if (!ProfileReceived)
+                Debug.Log("Profile received: " + profile.displayName + ", gold " + profile.gold + ", silver " + profile.silver);
             ProfileReceived = true;
 
             if (ratingChanged && OnRatingSystemInfoUpdated != null)
