@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Net;
+using Client.Analytics;
 using Client.Network.Game;
 using Client.Network.Lobby;
 using UnityEngine;
@@ -8,7 +9,8 @@ using UnityEngine;
 namespace Client
 {
     // The first scene's start object: points Main at the servers a setting gives (command-line arguments, as a Unity player
-    // takes them: -lobbyProxy, -lobbyPort, -realtimeProxy, -stateUrl, -stateServerStack), adds Main and hands it the network clients.
+    // takes them: -lobbyProxy, -lobbyPort, -realtimeProxy, -stateUrl, -stateServerStack), adds Main and hands it the network
+    // clients, which send the game's analytics to the lobby and to the client analytics (DevToDev).
     public class Bootstrap : MonoBehaviour
     {
         internal static string[] Arguments = Environment.GetCommandLineArgs();
@@ -20,7 +22,10 @@ namespace Client
             Main.currentRealtimeProxyIp = IPAddress.Parse(GetArgument("-realtimeProxy", "127.0.0.1"));
             Main.proxyListCheckerUrl = GetArgument("-stateUrl", "http://127.0.0.1:20080/state/");
             gameObject.AddComponent<Main>();
-            var lobby = new LobbyNetwork(int.Parse(GetArgument("-lobbyPort", "20001"), CultureInfo.InvariantCulture));
+            var analytics = new ClientAnalytics();
+            analytics.AddClientAnalytics(new DevToDevAnalytics("", ""));
+            analytics.Start();
+            var lobby = new LobbyNetwork(int.Parse(GetArgument("-lobbyPort", "20001"), CultureInfo.InvariantCulture), analytics);
             Main.InitNetworkInterfaces(lobby, new GameNetwork(lobby), GetArgument("-stateServerStack", "local"));
         }
 

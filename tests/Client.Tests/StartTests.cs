@@ -20,6 +20,7 @@ namespace Client.Tests
         {
             game.RunUntilMainMenu();
             Assert.False(string.IsNullOrEmpty(game.Lobby.LocalProfile.id));
+            Assert.Contains(DevToDev.Analytics.Events, e => e.Name == "StartMainMenuLoading");
 
             var screen = Object.FindObjectOfType<MainMenu.UI.MatchSearchingScreen>().transform;
             screen.Find("openScreenButton").GetComponent<Button>().onClick.Invoke();

@@ -66,6 +66,8 @@ namespace Client.Network.Lobby
             {
                 if (lobbyNetwork != null)
                     lobbyNetwork.Dispatch();
+                if (lobbyNetwork != null && lobbyNetwork.analytics != null)
+                    lobbyNetwork.analytics.Update();
             }
 
             private void OnDestroy()
@@ -76,6 +78,7 @@ namespace Client.Network.Lobby
         }
 
         private readonly int port;
+        private readonly ClientAnalytics analytics;
         private readonly Thread thread;
         private readonly ManualResetEvent closedEvent = new ManualResetEvent(false);
         private readonly object sendLock = new object();
@@ -124,9 +127,10 @@ namespace Client.Network.Lobby
         public event Action OnCharactersInfoUpdated;
         public event Action OnRatingSystemInfoUpdated;
 
-        public LobbyNetwork(int port)
+        public LobbyNetwork(int port, ClientAnalytics analytics = null)
         {
             this.port = port;
+            this.analytics = analytics;
             var dispatcherObject = new GameObject("LobbyNetwork");
             dispatcherObject.hideFlags = HideFlags.HideInHierarchy;
             Object.DontDestroyOnLoad(dispatcherObject);
@@ -656,16 +660,22 @@ namespace Client.Network.Lobby
 
         public void SendAnalyticsEvent(AnalyticsData gameEvent)
         {
+            if (analytics != null)
+                analytics.SendEvent(gameEvent);
             SendOrKeep("AnalyticsEvent", "name", gameEvent.Name, "params", gameEvent.Params);
         }
 
         public void SetAnalyticsUserData(Dictionary<string, object> data)
         {
+            if (analytics != null)
+                analytics.SetUserData(data);
             SendOrKeep("SetAnalyticsUserData", "data", data);
         }
 
         public void IncAnalyticsUserData(Dictionary<string, object> data)
         {
+            if (analytics != null)
+                analytics.IncUserDataVal(data);
             SendOrKeep("IncAnalyticsUserData", "data", data);
         }
 
