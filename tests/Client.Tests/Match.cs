@@ -25,10 +25,9 @@ namespace Client.Tests
             Application.logMessageReceived += OnLog;
             UnityEngine.Random.InitState(7);
 
-            // The camera rig of the match scene, and the vehicle prefab laid out with one seat (a blank prefab would answer every SeatN).
+            // The match scene's camera sits on a rig, which the camera controller moves.
             var camera = new GameObject("Main Camera", typeof(Camera)) { tag = "MainCamera" };
             camera.transform.SetParent(new GameObject("CameraRig").transform);
-            Resources.Add("Prefabs/Vehicles/Suv", Suv());
             layOutScene?.Invoke();
 
             Game = new SinglePlayerGameManger(mode);
@@ -88,17 +87,6 @@ namespace Client.Tests
         {
             if (type == LogType.Exception)
                 exceptions.Add(condition + "\n" + stackTrace);
-        }
-
-        private static GameObject Suv()
-        {
-            var suv = new GameObject("Suv", typeof(Rigidbody), typeof(CollisionDetector));
-            foreach (var name in new[] { "EngineSound", "EnterSound", "ExitSound", "CollisionSound" })
-                new GameObject(name, typeof(AudioSource)).transform.SetParent(suv.transform, false);
-            foreach (var name in new[] { "CenterOfMass", "Center", "DamagePoints", "Seat1", "Exit1", "Light" })
-                new GameObject(name).transform.SetParent(suv.transform, false);
-            new GameObject("Front").transform.SetParent(suv.transform.Find("DamagePoints"), false);
-            return suv;
         }
 
         /// <summary>Updates the game in the player loop, as Main does in the Game state.</summary>

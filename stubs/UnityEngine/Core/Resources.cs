@@ -41,17 +41,6 @@ namespace UnityEngine
             return new ResourceRequest(Load(path, typeof(T)));
         }
 
-        /// <summary>Lays out the prefab at a path, as a test lays out a scene: the object given (made by the test) is that asset from now on, no longer a live object.</summary>
-        public static void Add(string path, GameObject prefab)
-        {
-            foreach (var go in prefab.Tree())
-            {
-                EngineLoop.Unregister(go);
-                go.isAsset = true;
-            }
-            loaded[typeof(GameObject).FullName + ":" + path] = prefab;
-        }
-
         internal static void UnloadAll()
         {
             loaded.Clear();
