@@ -1,5 +1,7 @@
 using System.Linq;
 using Client.Game;
+using Client.Game.Zone;
+using Client.MonoBehaviours;
 using UnityEngine;
 using Xunit;
 
@@ -24,6 +26,52 @@ namespace Client.Tests
 
                 match.Run(2f);
                 Assert.Equal(AvatarController.State.Foot, match.Local.CurrentState);
+                match.AssertNoException();
+            }
+        }
+
+        [Fact]
+        public void TheZoneShrinksByItsStepsAndHurtsABotOutsideIt()
+        {
+            // The sound test keeps the zone on; its centre is the map's centre (the origin), its first circle the map's half diagonal.
+            using (var match = new Match(GameManager.GameMode.SoundTest, () =>
+            {
+                Match.Place("ShotBot1", new Vector3(-40f, 0f, 40f));
+                Match.Place("ShotBot2", new Vector3(-40f, 0f, -40f));
+                Match.Place("Spawn", new Vector3(60f, 0f, 0f)).transform.SetParent(new GameObject("PlayerSpawnPoints").transform);
+                Match.Place("WayPoint", new Vector3(70f, 0f, 10f)).transform.SetParent(new GameObject("BotWayPoints").transform);
+            }))
+            {
+                var game = match.Game;
+                var zone = Settings.Instance.zoneSettings;
+                var startRadius = Mathf.Sqrt(200f * 200f + 200f * 200f) * 0.5f;
+                ZoneInfo Zone() => game.ZoneInfoProcessor.GetZoneInfo();
+
+                match.Run(zone.zoneFreezeTime - 1f, 0.5f);
+                Assert.Equal(ZoneState.Blue, Zone().state);
+                Assert.Equal(startRadius, Zone().curZone.radius, 3);
+                game.BotManager.BotCount = 1;
+                match.RunUntil(() => game.BotManager.bots.Count == 1 && Time.timeSinceLevelLoad > zone.zoneFreezeTime, 30f, 0.5f);
+                var bot = game.BotManager.bots[0].avatarController;
+                Assert.Equal(ZoneState.BlueRedStatic, Zone().state);
+                Assert.Equal(startRadius, Zone().curZone.radius, 3);
+                Assert.Equal(zone.zoneSteps[1].radius, Zone().nextZone.radius);
+                // A bot out of the circle loses the step's damage each second.
+                bot.character.transform.position = new Vector3(startRadius + 30f, 0f, 0f);
+                var health = bot.Health;
+                match.Run(1.1f, 0.1f);
+                var damage = Mathf.CeilToInt(zone.zoneSteps[0].damage);
+                Assert.True(health - bot.Health >= damage && (health - bot.Health) % damage == 0, "zone damage " + (health - bot.Health));
+
+                var dynamicStart = zone.zoneFreezeTime + zone.zoneSteps[0].staticTime;
+                match.RunUntil(() => Time.timeSinceLevelLoad >= dynamicStart + zone.zoneSteps[0].dynamicTime / 2f, 80f, 0.5f);
+                var progress = (Time.timeSinceLevelLoad - dynamicStart) / zone.zoneSteps[0].dynamicTime;
+                Assert.Equal(ZoneState.BlueRedDynamic, Zone().state);
+                Assert.Equal(Mathf.Lerp(startRadius, zone.zoneSteps[1].radius, progress), Zone().curZone.radius, 2);
+                match.RunUntil(() => Time.timeSinceLevelLoad >= dynamicStart + zone.zoneSteps[0].dynamicTime + 1f, 20f, 0.5f);
+                Assert.Equal(ZoneState.BlueRedStatic, Zone().state);
+                Assert.Equal(zone.zoneSteps[1].radius, Zone().curZone.radius);
+                Assert.Equal(zone.zoneSteps[2].radius, Zone().nextZone.radius);
                 match.AssertNoException();
             }
         }

@@ -25,8 +25,8 @@ namespace Client.Game.Weapons
         public AudioSource shotLoopAudioSource;
         public AudioSource reloadAudioSource;
 
-        internal Material[] materials;
-        private Renderer[] renderers;
+        internal Material[] materials = new Material[0];
+        private Renderer[] renderers = new Renderer[0];
         private bool isVisible = true;
 
         internal int ItemId { get; set; }
