@@ -37,7 +37,8 @@ namespace UnityEngine
                         continue;
                     var value = field.GetValue(target);
                     var filled = value == null ? Make(field.FieldType, field.Name, owner, nesting) : Complete(value, field.Name, owner, nesting);
-                    if (filled != null && !ReferenceEquals(filled, value))
+                    // A struct comes boxed: what was filled in the box goes back into the field.
+                    if (filled != null && (!ReferenceEquals(filled, value) || field.FieldType.IsValueType))
                         field.SetValue(target, filled);
                 }
             }
