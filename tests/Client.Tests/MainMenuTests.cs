@@ -20,6 +20,7 @@ namespace Client.Tests
     /// <summary>The main menu's jobs through MainMenuManager as Main creates it, signed in as a guest against the server stand-in.</summary>
     public sealed class MainMenuTests : IDisposable
     {
+        private const BindingFlags Private = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic;
         private readonly LobbyServer lobbyServer;
         private readonly StateServer stateServer;
         private readonly List<string> log = new List<string>();
@@ -40,10 +41,10 @@ namespace Client.Tests
             Bootstrap.Arguments = new[] { "-lobbyPort", lobbyServer.EndPoint.Port.ToString(), "-stateUrl", stateServer.Url + "state/" };
             GameObject.Find("Bootstrap").AddComponent<Bootstrap>();
             var main = UnityEngine.Object.FindObjectOfType<Main>();
-            lobby = (ILobbyNetwork)Field(main, "lobbyNetwork");
+            lobby = (ILobbyNetwork)typeof(Main).GetField("lobbyNetwork", Private).GetValue(main);
             RunFramesUntil(() => Main.CurrentState == Main.State.MainMenu && lobby.IsAuthorized && lobby.ProfileReceived);
-            menu = (MainMenuManager)Field(main, "mainMenuManager");
-            Frames(10);
+            menu = (MainMenuManager)typeof(Main).GetField("mainMenuManager", Private).GetValue(main);
+            SceneBackgrounds();
         }
 
         public void Dispose()
@@ -55,10 +56,21 @@ namespace Client.Tests
             NewProcess();
         }
 
-        // The game starts once a process: its audio manager refuses a second start, as a new player process would not see one.
+        // The game starts once a process: its audio manager refuses a second start, which a new player process would not see.
         private static void NewProcess()
         {
-            typeof(Main).Assembly.GetType("Client.GeneralAudioManager").GetField("initialzied", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
+            typeof(Main).Assembly.GetType("Client.GeneralAudioManager").GetField("initialzied", Private).SetValue(null, false);
+        }
+
+        // The MainMenu scene's data that is not here: its Background holds one image per BackType (a blank scene gives every
+        // setting type 0, so the first screen without the character finds no image and throws each frame).
+        private static void SceneBackgrounds()
+        {
+            var background = GameObject.Find("BackCanvas").GetComponent<Background>();
+            var settings = (BackSetting[])typeof(Background).GetField("settings", Private).GetValue(background);
+            for (var i = 0; i < settings.Length; i++)
+                settings[i].type = (BackType)i;
+            typeof(Background).GetMethod("Init", Private).Invoke(background, null);
         }
 
         private void OnLog(string message, string stackTrace, LogType type)
@@ -67,9 +79,10 @@ namespace Client.Tests
                 log.Add(type + ": " + message + (type == LogType.Exception ? "\n" + stackTrace : ""));
         }
 
-        private static object Field(object owner, string name)
+        private void AssertNoException()
         {
-            return owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
+            lock (log)
+                Assert.False(ErrorWindow.Enabled, string.Join("\n", log));
         }
 
         private static int FreePort()
@@ -93,10 +106,9 @@ namespace Client.Tests
             }
         }
 
-        private static void Frames(int count)
+        private static Transform View(string name)
         {
-            for (var i = 0; i < count; i++)
-                EngineLoop.Step(1f / 30f);
+            return GameObject.Find("MainCanvas").transform.Find(name);
         }
 
         private static void Press(Transform view, string path)
@@ -104,61 +116,61 @@ namespace Client.Tests
             view.Find(path).GetComponent<Button>().onClick.Invoke();
         }
 
-        private Transform View(string name)
-        {
-            return GameObject.Find("MainCanvas").transform.Find(name);
-        }
-
-        private void AssertNoException()
-        {
-            Assert.False(ErrorWindow.Enabled, string.Join("\n", log));
-        }
-
         [Fact]
-        public void HeadViewShowsTheProfilesGoldAndSilver()
+        public void AfterAGuestLoginTheHeadViewShowsTheProfilesGoldAndSilver()
         {
-            var head = View("Head");
-            Assert.Equal(Catalog.StartGold.ToString(), head.Find<ITextMeshProUGUIAdapter>("Content/GoldText").Text);
-            Assert.Equal(Catalog.StartSilver.ToString(), head.Find<ITextMeshProUGUIAdapter>("Content/SilverText").Text);
+            var gold = View("Head").Find<ITextMeshProUGUIAdapter>("Content/GoldText");
+            var silver = View("Head").Find<ITextMeshProUGUIAdapter>("Content/SilverText");
+            RunFramesUntil(() => gold.Text == lobby.LocalProfile.gold.ToString() && silver.Text == lobby.LocalProfile.silver.ToString());
+            Assert.Equal(Catalog.StartGold.ToString(), gold.Text);
+            Assert.Equal(Catalog.StartSilver.ToString(), silver.Text);
             AssertNoException();
         }
 
         [Fact]
-        public void PlayStartsTutorialMatchMaking()
+        public void PlayThenSearchStartsATutorialMatchWhileFewerThanThreeWerePlayed()
         {
             var screen = UnityEngine.Object.FindObjectOfType<MatchSearchingScreen>().transform;
             Press(screen, "openScreenButton");
-            Frames(2);
+            Assert.True(screen.Find("startSearchingButton").gameObject.activeSelf);
             Press(screen, "startSearchingButton");
-            Assert.Equal(MatchMaking.FakeState.Search, menu.matchMaking.State);
+            Assert.Equal(MatchMakingStatus.InProgress, lobby.MatchMakingStatus);
             RunFramesUntil(() => lobby.MatchMakingStatus == MatchMakingStatus.MatchFound);
             Assert.True(lobby.MatchInfo.isTutorial);
-            Assert.NotNull(lobbyServer.FindMatch(lobby.MatchInfo.matchId));
+            Assert.Equal(LobbyServer.TutorialMatchType, lobbyServer.FindMatch(lobby.MatchInfo.matchId).MatchType);
             AssertNoException();
         }
 
         [Fact]
         public void OpeningAChestFromItsViewEmptiesItsSlot()
         {
+            // The server gives a chest for a match result: a match for the guest, then its 7th place (a common chest).
             lobby.StartMatchMaking("DeathMatch");
             RunFramesUntil(() => lobby.MatchMakingStatus == MatchMakingStatus.MatchFound);
             lobbyServer.ReportResult(lobby.MatchInfo.matchId, lobby.MatchInfo.playerId, new MatchResultInfo { place = 7 });
             RunFramesUntil(() => !lobby.LocalProfile.ChestSlotsInfo.Slots[0].IsEmpty);
-            var gold = lobby.LocalProfile.gold;
+
             Press(View("LootBox"), "0");
             Press(View("ChestView"), "Group/ButtonOpenGold");
             RunFramesUntil(() => lobby.LocalProfile.ChestSlotsInfo.Slots[0].IsEmpty);
-            Assert.True(lobby.LocalProfile.gold < gold);
+            Assert.True(lobby.LocalProfile.gold < Catalog.StartGold);
             AssertNoException();
         }
 
         [Fact]
-        public void GooglePurchaseFailsAsUnpaid()
+        public void AGooglePurchaseFailsAsUnpaidAndItsCallbackGetsFalse()
         {
+            Press(View("Head"), "Content/IconGold");
+            var shop = View("Shop");
+            Press(shop, "FrameBody/Scroll View/Viewport/Content/silver_pack_1");
+            Press(shop, "BuyButton");
+            Assert.False(shop.Find("Progress").gameObject.activeSelf);
             bool? paid = null;
             menu.googlePurchaseManager.BuyProduct("gold_pack_1", ok => paid = ok);
             Assert.False(paid);
-            Assert.Contains(log, line => line.Contains("OnPurchaseFailed"));
+            Assert.Contains(log, line => line.Contains("OnPurchaseFailed") && line.Contains("silver_pack_1"));
+            var end = Time.frameCount + 30;
+            RunFramesUntil(() => Time.frameCount >= end);
             AssertNoException();
         }
     }

@@ -356,7 +356,7 @@ namespace Client.MainMenu
             if (Input.GetKeyDown(KeyCode.Escape))
                 ProcessEscapeButton();
 
-            var backType = character3d.Enabled ? BackType.Menu : BackType.Shop;
+            var backType = character3d.Enabled ? BackType.Character : BackType.NoCharacter;
             background.SetType(backType);
             matchSearchingScreen.SetPlayButtonInteractable(matchMaking.MatchMakingAllowed
                                     && lobbyNetwork.NetworkStatus == Network.Lobby.LobbyNetworkStatus.Connected

@@ -11,8 +11,6 @@ namespace Client.MainMenu.UI
 		Character,
         
         // Bacgkrounds for window animation box (the big one)
-        NoCharacter,
-        Menu = Character,
-        Shop = NoCharacter
+        NoCharacter
 	}
 }
