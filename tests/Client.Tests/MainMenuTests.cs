@@ -38,18 +38,19 @@ namespace Client.Tests
             stateServer = new StateServer(new IPEndPoint(IPAddress.Loopback, FreePort()), Application.version, lobbyServer);
             stateServer.Start();
             Application.logMessageReceived += OnLog;
+            UnityEngine.SceneManagement.SceneManager.sceneLoaded += StartTests.LayOutScene;
             Bootstrap.Arguments = new[] { "-lobbyPort", lobbyServer.EndPoint.Port.ToString(), "-stateUrl", stateServer.Url + "state/" };
             GameObject.Find("Bootstrap").AddComponent<Bootstrap>();
             var main = UnityEngine.Object.FindObjectOfType<Main>();
             lobby = (ILobbyNetwork)typeof(Main).GetField("lobbyNetwork", Private).GetValue(main);
             RunFramesUntil(() => Main.CurrentState == Main.State.MainMenu && lobby.IsAuthorized && lobby.ProfileReceived);
             menu = (MainMenuManager)typeof(Main).GetField("mainMenuManager", Private).GetValue(main);
-            SceneBackgrounds();
         }
 
         public void Dispose()
         {
             Application.logMessageReceived -= OnLog;
+            UnityEngine.SceneManagement.SceneManager.sceneLoaded -= StartTests.LayOutScene;
             EngineLoop.Reset();
             stateServer.Stop();
             lobbyServer.Stop();
@@ -60,17 +61,6 @@ namespace Client.Tests
         private static void NewProcess()
         {
             typeof(Main).Assembly.GetType("Client.GeneralAudioManager").GetField("initialzied", Private).SetValue(null, false);
-        }
-
-        // The MainMenu scene's data that is not here: its Background holds one image per BackType (a blank scene gives every
-        // setting type 0, so the first screen without the character finds no image and throws each frame).
-        private static void SceneBackgrounds()
-        {
-            var background = GameObject.Find("BackCanvas").GetComponent<Background>();
-            var settings = (BackSetting[])typeof(Background).GetField("settings", Private).GetValue(background);
-            for (var i = 0; i < settings.Length; i++)
-                settings[i].type = (BackType)i;
-            typeof(Background).GetMethod("Init", Private).Invoke(background, null);
         }
 
         private void OnLog(string message, string stackTrace, LogType type)

@@ -31,7 +31,7 @@ namespace Client.Tests
         }
 
         // The main menu scene's background has an image for each background type (scene data, which the blank scene lacks).
-        private static void LayOutScene(UnityEngine.SceneManagement.Scene scene, UnityEngine.SceneManagement.LoadSceneMode mode)
+        internal static void LayOutScene(UnityEngine.SceneManagement.Scene scene, UnityEngine.SceneManagement.LoadSceneMode mode)
         {
             if (scene.name != "MainMenu")
                 return;
