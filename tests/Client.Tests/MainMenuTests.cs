@@ -153,6 +153,7 @@ namespace Client.Tests
             Press(View("Head"), "Content/IconGold");
             var shop = View("Shop");
             Press(shop, "FrameBody/Scroll View/Viewport/Content/silver_pack_1");
+            Assert.True(shop.Find("BuyButton").gameObject.activeSelf);
             Press(shop, "BuyButton");
             Assert.False(shop.Find("Progress").gameObject.activeSelf);
             bool? paid = null;
