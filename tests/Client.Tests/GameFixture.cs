@@ -77,9 +77,22 @@ namespace Client.Tests
             Assert.True(Exceptions.Count == 0, string.Join("\n", Exceptions));
         }
 
-        // The main menu scene's background has an image for each background type (scene data, which the blank scene lacks).
+        // Scene data, which the blank scenes lack: the main menu background's image for each background type; the match's camera rig and spawn points.
         private static void LayOutScene(Scene scene, LoadSceneMode mode)
         {
+            if (scene.name == "Game")
+            {
+                var camera = new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
+                camera.transform.SetParent(new GameObject("CameraRig").transform);
+                var points = GameObject.Find("PlayerSpawnPoints").transform;
+                for (var zone = 1; zone < 9; zone++)
+                {
+                    var point = new GameObject("SpawnPoint" + zone).AddComponent<MonoBehaviours.SpawnPoint>();
+                    point.zoneId = zone;
+                    point.transform.SetParent(points);
+                    point.transform.position = new Vector3(zone * 10f, 0f, 0f);
+                }
+            }
             if (scene.name != "MainMenu")
                 return;
             var background = GameObject.Find("BackCanvas").GetComponent<MainMenu.UI.Background>();

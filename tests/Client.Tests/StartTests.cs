@@ -26,6 +26,8 @@ namespace Client.Tests
             screen.Find("openScreenButton").GetComponent<Button>().onClick.Invoke();
             screen.Find("startSearchingButton").GetComponent<Button>().onClick.Invoke();
             game.RunFramesUntil(() => Main.CurrentState == Main.State.Game);
+            var manager = (Game.MultiplayerGameManager)typeof(Main).GetField("gameManager", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(Object.FindObjectOfType<Main>());
+            game.RunFramesUntil(() => manager.IsReady);
 
             Main.LoadMainMenu();
             game.RunUntilMainMenu();

@@ -511,6 +511,11 @@ namespace Client.Game
                 {
                     var skill = activeSkills.GetSkill(i);
 
+                    if (skill == null)
+                    {
+                        continue;
+                    }
+
                     if (skill.type != Network.Lobby.Skills.SkillType.Active)
                     {
                         Debug.LogWarning("Not active skill in active skill set!");
