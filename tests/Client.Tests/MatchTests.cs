@@ -3,6 +3,8 @@ using Client.Game;
 using Client.Game.Zone;
 using Client.MonoBehaviours;
 using UnityEngine;
+using UnityEngine.UI;
+using UnityStandardAssets.CrossPlatformInput;
 using Xunit;
 
 namespace Client.Tests
@@ -72,6 +74,88 @@ namespace Client.Tests
                 Assert.Equal(ZoneState.BlueRedStatic, Zone().state);
                 Assert.Equal(zone.zoneSteps[1].radius, Zone().curZone.radius);
                 Assert.Equal(zone.zoneSteps[2].radius, Zone().nextZone.radius);
+                match.AssertNoException();
+            }
+        }
+    
+
+        private static BoxCollider Wall(Vector3 position)
+        {
+            var wall = new GameObject("Wall").AddComponent<BoxCollider>();
+            wall.transform.position = position;
+            wall.size = new Vector3(10f, 4f, 0.5f);
+            return wall;
+        }
+
+        [Fact]
+        public void FogOfWarHidesAnAvatarBehindAWallAfterItsDelayAndShowsItInSight()
+        {
+            using (var match = new Match(GameManager.GameMode.BalanceTest, () =>
+            {
+                Match.Place("ShotBot1", new Vector3(0f, 0f, 10f), 180f);
+                Match.Place("ShotBot2", new Vector3(40f, 0f, 0f));
+                Match.Place("InactiveBot", new Vector3(-40f, 0f, 0f));
+            }))
+            {
+                var fog = match.Game.FogOfWarManager;
+                var avatar = match.Game.AvatarManager.GetAvatar(1);
+                var behind = new Vector3(0f, 1f, 10f);
+                match.Run(0.5f);
+                Assert.True(fog.PointIsVisible(behind));
+                Assert.True(avatar.Visible);
+
+                var wall = Wall(new Vector3(0f, 1f, 5f));
+                Assert.False(fog.PointIsVisible(behind));
+                Assert.True(fog.PointIsVisible(new Vector3(0f, 1f, 4f)));
+                var settings = Settings.Instance.fagOfWarSettings;
+                Assert.InRange(avatar.calculatedInvisibleDelayTime, settings.minInvisibleDelayTime, settings.maxInvisibleDelayTime);
+                var hiddenFrom = Time.time;
+                match.RunUntil(() => !avatar.Visible, 2f);
+                Assert.InRange(Time.time - hiddenFrom, avatar.calculatedInvisibleDelayTime, avatar.calculatedInvisibleDelayTime + 2.5f / 30f);
+
+                Object.Destroy(wall.gameObject);
+                match.Run(2f / 30f);
+                Assert.True(fog.PointIsVisible(behind));
+                Assert.True(avatar.Visible);
+                match.AssertNoException();
+            }
+        }
+
+        [Fact]
+        public void AHiddenAvatarsShotIsHeardWithinTheAudibilityDistance()
+        {
+            // The sound test: its first shot bot fires (away from the local player) while its Hit button is held.
+            using (var match = new Match(GameManager.GameMode.SoundTest, () =>
+            {
+                Match.Place("ShotBot1", new Vector3(0f, 0f, 20f));
+                Match.Place("ShotBot2", new Vector3(-40f, 0f, -40f));
+                Wall(new Vector3(0f, 1f, 5f));
+            }))
+            {
+                var canvas = GameObject.Find("SoundTestCanvas(Clone)").transform;
+                var weapons = canvas.Find("WeaponDropdown").GetComponent<Dropdown>();
+                weapons.value = weapons.options.FindIndex(o => o.text == "AssaultRifle");
+                canvas.Find("GiveWeaponButton").GetComponent<Button>().onClick.Invoke();
+                var shooter = match.Game.AvatarManager.GetAvatar(1);
+                var noises = match.Game.AudibilityManager.noises;
+                var distance = Settings.Instance.audibilitySettings.shotNoiseDistance;
+                match.RunUntil(() => !shooter.Visible, 2f);
+                try
+                {
+                    CrossPlatformInputManager.SetButtonDown("Hit");
+                    match.RunUntil(() => noises.Count > 0, 1f);
+                    Assert.Equal(AudibilityManager.NoiseType.Shot, noises[0].type);
+                    Assert.InRange(Mathf.DeltaAngle(noises[0].angle, 0f), -1f, 1f);
+
+                    shooter.character.transform.position = new Vector3(0f, 0f, distance + 10f);
+                    match.RunUntil(() => noises.Count == 0, 3f);
+                    match.Run(1f);
+                    Assert.Empty(noises);
+                }
+                finally
+                {
+                    CrossPlatformInputManager.SetButtonUp("Hit");
+                }
                 match.AssertNoException();
             }
         }
