@@ -33,9 +33,17 @@ namespace Client.Tests
             camera.transform.SetParent(new GameObject("CameraRig").transform);
             layOutScene?.Invoke();
 
-            Game = new SinglePlayerGameManger(mode);
-            while (!Game.InitComplete)
-                Game.Load();
+            try
+            {
+                Game = new SinglePlayerGameManger(mode);
+                while (!Game.InitComplete)
+                    Game.Load();
+            }
+            catch
+            {
+                Dispose();
+                throw;
+            }
             new GameObject("Main").AddComponent<Driver>().game = Game;
         }
 
