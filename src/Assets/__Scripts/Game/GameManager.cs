@@ -20,12 +20,12 @@ namespace Client.Game
             BalanceTest,
             SoundTest,
             Tutorial,
-            Battle,
             Endless,
-            LocalMultiplayer,
             SinglePlayer,
             Singleplayer,
             SingleRace,
+            Battle = Normal,
+            LocalMultiplayer = Normal,
         }
         internal readonly GameMode gameMode;
 
