@@ -32,19 +32,11 @@ namespace Client.Tests
             canvas.Find("GiveWeaponButton").GetComponent<Button>().onClick.Invoke();
         }
 
-        private static void Ground()
-        {
-            var ground = new GameObject("Ground").AddComponent<BoxCollider>();
-            ground.transform.position = new Vector3(0f, -0.5f, 0f);
-            ground.size = new Vector3(200f, 1f, 200f);
-        }
-
         [Fact]
         public void AGrenadeHurtsLessFartherFromWhereItExplodesAndNobodyOutsideItsRadius()
         {
             using (var match = BalanceTest(new Vector3(0f, 0f, 6f), new Vector3(0f, 0f, 8f), new Vector3(0f, 0f, 11f)))
             {
-                Ground();
                 var game = match.Game;
                 var grenade = game.ItemManager.GrenadeItemId;
                 var data = (ConsumableItemData)Settings.Instance.itemSettings.Items[grenade].data;
@@ -108,7 +100,6 @@ namespace Client.Tests
                 Match.Place("ShotBot1", new Vector3(40f, 0f, 0f));
                 Match.Place("ShotBot2", new Vector3(-40f, 0f, 0f));
                 Match.Place("InactiveBot", new Vector3(0f, 0f, -40f));
-                Ground();
                 var wayPoints = new GameObject("BotWayPoints").transform;
                 Match.Place("WayPoint", new Vector3(15f, 0f, 0f)).transform.SetParent(wayPoints);
             }))

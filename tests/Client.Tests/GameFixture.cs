@@ -4,10 +4,14 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Threading;
+using System.Reflection;
+using Client.Game;
+using Client.MainMenu.UI;
 using Client.Network.Lobby;
 using GameServer;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Client.Tests
@@ -24,6 +28,8 @@ namespace Client.Tests
     public sealed class GameFixture : IDisposable
     {
         public readonly LobbyServer LobbyServer;
+        /// <summary>The lobby's options: a test that needs two players in a match sets MatchSize 2 for its time.</summary>
+        public readonly LobbyServer.Options LobbyOptions = new LobbyServer.Options { MatchSize = 1 };
         private readonly StateServer stateServer;
         private readonly RealtimeServer realtimeServer;
         public readonly List<string> Exceptions = new List<string>();
@@ -34,7 +40,7 @@ namespace Client.Tests
             EngineLoop.Reset();
             Application.printLog = false;
             Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
-            LobbyServer = new LobbyServer(new IPEndPoint(IPAddress.Loopback, 0), new IPEndPoint(IPAddress.Loopback, 20000), new LobbyServer.Options { MatchSize = 1 });
+            LobbyServer = new LobbyServer(new IPEndPoint(IPAddress.Loopback, 0), new IPEndPoint(IPAddress.Loopback, 20000), LobbyOptions);
             LobbyServer.Start();
             stateServer = new StateServer(new IPEndPoint(IPAddress.Loopback, FreePort()), Application.version, LobbyServer);
             stateServer.Start();
@@ -44,7 +50,7 @@ namespace Client.Tests
             SceneManager.sceneLoaded += LayOutScene;
             Bootstrap.Arguments = new[] { "-lobbyPort", LobbyServer.EndPoint.Port.ToString(), "-stateUrl", stateServer.Url + "state/" };
             GameObject.Find("Bootstrap").AddComponent<Bootstrap>();
-            Lobby = (ILobbyNetwork)typeof(Main).GetField("lobbyNetwork", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+            Lobby = (ILobbyNetwork)typeof(Main).GetField("lobbyNetwork", BindingFlags.Instance | BindingFlags.NonPublic)
                 .GetValue(UnityEngine.Object.FindObjectOfType<Main>());
         }
 
@@ -64,6 +70,26 @@ namespace Client.Tests
             RunFramesUntil(() => Main.CurrentState == Main.State.MainMenu && Lobby.IsAuthorized && Lobby.ProfileReceived);
         }
 
+        /// <summary>The menu's Play, then the search button: the game is matched, loads the match, and its player lands (on foot).</summary>
+        internal MultiplayerGameManager PlayMatch()
+        {
+            RunUntilMainMenu();
+            var screen = UnityEngine.Object.FindObjectOfType<MatchSearchingScreen>().transform;
+            screen.Find("openScreenButton").GetComponent<Button>().onClick.Invoke();
+            screen.Find("startSearchingButton").GetComponent<Button>().onClick.Invoke();
+            RunFramesUntil(() => Main.CurrentState == Main.State.Game);
+            var manager = (MultiplayerGameManager)typeof(Main).GetField("gameManager", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(UnityEngine.Object.FindObjectOfType<Main>());
+            RunFramesUntil(() => manager.IsReady && manager.AvatarManager.LocalAvatar?.CurrentState == AvatarController.State.Foot);
+            return manager;
+        }
+
+        /// <summary>Leaves the match for the main menu, as the HUD's exit does.</summary>
+        public void LeaveMatch()
+        {
+            Main.LoadMainMenu();
+            RunUntilMainMenu();
+        }
+
         public void RunFramesUntil(Func<bool> done)
         {
             var clock = Stopwatch.StartNew();
@@ -77,11 +103,18 @@ namespace Client.Tests
             Assert.True(Exceptions.Count == 0, string.Join("\n", Exceptions));
         }
 
-        // Scene data, which the blank scenes lack: the main menu background's image for each background type; the match's camera rig and spawn points.
+        // Scene data, which the blank scenes lack: the main menu background's image for each background type; the match's map
+        // (200 m square around the origin, flat ground), camera rig and spawn points.
         private static void LayOutScene(Scene scene, LoadSceneMode mode)
         {
             if (scene.name == "Game")
             {
+                var world = GameObject.Find("World").GetComponent<MonoBehaviours.World>();
+                world.left = world.bottom = -100f;
+                world.right = world.top = 100f;
+                var ground = new GameObject("Ground").AddComponent<BoxCollider>();
+                ground.transform.position = new Vector3(0f, -0.5f, 0f);
+                ground.size = new Vector3(200f, 1f, 200f);
                 var camera = new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
                 camera.transform.SetParent(new GameObject("CameraRig").transform);
                 var points = GameObject.Find("PlayerSpawnPoints").transform;
@@ -95,10 +128,10 @@ namespace Client.Tests
             }
             if (scene.name != "MainMenu")
                 return;
-            var background = GameObject.Find("BackCanvas").GetComponent<MainMenu.UI.Background>();
-            var settings = (MainMenu.UI.BackSetting[])typeof(MainMenu.UI.Background).GetField("settings", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(background);
+            var background = GameObject.Find("BackCanvas").GetComponent<Background>();
+            var settings = (BackSetting[])typeof(Background).GetField("settings", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(background);
             for (var i = 0; i < settings.Length; i++)
-                settings[i].type = (MainMenu.UI.BackType)i;
+                settings[i].type = (BackType)i;
         }
 
         private void OnLog(string condition, string stackTrace, LogType type)

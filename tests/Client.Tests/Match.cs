@@ -25,10 +25,13 @@ namespace Client.Tests
             Application.logMessageReceived += OnLog;
             UnityEngine.Random.InitState(7);
 
-            // The match scene: a map of 200 m square around the origin, and a camera on a rig, which the camera controller moves.
+            // The match scene: a map of 200 m square around the origin, flat ground, and a camera on a rig, which the camera controller moves.
             var world = new GameObject("World").AddComponent<World>();
             world.left = world.bottom = -100f;
             world.right = world.top = 100f;
+            var ground = new GameObject("Ground").AddComponent<BoxCollider>();
+            ground.transform.position = new Vector3(0f, -0.5f, 0f);
+            ground.size = new Vector3(200f, 1f, 200f);
             var camera = new GameObject("Main Camera", typeof(Camera)) { tag = "MainCamera" };
             camera.transform.SetParent(new GameObject("CameraRig").transform);
             layOutScene?.Invoke();

@@ -1,5 +1,3 @@
-using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
 
 namespace Client.Tests
@@ -21,16 +19,8 @@ namespace Client.Tests
             game.RunUntilMainMenu();
             Assert.False(string.IsNullOrEmpty(game.Lobby.LocalProfile.id));
             Assert.Contains(DevToDev.Analytics.Events, e => e.Name == "StartMainMenuLoading");
-
-            var screen = Object.FindObjectOfType<MainMenu.UI.MatchSearchingScreen>().transform;
-            screen.Find("openScreenButton").GetComponent<Button>().onClick.Invoke();
-            screen.Find("startSearchingButton").GetComponent<Button>().onClick.Invoke();
-            game.RunFramesUntil(() => Main.CurrentState == Main.State.Game);
-            var manager = (Game.MultiplayerGameManager)typeof(Main).GetField("gameManager", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(Object.FindObjectOfType<Main>());
-            game.RunFramesUntil(() => manager.IsReady);
-
-            Main.LoadMainMenu();
-            game.RunUntilMainMenu();
+            game.PlayMatch();
+            game.LeaveMatch();
         }
     }
 }

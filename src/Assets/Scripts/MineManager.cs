@@ -66,20 +66,6 @@ namespace Client.Game
             public bool buffApplied;
         }
 
-        internal struct PendingMineHit
-        {
-            public int culpritPeer;
-            public int victimPeer;
-            public int weaponId;
-            public int damage;
-            public bool buffApplied;
-
-            public static implicit operator PendingMineHit(PendingDamage pending)
-            {
-                return new PendingMineHit { culpritPeer = pending.culpritPeer, victimPeer = pending.victimPeer, weaponId = pending.weaponId, damage = pending.damage, buffApplied = pending.buffApplied };
-            }
-        }
-
         internal struct PendingExplosion
         {
             public int mineId;

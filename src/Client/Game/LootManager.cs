@@ -214,6 +214,8 @@ namespace Client.Game
                     localAvatar.Inventory[itemInstance.itemId] += 1;
                 else
                     localAvatar.Inventory[itemInstance.itemId] = 1;
+                if (itemInstance.itemData is ArmorItemData armor)
+                    gameManager.RequestGiveArmor(armor.armorAmount);
             }
             
             SetPickupSlot(true);

@@ -105,6 +105,7 @@ namespace UnityEngine
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
         public bool isGrounded { get; private set; }
+        private float fallSpeed;
 
         internal override bool HasShape { get { return true; } }
 
@@ -150,10 +151,14 @@ namespace UnityEngine
             isGrounded = Physics.Overlapping(foot, r, Physics.AllLayers, this).Length > 0;
         }
 
-        // Moves at speed (units per second) along the ground for this frame; the vertical part is ignored, as in Unity (no gravity here).
+        // Moves at speed (units per second) along the ground for this frame; the vertical part is ignored, and gravity pulls the
+        // character down onto the collider below it, as in Unity.
         public bool SimpleMove(Vector3 speed)
         {
-            Move(new Vector3(speed.x, 0f, speed.z) * Time.deltaTime);
+            fallSpeed = isGrounded ? 0f : fallSpeed + 9.81f * Time.deltaTime;
+            Segment(out var a, out _, out var r);
+            var fall = Physics.DistanceBelow(a, r, fallSpeed * Time.deltaTime, this);
+            Move(new Vector3(speed.x * Time.deltaTime, -fall, speed.z * Time.deltaTime));
             return isGrounded;
         }
     }

@@ -98,6 +98,13 @@ namespace UnityEngine
             return First(Cast(origin, direction, radius, maxDistance, layerMask), out hitInfo);
         }
 
+        // How far a sphere can go down, up to maxDistance, before it touches a collider other than the one left out (a character controller falling).
+        internal static float DistanceBelow(Vector3 position, float radius, float maxDistance, Collider except)
+        {
+            var hit = Cast(position, Vector3.down, radius, maxDistance, AllLayers).FirstOrDefault(h => h.collider != except);
+            return hit.collider != null ? hit.distance : maxDistance;
+        }
+
         // The colliders touching the solid sphere, leaving out one collider (a character controller testing its own ground).
         internal static Collider[] Overlapping(Vector3 position, float radius, int layerMask, Collider except)
         {

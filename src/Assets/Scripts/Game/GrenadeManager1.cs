@@ -252,7 +252,7 @@ namespace Client.Game
             {
                 case ConsumableEffect.Damage:
                 case ConsumableEffect.Puddle:
-                    if (gameManager.gameMode != GameManager.GameMode.SingleRace)
+                    if (gameManager.gameMode == GameManager.GameMode.SingleRace)
                     {
                         foreach (var avatar in gameManager.AvatarManager.avatars)
                         {
@@ -562,20 +562,6 @@ namespace Client.Game
             public int damage;
             public bool buff;
             public int itemId;
-        }
-
-        internal struct DelayedGrenadeHit
-        {
-            public int culprit;
-            public int victimAvatar;
-            public int damage;
-            public bool buff;
-            public int itemId;
-
-            public static implicit operator DelayedGrenadeHit(PendingDamage pending)
-            {
-                return new DelayedGrenadeHit { culprit = pending.culprit, victimAvatar = pending.victimAvatar, damage = pending.damage, buff = pending.buff, itemId = pending.itemId };
-            }
         }
 
         internal struct PendingInterruption

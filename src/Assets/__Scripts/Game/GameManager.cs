@@ -21,11 +21,11 @@ namespace Client.Game
             SoundTest,
             Tutorial,
             Endless,
-            SinglePlayer,
             Singleplayer,
             SingleRace,
             Battle = Normal,
             LocalMultiplayer = Normal,
+            SinglePlayer = Normal,
         }
         internal readonly GameMode gameMode;
 

@@ -111,7 +111,7 @@ namespace Client.Game
         float nextPacketTime;
         int serverPacketNumber = 1;
         int lastReceivedPacketClient = -1;
-        int lastReceivedPacketDeathLog = -1;
+        int lastReceivedPacketDeathLog = 0;
         int lastAcknowledgedBotDeathLog = -1;
 
         internal MultiplayerGameManager(
@@ -1198,6 +1198,7 @@ namespace Client.Game
             avatarController.Equipment.EquipItem(ItemManager.knifeItemId);
             avatarController.OnSpawn();
             avatarController.CalculateAttributes();
+            avatarController.Health = avatarController.MaxHealth;
             avatarController.ResetWeapon(false);
             return avatarController;
         }
@@ -1691,14 +1692,14 @@ namespace Client.Game
 
             for (int i = 0; i < grenadeManager.pendingDamage.Count; i++)
             {
-                GrenadeManager.DelayedGrenadeHit hit = grenadeManager.pendingDamage[i];
+                GrenadeManager.PendingDamage hit = grenadeManager.pendingDamage[i];
                 SendPlayerHit(hit.culprit, hit.victimAvatar, hit.itemId, hit.damage, hit.buff);
             }
             grenadeManager.pendingDamage.Clear();
 
             for (int i = 0; i < mineManager.pendingDamage.Count; i++)
             {
-                MineManager.PendingMineHit hit = mineManager.pendingDamage[i];
+                MineManager.PendingDamage hit = mineManager.pendingDamage[i];
                 SendPlayerHit(hit.culpritPeer, hit.victimPeer, hit.weaponId, hit.damage, hit.buffApplied);
             }
             mineManager.pendingDamage.Clear();

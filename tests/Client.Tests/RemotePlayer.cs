@@ -1,0 +1,75 @@
+using System;
+using Client.Game;
+using Client.Network;
+using Client.Network.Game;
+using Client.Network.Lobby;
+using Client.Network.Responses.Lobby;
+using UnityEngine;
+
+namespace Client.Tests
+{
+    /// <summary>
+    /// A second player in the running game's match: a guest on the game's own lobby and realtime clients, sending what a
+    /// player's game sends (its avatar's state, hits). The game's lobby sets the match size to 2 while it seeks.
+    /// </summary>
+    internal sealed class RemotePlayer : IDisposable
+    {
+        private readonly GameFixture game;
+        internal readonly LobbyNetwork Lobby;
+        internal readonly GameNetwork Network;
+
+        internal RemotePlayer(GameFixture game)
+        {
+            this.game = game;
+            Lobby = new LobbyNetwork(game.LobbyServer.EndPoint.Port);
+            game.RunFramesUntil(() => Lobby.NetworkStatus == LobbyNetworkStatus.Connected);
+            LoginResponse login = null;
+            Lobby.LoginGuest(response => login = response);
+            game.RunFramesUntil(() => login != null);
+            Lobby.UpdateProfile();
+            game.RunFramesUntil(() => Lobby.ProfileReceived);
+            Network = new GameNetwork(Lobby);
+        }
+
+        internal int PeerId => Network.LocalPlayer;
+
+        /// <summary>Seeks the match type that the game's Play seeks (MatchMaking.Play), then the game plays: both are matched, and this player joins.</summary>
+        internal MultiplayerGameManager PlayWithTheGame()
+        {
+            game.LobbyOptions.MatchSize = 2;
+            try
+            {
+                game.RunUntilMainMenu();
+                Lobby.StartMatchMaking(game.Lobby.PlayedMatchCount < 3 ? "TutorialMatch" : "DeathMatch");
+                var manager = game.PlayMatch();
+                Network.Connect(Lobby.MatchInfo);
+                game.RunFramesUntil(() => Network.GameNetworkStatus == GameNetworkStatus.Connected && manager.AvatarManager.GetAvatar(PeerId) != null);
+                return manager;
+            }
+            finally
+            {
+                game.LobbyOptions.MatchSize = 1;
+            }
+        }
+
+        /// <summary>The avatar's state, as MultiplayerGameManager sends it for an avatar on foot: standing at the position.</summary>
+        internal void StandAt(Vector3 position, MultiplayerGameManager match)
+        {
+            var packet = Network.CreatePacket(PacketKind.AvatarState, PacketDeliveryIntent.Reliable);
+            packet.WriteFloat(match.GameTime);
+            packet.WriteInt((int)AvatarController.State.Foot | 1 << 15);
+            packet.WriteInt(0);
+            packet.WriteInt(match.AvatarManager.GetAvatar(PeerId).Equipment.itemHash);
+            PacketTemplates.WriteWorldPosition(packet, position, match.MapOffset);
+            packet.WriteVector3(Vector3.zero);
+            packet.WriteInt(0);
+            packet.Send();
+        }
+
+        public void Dispose()
+        {
+            Network.Disconnect();
+            Lobby.Logout();
+        }
+    }
+}
