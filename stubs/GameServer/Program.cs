@@ -2,6 +2,7 @@
 // prints the addresses it listens on and runs until it is killed.
 //   dotnet run --project stubs/GameServer -- [--lobby-port 20001] [--realtime-port 20000] [--state-port 20080]
 //       [--version <the game's version>] [--match-size 10] [--match-wait <seconds>] [--weekly-event-hours 168] [--news a,b]
+//       [--realtime-match-size <places; bots fill those the players leave empty; 0: no bots>]
 using System;
 using System.Net;
 using System.Threading;
@@ -15,6 +16,7 @@ namespace GameServer
             int lobbyPort = 20001, realtimePort = 20000, statePort = 20080;
             var version = UnityEngine.Application.version;
             var options = new LobbyServer.Options();
+            var realtimeOptions = new RealtimeServer.Options();
             try
             {
                 for (int i = 0; i < args.Length; i++)
@@ -30,6 +32,7 @@ namespace GameServer
                         case "--match-wait": options.MatchWait = TimeSpan.FromSeconds(double.Parse(value, System.Globalization.CultureInfo.InvariantCulture)); i++; break;
                         case "--weekly-event-hours": options.WeeklyEventLength = TimeSpan.FromHours(double.Parse(value, System.Globalization.CultureInfo.InvariantCulture)); i++; break;
                         case "--news": options.Newsfeed = value.Split(','); i++; break;
+                        case "--realtime-match-size": realtimeOptions.MatchSize = int.Parse(value); i++; break;
                         default: throw new ArgumentException("Unknown option " + args[i]);
                     }
                 }
@@ -37,14 +40,14 @@ namespace GameServer
             catch (Exception e)
             {
                 Console.Error.WriteLine(e.Message);
-                Console.Error.WriteLine("Options: --lobby-port N --realtime-port N --state-port N --version V --match-size N --match-wait SECONDS --weekly-event-hours H --news a,b");
+                Console.Error.WriteLine("Options: --lobby-port N --realtime-port N --state-port N --version V --match-size N --match-wait SECONDS --weekly-event-hours H --news a,b --realtime-match-size N");
                 return 2;
             }
 
             var realtimeEndPoint = new IPEndPoint(IPAddress.Loopback, realtimePort);
             var lobby = new LobbyServer(new IPEndPoint(IPAddress.Loopback, lobbyPort), realtimeEndPoint, options);
             var state = new StateServer(new IPEndPoint(IPAddress.Loopback, statePort), version, lobby);
-            var realtime = new RealtimeServer(realtimeEndPoint, lobby);
+            var realtime = new RealtimeServer(realtimeEndPoint, lobby, realtimeOptions);
             try
             {
                 lobby.Start();

@@ -30,6 +30,8 @@ namespace Client.Tests
         public readonly LobbyServer LobbyServer;
         /// <summary>The lobby's options: a test that needs two players in a match sets MatchSize 2 for its time.</summary>
         public readonly LobbyServer.Options LobbyOptions = new LobbyServer.Options { MatchSize = 1 };
+        /// <summary>The realtime server's options: a test that wants bots sets the match's MatchSize (its places) for its time.</summary>
+        public readonly RealtimeServer.Options RealtimeOptions = new RealtimeServer.Options();
         private readonly StateServer stateServer;
         private readonly RealtimeServer realtimeServer;
         public readonly List<string> Exceptions = new List<string>();
@@ -44,7 +46,7 @@ namespace Client.Tests
             LobbyServer.Start();
             stateServer = new StateServer(new IPEndPoint(IPAddress.Loopback, FreePort()), Application.version, LobbyServer);
             stateServer.Start();
-            realtimeServer = new RealtimeServer(new IPEndPoint(IPAddress.Loopback, 20000), LobbyServer);
+            realtimeServer = new RealtimeServer(new IPEndPoint(IPAddress.Loopback, 20000), LobbyServer, RealtimeOptions);
             realtimeServer.Start();
             Application.logMessageReceived += OnLog;
             SceneManager.sceneLoaded += LayOutScene;
@@ -104,7 +106,7 @@ namespace Client.Tests
         }
 
         // Scene data, which the blank scenes lack: the main menu background's image for each background type; the match's map
-        // (200 m square around the origin, flat ground), camera rig and spawn points.
+        // (200 m square around the origin, flat ground), camera rig, spawn points and bot way points (10 m either side of each spawn point).
         private static void LayOutScene(Scene scene, LoadSceneMode mode)
         {
             if (scene.name == "Game")
@@ -118,12 +120,19 @@ namespace Client.Tests
                 var camera = new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
                 camera.transform.SetParent(new GameObject("CameraRig").transform);
                 var points = GameObject.Find("PlayerSpawnPoints").transform;
+                var wayPoints = GameObject.Find("BotWayPoints").transform;
                 for (var zone = 1; zone < 9; zone++)
                 {
                     var point = new GameObject("SpawnPoint" + zone).AddComponent<MonoBehaviours.SpawnPoint>();
                     point.zoneId = zone;
                     point.transform.SetParent(points);
                     point.transform.position = new Vector3(zone * 10f, 0f, 0f);
+                    for (var side = -1; side < 2; side += 2)
+                    {
+                        var wayPoint = new GameObject("WayPoint" + zone).transform;
+                        wayPoint.SetParent(wayPoints);
+                        wayPoint.position = new Vector3(zone * 10f, 0f, side * 10f);
+                    }
                 }
             }
             if (scene.name != "MainMenu")

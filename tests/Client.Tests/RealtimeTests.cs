@@ -102,6 +102,8 @@ namespace Client.Tests
             first.OnMatchResultReceived += () => results++;
             second.OnMatchResultReceived += () => results++;
 
+            // The first hit puts him on his knees, the second kills him.
+            PacketTemplates.SendHitPacket(first, first.LocalPlayer, second.LocalPlayer, 3, 1000, false);
             PacketTemplates.SendHitPacket(first, first.LocalPlayer, second.LocalPlayer, 3, 1000, false);
 
             Assert.True(StepUntil(() => deathLog.Count > 0 && results == 2));

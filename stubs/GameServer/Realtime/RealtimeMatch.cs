@@ -1,5 +1,6 @@
 // Stand-in for the game's realtime server: one match. It relays each packet to its target peers, answers Init, Sync and Ping,
-// and sends what only the server decides, as MultiplayerGameManager reads it: ClientState (health, kills), DeathLog and the match result.
+// and sends what only the server decides, as MultiplayerGameManager reads it: ClientState (health, armour, the vehicle's health, kills,
+// bots, buffs), DeathLog and the match result.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -7,6 +8,7 @@ using System.Linq;
 using System.Threading;
 using Client.Game;
 using Client.Game.Attributes;
+using Client.Game.Buffs;
 using Client.Lobby;
 using Client.MonoBehaviours;
 using Client.Network.Game;
@@ -17,6 +19,9 @@ namespace GameServer
     internal sealed class RealtimeMatch
     {
         private const int StateIntervalMs = 100;
+        // The avatar states of AvatarController.State (internal to the game) that the server tells apart.
+        private const int InVehicleState = 2;
+        private const int FinishingState = 10;
 
         private sealed class Player
         {
@@ -25,6 +30,13 @@ namespace GameServer
             public CharacterType CharacterType;
             public int MaxHealth;
             public int Health;
+            public int MaxArmor;
+            public int Armor;
+            public int State;
+            public int VehicleId;
+            public int Bots;
+            public int BotDeathLog;
+            public readonly SortedDictionary<BuffType, int> Buffs = new SortedDictionary<BuffType, int>();
             public int Kills;
             public int Damage;
             public int KillerWeapon;
@@ -39,16 +51,22 @@ namespace GameServer
         private readonly Stopwatch clock = Stopwatch.StartNew();
         private readonly SortedDictionary<int, Player> players = new SortedDictionary<int, Player>();
         private readonly List<int> deathLog = new List<int>();
+        private readonly Dictionary<int, int> vehicleHealth = new Dictionary<int, int>();
         private readonly Timer stateTimer;
+        private readonly int bots;
+        private int botDeaths;
+        private long nextBuffTick = 1000;
         private int clientStateNumber;
         private bool stopped;
 
-        internal RealtimeMatch(MatchRecord record, IMatchDirectory directory, Settings settings)
+        // The match's size: its players and the bots that fill its empty places (matchSize 0: the players alone).
+        internal RealtimeMatch(MatchRecord record, IMatchDirectory directory, Settings settings, int matchSize = 0)
         {
             this.record = record;
             this.directory = directory;
             this.settings = settings;
-            stateTimer = new Timer(_ => { lock (this) { if (!stopped) SendState(); } }, null, StateIntervalMs, StateIntervalMs);
+            bots = Math.Max(0, matchSize - record.ProfileIds.Count);
+            stateTimer = new Timer(_ => { lock (this) { if (!stopped) { TickBuffs(); SendState(); } } }, null, StateIntervalMs, StateIntervalMs);
         }
 
         internal void Stop()
@@ -69,10 +87,10 @@ namespace GameServer
                 Player player;
                 if (!players.TryGetValue(peer.Id, out player))
                 {
-                    // The health of a player at spawn: the MaxHealth of the character's abilities in the game's settings.
-                    int maxHealth = (int)settings.GetCharacterSettings(peer.CharacterType).passiveAbilities.baseAttributeValues
-                        .First(a => a.attributeType == AttributeType.MaxHealth).value;
-                    players[peer.Id] = player = new Player { ProfileId = peer.ProfileId, CharacterType = peer.CharacterType, MaxHealth = maxHealth, Health = maxHealth };
+                    // The health of a player at spawn: the MaxHealth of the character's abilities in the game's settings; his armour up to its MaxArmor.
+                    int maxHealth = CharacterAttribute(peer.CharacterType, AttributeType.MaxHealth);
+                    players[peer.Id] = player = new Player { ProfileId = peer.ProfileId, CharacterType = peer.CharacterType, MaxHealth = maxHealth, Health = maxHealth,
+                        MaxArmor = CharacterAttribute(peer.CharacterType, AttributeType.MaxArmor), Bots = BotShare(peer.Id) };
                 }
                 player.Peer?.Close();
                 player.Peer = peer;
@@ -129,7 +147,29 @@ namespace GameServer
                         int packed = frame.ReadInt();
                         int weaponId = frame.ReadInt();
                         int shooterId = frame.ReadInt();
-                        Hit(shooterId, frame.ReadInt(), weaponId, packed >> 1 & 0x7FFF);
+                        Hit(shooterId, frame.ReadInt(), weaponId, packed >> 1 & 0x7FFF, packed >> 16);
+                        break;
+                    case PacketKind.AvatarState:
+                        ReadAvatarState(players[peer.Id], frame);
+                        break;
+                    case PacketKind.FinishingHit:
+                        int finishing = frame.ReadInt();
+                        FinishingHit(finishing >> 16, finishing & 0xFFFF);
+                        break;
+                    case PacketKind.GiveArmor:
+                        GiveArmor(players[peer.Id], frame.ReadInt(), frame.ReadInt());
+                        break;
+                    case PacketKind.BotDeathLog:
+                        ReadBotDeathLog(players[peer.Id], frame);
+                        break;
+                    case PacketKind.VehicleHit:
+                        int hitter = frame.ReadInt();
+                        int vehicleHit = frame.ReadInt();
+                        DamageVehicle(vehicleHit >> 16, vehicleHit & 0xFFFF, hitter);
+                        break;
+                    case PacketKind.VehicleCollision:
+                        int vehicleId = frame.ReadInt();
+                        DamageVehicle(vehicleId, (int)(frame.ReadFloat() * settings.vehicleSettings.recievedCollisionDamage), peer.Id);
                         break;
                     case PacketKind.Medkit:
                         Player healed = players[peer.Id];
@@ -163,36 +203,66 @@ namespace GameServer
                     player.Peer.Send(frame);
         }
 
-        private void Hit(int shooterId, int victimId, int weaponId, int damage)
+        // A hit: the armour takes what the shot's armour piercing (in %) leaves to it, as far as it lasts (AvatarController.ProcessHit); the rest
+        // lowers the health. At 0 a player goes down on his knees, unless he is on them already, finishing or in a vehicle: then he dies.
+        private void Hit(int shooterId, int victimId, int weaponId, int damage, int piercing)
         {
             Player victim, shooter;
             if (!players.TryGetValue(victimId, out victim) || victim.Health <= 0)
                 return;
+            int armorTaken = Math.Min(victim.Armor, damage - damage * piercing / 100);
+            victim.Armor -= armorTaken;
+            damage -= armorTaken;
             if (players.TryGetValue(shooterId, out shooter) && shooter != victim)
                 shooter.Damage += Math.Min(damage, victim.Health);
             victim.Health -= damage;
-            if (victim.Health <= 0)
+            if (victim.Health > 0)
+                return;
+            if (victim.Buffs.ContainsKey(BuffType.KneeStateRegen) || victim.State == FinishingState || victim.State == InVehicleState)
                 Die(victimId, shooterId, weaponId);
+            else
+            {
+                victim.Health = Math.Abs(settings.kneeStateSettings.deathHealth);
+                victim.Buffs[BuffType.KneeStateRegen] = (int)settings.kneeStateSettings.kneeStateTime;
+            }
         }
 
-        // A death log entry: (victim + 10) << 20 | (killer + 10) << 8 | the players left alive (the victim's place is one more).
+        // A death log entry: (victim + 10) << 20 | (killer + 10) << 8 | the players and bots left alive (the victim's place is one more).
         private void Die(int victimId, int killerId, int weaponId)
         {
-            Player victim = players[victimId], killer;
+            Player victim = players[victimId];
             victim.Health = 0;
+            victim.Buffs.Clear();
             victim.KillerWeapon = weaponId;
             victim.LifeTime = clock.ElapsedMilliseconds * 0.001f;
+            AddDeath(victimId, killerId);
+            SendResult(victim, Alive() + 1);
+            SendWinner(victim.LifeTime);
+        }
+
+        private void AddDeath(int victimId, int killerId)
+        {
+            Player killer;
             if (killerId != victimId && players.TryGetValue(killerId, out killer))
                 killer.Kills++;
-            Player[] alive = players.Values.Where(p => p.Health > 0).ToArray();
-            deathLog.Add((victimId + 10 & 0x3ff) << 20 | (killerId + 10 & 0x3ff) << 8 | alive.Length & 0xff);
+            deathLog.Add((victimId + 10 & 0x3ff) << 20 | (killerId + 10 & 0x3ff) << 8 | Alive() & 0xff);
             SendState();
-            SendResult(victim, alive.Length + 1);
-            if (alive.Length == 1)
+        }
+
+        // The last one alive, when a player, wins.
+        private void SendWinner(float lifeTime)
+        {
+            Player[] alive = players.Values.Where(p => p.Health > 0).ToArray();
+            if (alive.Length == 1 && Alive() == 1)
             {
-                alive[0].LifeTime = victim.LifeTime;
+                alive[0].LifeTime = lifeTime;
                 SendResult(alive[0], 1);
             }
+        }
+
+        private int Alive()
+        {
+            return players.Values.Count(p => p.Health > 0) + bots - botDeaths;
         }
 
         private void SendResult(Player player, int place)
@@ -212,16 +282,22 @@ namespace GameServer
             if (players.Values.All(p => p.Peer == null))
                 return;
             var state = new RealtimeFrame.Writer((int)PacketKind.ClientState, 0)
-                .Int(++clientStateNumber).Int(players.Values.Count(p => p.Health > 0)).Int(players.Count);
+                .Int(++clientStateNumber).Int(Alive()).Int(players.Count);
             foreach (KeyValuePair<int, Player> entry in players)
             {
                 Player player = entry.Value;
-                state.Int(entry.Key << 24 | (player.Kills & 0xff) << 8).Int((player.Health & 0xfff) << 20);
+                int vehicle = 0;
+                if (player.State == InVehicleState && !vehicleHealth.TryGetValue(player.VehicleId, out vehicle))
+                    vehicle = settings.vehicleSettings.maxHealth;
+                state.Int(entry.Key << 24 | (player.BotDeathLog & 0xff) << 16 | (player.Kills & 0xff) << 8 | player.Bots & 0xff)
+                    .Int((player.Health & 0xfff) << 20 | (vehicle & 0xfff) << 8 | player.Armor & 0xff);
                 if (player.Health <= 0)
                     state.Vector3(new Vector3(0, player.KillerWeapon, 0));
                 else
                     state.Int(0).Int(0);
-                state.Int(0);
+                state.Int(player.Buffs.Count);
+                foreach (KeyValuePair<BuffType, int> buff in player.Buffs)
+                    state.Int((int)buff.Key << 16 | buff.Value).Float(1f).Float(BuffAmount(buff.Key));
             }
             byte[] stateFrame = state.Int(0).ToArray();
             var log = new RealtimeFrame.Writer((int)PacketKind.DeathLog, 0).Int(deathLog.Count).Int(deathLog.Count);
@@ -237,5 +313,118 @@ namespace GameServer
                     player.Peer.Send(logFrame);
             }
         }
+
+        #region Bots, knees and finishing, armour, vehicles
+
+        private int CharacterAttribute(CharacterType characterType, AttributeType attributeType)
+        {
+            return (int)settings.GetCharacterSettings(characterType).passiveAbilities.baseAttributeValues.First(a => a.attributeType == attributeType).value;
+        }
+
+        // The bots that fill the match's empty places, shared among its players (peer ids from 1).
+        private int BotShare(int peerId)
+        {
+            int playerCount = record.ProfileIds.Count;
+            return bots / playerCount + (peerId <= bots % playerCount ? 1 : 0);
+        }
+
+        // AvatarState: the game time, then the state (low 4 bits, bit 15: the avatar present), the passive skills, the items, and in a vehicle its id (low byte).
+        private static void ReadAvatarState(Player player, RealtimeFrame frame)
+        {
+            frame.ReadFloat();
+            int control = frame.ReadInt();
+            player.State = control & 0xF;
+            if (player.State == InVehicleState && (control >> 15 & 1) == 1)
+            {
+                frame.ReadInt();
+                frame.ReadInt();
+                player.VehicleId = frame.ReadInt() & 0xFF;
+            }
+        }
+
+        // BotDeathLog: the client's count of bot deaths, then killer and victim of each from the last count that the client saw acknowledged.
+        private void ReadBotDeathLog(Player owner, RealtimeFrame frame)
+        {
+            int count = frame.ReadInt();
+            for (int i = count - (frame.Payload.Length - 4) / 8; i < count; i++)
+            {
+                int killerId = frame.ReadInt();
+                int botId = frame.ReadInt();
+                if (i < owner.BotDeathLog)
+                    continue;
+                botDeaths++;
+                AddDeath(botId, killerId);
+                SendWinner(clock.ElapsedMilliseconds * 0.001f);
+            }
+            owner.BotDeathLog = Math.Max(owner.BotDeathLog, count);
+        }
+
+        // A finishing hit kills the kneeling victim (the knee state's health and more), and the killer gets the adrenaline buff.
+        private void FinishingHit(int killerId, int victimId)
+        {
+            Player killer;
+            Settings.KneeStateSettings knee = settings.kneeStateSettings;
+            Hit(killerId, victimId, (int)DamageSource.Finishing, Math.Abs(knee.deathHealth) + knee.kneeStateMaxHealth, 100);
+            if (players.TryGetValue(killerId, out killer) && killer.Health > 0)
+                killer.Buffs[BuffType.FinishingAdrenaline] = (int)knee.adrenalineBuffTime;
+        }
+
+        private float BuffAmount(BuffType buff)
+        {
+            return buff == BuffType.KneeStateRegen ? settings.kneeStateSettings.kneeStateRegenDoT : settings.kneeStateSettings.adrenalineBuffAmount;
+        }
+
+        // Once a second each buff ticks: the knee state regains its health and ends with the ticks or at its top (the player rises with
+        // kneeStateMaxHealth); the adrenaline heals by its amount up to MaxHealth.
+        private void TickBuffs()
+        {
+            if (clock.ElapsedMilliseconds < nextBuffTick)
+                return;
+            nextBuffTick += 1000;
+            Settings.KneeStateSettings knee = settings.kneeStateSettings;
+            foreach (Player player in players.Values)
+            {
+                foreach (BuffType buff in player.Buffs.Keys.ToArray())
+                {
+                    int ticks = player.Buffs[buff] - 1;
+                    player.Buffs[buff] = ticks;
+                    if (buff == BuffType.KneeStateRegen)
+                    {
+                        player.Health += knee.kneeStateRegenDoT;
+                        if (ticks == 0 || player.Health >= knee.kneeStateMaxHealth + Math.Abs(knee.deathHealth))
+                        {
+                            player.Health = knee.kneeStateMaxHealth;
+                            ticks = 0;
+                        }
+                    }
+                    else
+                        player.Health = Math.Min(player.MaxHealth, player.Health + (int)knee.adrenalineBuffAmount);
+                    if (ticks == 0)
+                        player.Buffs.Remove(buff);
+                }
+            }
+        }
+
+        // GiveArmor: the amount and the client's packet number (sent more than once); the armour is kept up to the character's MaxArmor.
+        private static void GiveArmor(Player player, int armor, int packetNumber)
+        {
+            if (player.Health > 0 && player.HandledPackets.Add(packetNumber))
+                player.Armor = Math.Min(player.MaxArmor, player.Armor + armor);
+        }
+
+        // A vehicle starts at the settings' maxHealth; at 0 it is destroyed: a death log entry for victim 100 + its id.
+        private void DamageVehicle(int vehicleId, int damage, int culpritId)
+        {
+            int health;
+            if (!vehicleHealth.TryGetValue(vehicleId, out health))
+                health = settings.vehicleSettings.maxHealth;
+            if (health <= 0 || damage <= 0)
+                return;
+            vehicleHealth[vehicleId] = health = Math.Max(0, health - damage);
+            if (health == 0)
+                AddDeath(100 + vehicleId, culpritId);
+        }
+
+        #endregion
     }
 }

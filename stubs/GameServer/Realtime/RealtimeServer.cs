@@ -13,15 +13,23 @@ namespace GameServer
 {
     public sealed class RealtimeServer
     {
+        public sealed class Options
+        {
+            /// <summary>A match's places: bots fill those that its players leave empty (0: no bots).</summary>
+            public int MatchSize;
+        }
+
         private readonly IMatchDirectory matches;
+        private readonly Options options;
         private readonly Settings settings = Settings.Instance;
         private readonly TcpListener listener;
         private readonly Dictionary<string, RealtimeMatch> running = new Dictionary<string, RealtimeMatch>();
         private volatile bool stopped;
 
-        public RealtimeServer(IPEndPoint endPoint, IMatchDirectory matches)
+        public RealtimeServer(IPEndPoint endPoint, IMatchDirectory matches, Options options = null)
         {
             this.matches = matches;
+            this.options = options ?? new Options();
             listener = new TcpListener(endPoint);
         }
 
@@ -92,7 +100,7 @@ namespace GameServer
                     if (stopped)
                         return;
                     if (!running.TryGetValue(matchId, out match))
-                        running[matchId] = match = new RealtimeMatch(record, matches, settings);
+                        running[matchId] = match = new RealtimeMatch(record, matches, settings, options.MatchSize);
                 }
                 peer = new RealtimePeer(index + 1, profileId, characterType, client);
                 match.Join(peer);
