@@ -52,17 +52,43 @@ namespace Client.Tests
             }
         }
 
-        /// <summary>The avatar's state, as MultiplayerGameManager sends it for an avatar on foot: standing at the position.</summary>
-        internal void StandAt(Vector3 position, MultiplayerGameManager match)
+        /// <summary>The avatar's state, as MultiplayerGameManager sends it for an avatar on foot (or on his knees): standing at the position.</summary>
+        internal void StandAt(Vector3 position, MultiplayerGameManager match, AvatarController.State state = AvatarController.State.Foot)
         {
             var packet = Network.CreatePacket(PacketKind.AvatarState, PacketDeliveryIntent.Reliable);
             packet.WriteFloat(match.GameTime);
-            packet.WriteInt((int)AvatarController.State.Foot | 1 << 15);
+            packet.WriteInt((int)state | 1 << 15);
             packet.WriteInt(0);
             packet.WriteInt(match.AvatarManager.GetAvatar(PeerId).Equipment.itemHash);
             PacketTemplates.WriteWorldPosition(packet, position, match.MapOffset);
             packet.WriteVector3(Vector3.zero);
             packet.WriteInt(0);
+            packet.Send();
+        }
+
+        /// <summary>A shot of his that lands on an avatar, as his game sends it.</summary>
+        internal void Hit(int victimId, int weaponId, int damage)
+        {
+            PacketTemplates.SendHitPacket(Network, PeerId, victimId, weaponId, damage, false);
+        }
+
+        /// <summary>His finishing of a kneeling avatar, as his game sends it: his avatar's state while finishing (the game plays it), then at
+        /// its end the finishing hit.</summary>
+        internal void Finish(int victimId, MultiplayerGameManager match)
+        {
+            var packet = Network.CreatePacket(PacketKind.AvatarState, PacketDeliveryIntent.Reliable);
+            packet.WriteFloat(match.GameTime);
+            packet.WriteInt((int)AvatarController.State.Finishing | 1 << 15);
+            packet.WriteInt(0);
+            packet.WriteInt(match.AvatarManager.GetAvatar(PeerId).Equipment.itemHash);
+            packet.WriteInt(PeerId << 16 | victimId << 1 | 1);
+            packet.Send();
+        }
+
+        internal void FinishingHit(int victimId)
+        {
+            var packet = Network.CreatePacket(PacketKind.FinishingHit, PacketDeliveryIntent.UnreliableSequenced);
+            packet.WriteInt(PeerId << 16 | victimId);
             packet.Send();
         }
 

@@ -2,7 +2,11 @@ using System.Linq;
 using Client.Game;
 using Client.Game.Items;
 using Client.MonoBehaviours;
+using Client.UI;
+using GameServer;
 using UnityEngine;
+using UnityEngine.UI;
+using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;
 using Xunit;
 
@@ -65,6 +69,169 @@ namespace Client.Tests
             finally
             {
                 game.RealtimeOptions.MatchSize = 0;
+                game.LeaveMatch();
+            }
+        }
+
+        [Fact]
+        public void ShotsPutAPlayerOnHisKneesAndTheOthersKnifeFinishesHimWithTheLoseScreenForHim()
+        {
+            using (var remote = new RemotePlayer(game))
+            {
+                try
+                {
+                    var match = remote.PlayWithTheGame();
+                    var local = match.AvatarManager.LocalAvatar;
+                    var knee = Settings.Instance.kneeStateSettings;
+                    remote.StandAt(local.character.transform.position + Vector3.right, match);
+                    remote.Hit(local.id, match.ItemManager.knifeItemId, local.MaxHealth - 10);
+                    game.RunFramesUntil(() => local.Health == 10);
+                    Assert.Equal(AvatarController.State.Foot, local.CurrentState);
+                    remote.Hit(local.id, match.ItemManager.knifeItemId, 30);
+                    game.RunFramesUntil(() => local.CurrentState == AvatarController.State.Knee);
+                    Assert.True(local.HasKneeStateBuff);
+                    Assert.InRange(local.Health, Mathf.Abs(knee.deathHealth), Mathf.Abs(knee.deathHealth) + knee.kneeStateRegenDoT);
+
+                    // The other's finishing with his knife plays in the game; at its end his finishing hit kills.
+                    var killer = match.AvatarManager.GetAvatar(remote.PeerId);
+                    remote.Finish(local.id, match);
+                    game.RunFramesUntil(() => killer.CurrentState == AvatarController.State.Finishing);
+                    game.RunFramesUntil(() => killer.CurrentState != AvatarController.State.Finishing);
+                    remote.FinishingHit(local.id);
+                    game.RunFramesUntil(() => match.HUD.matchFinishedScreen.IsVisible && remote.Network.MatchResultInfo != null);
+                    Assert.Equal(AvatarController.State.Dead, local.CurrentState);
+                    var screen = GameObject.Find("MatchFinishedScreenCanvas").transform;
+                    Assert.Equal("2", screen.FindChildComponent<ITextMeshProUGUIAdapter>("Place").Text);
+                    var killerName = match.Clients.First(p => p.peerId == remote.PeerId).name;
+                    Assert.Equal(LocalizationManager.GetFormat("deathTypePlayer", killerName), screen.FindChildComponent<ITextMeshProUGUIAdapter>("Label1").Text);
+                    Assert.Equal(1, remote.Network.MatchResultInfo.place);
+                    Assert.Equal(1, remote.Network.MatchResultInfo.killsCount);
+                }
+                finally
+                {
+                    game.LeaveMatch();
+                }
+            }
+        }
+
+        [Fact]
+        public void TheFinishingButtonFinishesAKneelingEnemyAndTheFinisherWins()
+        {
+            using (var remote = new RemotePlayer(game))
+            {
+                try
+                {
+                    var match = remote.PlayWithTheGame();
+                    var local = match.AvatarManager.LocalAvatar;
+                    var enemy = match.AvatarManager.GetAvatar(remote.PeerId);
+                    var at = local.character.transform.position + new Vector3(0f, 0f, 1.5f);
+                    remote.StandAt(at, match);
+                    // The player shoots him (his input is the test's) until the server's client state has him on his knees, as his game then shows.
+                    Arm(local, match.ItemManager.assaultRifleItemId);
+                    match.disableInputManager = true;
+                    local.Buttons = Buttons.Fire;
+                    game.RunFramesUntil(() =>
+                    {
+                        local.WishDirection = local.ShotDirection = Flat(enemy.character.transform.position - local.character.transform.position).normalized;
+                        return enemy.HasKneeStateBuff;
+                    });
+                    local.Buttons = Buttons.None;
+                    remote.StandAt(at, match, AvatarController.State.Knee);
+
+                    // The HUD's finishing button over him finishes him.
+                    Button finishing = null;
+                    game.RunFramesUntil(() => (finishing = Object.FindObjectsOfType<Button>().FirstOrDefault(b => b.name.Contains("FinishingButton") && b.gameObject.activeInHierarchy && b.interactable)) != null);
+                    finishing.onClick.Invoke();
+                    game.RunFramesUntil(() => local.CurrentState == AvatarController.State.Finishing);
+                    game.RunFramesUntil(() => match.HUD.matchFinishedScreen.IsVisible && remote.Network.MatchResultInfo != null);
+                    Assert.Equal(AvatarController.State.Dead, enemy.CurrentState);
+                    var screen = GameObject.Find("MatchFinishedScreenCanvas").transform;
+                    Assert.Equal("1", screen.FindChildComponent<ITextMeshProUGUIAdapter>("Place").Text);
+                    Assert.Equal(LocalizationManager.GetLocalizedValue("victoryMessage1"), screen.FindChildComponent<ITextMeshProUGUIAdapter>("Label1").Text);
+                    Assert.Equal(2, remote.Network.MatchResultInfo.place);
+                    Assert.Equal(1, match.LocalClient.kills);
+                }
+                finally
+                {
+                    game.LeaveMatch();
+                }
+            }
+        }
+
+        [Fact]
+        public void ArmourPickedUpTakesTheNextHitAndTheMatchReportsOnlyTheHealthLostAsTakenDamage()
+        {
+            using (var remote = new RemotePlayer(game))
+            {
+                try
+                {
+                    var match = remote.PlayWithTheGame();
+                    var local = match.AvatarManager.LocalAvatar;
+                    remote.Hit(local.id, match.ItemManager.knifeItemId, 20);
+                    game.RunFramesUntil(() => local.Health == local.MaxHealth - 20);
+
+                    // MediumArmor on the ground beside him: he picks it up, the server keeps its armour and the HUD's armour bar shows it.
+                    var armor = (ArmorItemData)Settings.Instance.itemSettings.Items[match.ItemManager.MediumArmorItemId].data;
+                    match.LootManager.SetItem(9000, match.ItemManager.MediumArmorItemId, Flat(local.character.transform.position) + Vector3.right * 1.5f);
+                    game.RunFramesUntil(() => local.Armor == armor.armorAmount);
+                    var bar = Object.FindObjectsOfType<Scrollbar>().Single(b => b.name == "ArmorProgressbar");
+                    game.RunFramesUntil(() => bar.gameObject.activeSelf);
+                    Assert.Equal(armor.armorAmount / (float)local.MaxArmor, bar.size);
+
+                    // The next hit takes the armour (a shot without armour piercing), not the health.
+                    remote.Hit(local.id, match.ItemManager.knifeItemId, 20);
+                    game.RunFramesUntil(() => local.Armor == armor.armorAmount - 20);
+                    Assert.Equal(local.MaxHealth - 20, local.Health);
+
+                    // He leaves by the HUD's menu: the match's analytics count the health he lost.
+                    System.Func<LobbyServer.AnalyticsRecord[]> reports = () => game.LobbyServer.AnalyticsEvents
+                        .Where(e => e.name == "MatchFinished2" && e.profileId == game.Lobby.LocalProfile.id).ToArray();
+                    var earlier = reports().Length;
+                    Object.FindObjectsOfType<Button>().Single(b => b.name == "SettingsButton(Clone)").onClick.Invoke();
+                    Object.FindObjectsOfType<Button>().Single(b => b.name == "MainMenuButton").onClick.Invoke();
+                    game.RunFramesUntil(() => reports().Length > earlier);
+                    Assert.Equal(20.0, System.Convert.ToDouble(reports().Last().parameters["takenDamage"]));
+                    game.RunUntilMainMenu();
+                }
+                finally
+                {
+                    if (Main.CurrentState == Main.State.Game)
+                        game.LeaveMatch();
+                }
+            }
+        }
+
+        [Fact]
+        public void ACrashAtSpeedLowersTheVehiclesHealthOnTheHud()
+        {
+            try
+            {
+                game.RunUntilMainMenu();
+                MapButton.ZoneId = 1; // the player picks the map's first zone, beside the vehicle
+                var match = game.PlayMatch();
+                var local = match.AvatarManager.LocalAvatar;
+                var vehicle = match.VehicleManager.vehicles.Values.Single();
+                var settings = Settings.Instance.vehicleSettings;
+                // He walks up to the vehicle (his input is the test's) and gets in by the HUD's vehicle button.
+                match.disableInputManager = true;
+                game.RunFramesUntil(() =>
+                {
+                    var toVehicle = Flat(vehicle.gameObject.transform.position - local.character.transform.position);
+                    local.CalculateVelocityByInput(toVehicle.magnitude > 2.5f ? toVehicle.normalized : Vector3.zero, false);
+                    return toVehicle.magnitude <= 2.5f;
+                });
+                match.HUD.canvas.transform.Find("VehicleButton").GetComponent<Button>().onClick.Invoke();
+                Assert.Equal(local.id, vehicle.DriverId);
+
+                // A crash at 10 m/s: the driver's game reports it, the server lowers the vehicle's health by the settings' collision damage.
+                Match.Collide(vehicle.gameObject, new Vector3(0f, 0f, 10f));
+                var health = settings.maxHealth - (int)(10f * settings.recievedCollisionDamage);
+                game.RunFramesUntil(() => vehicle.health == health);
+                var bar = (RectTransform)Object.FindObjectsOfType<Client.MonoBehaviours.ProgressBar.ProgressBarBehaviour>().Single(b => b.name == "CarHPProgressbar").transform.Find("Filler");
+                game.RunFramesUntil(() => Mathf.Abs(bar.anchorMax.x - health / (float)settings.maxHealth) < 1e-4f);
+            }
+            finally
+            {
                 game.LeaveMatch();
             }
         }
