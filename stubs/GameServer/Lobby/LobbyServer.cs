@@ -79,7 +79,7 @@ namespace GameServer
         }
 
         private readonly object gate = new object();
-        private readonly TcpListener listener;
+        private TcpListener listener;
         private readonly IPEndPoint realtimeEndPoint;
         private readonly Options options;
         private readonly Dictionary<string, PlayerProfile> profiles = new Dictionary<string, PlayerProfile>();
@@ -144,6 +144,27 @@ namespace GameServer
                 foreach (var connection in connections.ToArray())
                     connection.Client.Close();
             }
+        }
+
+        /// <summary>The server going down: every client's connection drops and new ones are refused until GoOnline; profiles and sessions are kept.</summary>
+        public void GoOffline()
+        {
+            var endPoint = EndPoint;
+            listener.Stop();
+            listener = new TcpListener(endPoint);
+            lock (gate)
+            {
+                foreach (var connection in connections.ToArray())
+                    connection.Client.Close();
+            }
+        }
+
+        /// <summary>The server back on the same port.</summary>
+        public void GoOnline()
+        {
+            listener.Start();
+            acceptThread = new Thread(Accept) { IsBackground = true, Name = "Lobby accept" };
+            acceptThread.Start();
         }
 
         #region Connections
