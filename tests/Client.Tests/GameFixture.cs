@@ -64,14 +64,14 @@ namespace Client.Tests
             RunFramesUntil(() => Main.CurrentState == Main.State.MainMenu && Lobby.IsAuthorized && Lobby.ProfileReceived);
         }
 
-        public void RunFramesUntil(Func<bool> done)
+        public void RunFramesUntil(Func<bool> done, float frameTime = 1f / 30f)
         {
             var clock = Stopwatch.StartNew();
             while (!done())
             {
                 Assert.True(Exceptions.Count == 0, string.Join("\n", Exceptions));
                 Assert.True(clock.Elapsed < TimeSpan.FromSeconds(20), "the game did not get there in time: " + Main.CurrentState);
-                EngineLoop.Step(1f / 30f);
+                EngineLoop.Step(frameTime);
                 Thread.Sleep(2);
             }
             Assert.True(Exceptions.Count == 0, string.Join("\n", Exceptions));
@@ -99,6 +99,14 @@ namespace Client.Tests
             var settings = (MainMenu.UI.BackSetting[])typeof(MainMenu.UI.Background).GetField("settings", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(background);
             for (var i = 0; i < settings.Length; i++)
                 settings[i].type = (MainMenu.UI.BackType)i;
+            // The settings window's music and sound switches.
+            var window = Resources.Load<GameObject>("Prefabs/UI/MainMenu/Settings").transform.Find("Window");
+            foreach (var type in new[] { MonoBehaviours.AudioSettings.Type.Music, MonoBehaviours.AudioSettings.Type.SoundEffects })
+            {
+                var audioSwitch = window.Find(type + "Switch").gameObject;
+                if (!audioSwitch.TryGetComponent<MonoBehaviours.AudioSettings>(out _))
+                    audioSwitch.AddComponent<UI.SwitchButton>().gameObject.AddComponent<MonoBehaviours.AudioSettings>().type = type;
+            }
         }
 
         private void OnLog(string condition, string stackTrace, LogType type)
