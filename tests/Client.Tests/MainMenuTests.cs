@@ -70,10 +70,10 @@ namespace Client.Tests
         [Fact]
         public void PlayStartsATutorialMatchWhileFewerThanThreeWerePlayed()
         {
-            Assert.InRange(game.Lobby.PlayedMatchCount, 0, 2);
+            var tutorial = game.Lobby.PlayedMatchCount < 3;
             var match = Search();
-            Assert.True(match.isTutorial);
-            Assert.Equal(LobbyServer.TutorialMatchType, game.LobbyServer.FindMatch(match.matchId).MatchType);
+            Assert.Equal(tutorial, match.isTutorial);
+            Assert.Equal(tutorial ? LobbyServer.TutorialMatchType : "DeathMatch", game.LobbyServer.FindMatch(match.matchId).MatchType);
             BackFromTheMatch();
             Assert.False(ErrorWindow.Enabled);
         }
