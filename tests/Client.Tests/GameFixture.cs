@@ -90,14 +90,14 @@ namespace Client.Tests
             RunUntilMainMenu();
         }
 
-        public void RunFramesUntil(Func<bool> done)
+        public void RunFramesUntil(Func<bool> done, float frameTime = 1f / 30f)
         {
             var clock = Stopwatch.StartNew();
             while (!done())
             {
                 Assert.True(Exceptions.Count == 0, string.Join("\n", Exceptions));
                 Assert.True(clock.Elapsed < TimeSpan.FromSeconds(20), "the game did not get there in time: " + Main.CurrentState);
-                EngineLoop.Step(1f / 30f);
+                EngineLoop.Step(frameTime);
                 Thread.Sleep(2);
             }
             Assert.True(Exceptions.Count == 0, string.Join("\n", Exceptions));
@@ -132,6 +132,14 @@ namespace Client.Tests
             var settings = (BackSetting[])typeof(Background).GetField("settings", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(background);
             for (var i = 0; i < settings.Length; i++)
                 settings[i].type = (BackType)i;
+            // The settings window's music and sound switches.
+            var window = Resources.Load<GameObject>("Prefabs/UI/MainMenu/Settings").transform.Find("Window");
+            foreach (var type in new[] { MonoBehaviours.AudioSettings.Type.Music, MonoBehaviours.AudioSettings.Type.SoundEffects })
+            {
+                var audioSwitch = window.Find(type + "Switch").gameObject;
+                if (!audioSwitch.TryGetComponent<MonoBehaviours.AudioSettings>(out _))
+                    audioSwitch.AddComponent<UI.SwitchButton>().gameObject.AddComponent<MonoBehaviours.AudioSettings>().type = type;
+            }
         }
 
         private void OnLog(string condition, string stackTrace, LogType type)
