@@ -80,7 +80,7 @@ namespace Client.Tests
         // Scene data, which the blank scenes lack: the main menu background's image for each background type; the match's camera rig and spawn points.
         private static void LayOutScene(Scene scene, LoadSceneMode mode)
         {
-            if (scene.name == "Game")
+            if (scene.name == "Game" || scene.name == "BalanceTest")
             {
                 var camera = new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
                 camera.transform.SetParent(new GameObject("CameraRig").transform);

@@ -35,7 +35,8 @@ namespace UnityEngine
 
         public static string version { get; set; } = "1.0";
         public static string identifier { get; set; } = "com.game.client";
-        public static bool isEditor { get { return false; } }
+        /// <summary>Set by a run or a test that acts as the editor (false in a player).</summary>
+        public static bool isEditor { get; set; }
         public static int targetFrameRate { get; set; } = -1;
         public static NetworkReachability internetReachability { get; set; } = NetworkReachability.ReachableViaLocalAreaNetwork;
 
