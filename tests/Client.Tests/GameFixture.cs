@@ -99,6 +99,12 @@ namespace Client.Tests
             var settings = (MainMenu.UI.BackSetting[])typeof(MainMenu.UI.Background).GetField("settings", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(background);
             for (var i = 0; i < settings.Length; i++)
                 settings[i].type = (MainMenu.UI.BackType)i;
+            // The passive skills panel: a slot for each slot of the skill set.
+            var passiveSkills = UnityEngine.Object.FindObjectOfType<MainMenu.UI.PassiveSkills.PassiveSkillSetView>();
+            var slots = new MainMenu.UI.PassiveSkills.SkillSlot[new Network.Lobby.Skills.SkillSet().SlotsCount];
+            for (var i = 0; i < slots.Length; i++)
+                slots[i] = passiveSkills.transform.Find("skillSlots" + i).GetComponent<MainMenu.UI.PassiveSkills.SkillSlot>();
+            typeof(MainMenu.UI.PassiveSkills.PassiveSkillSetView).GetField("skillSlots", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(passiveSkills, slots);
         }
 
         private void OnLog(string condition, string stackTrace, LogType type)
