@@ -107,7 +107,7 @@ namespace Client.Tests
         // (200 m square around the origin, flat ground), camera rig and spawn points.
         private static void LayOutScene(Scene scene, LoadSceneMode mode)
         {
-            if (scene.name == "Game")
+            if (scene.name == "Game" || scene.name == "BalanceTest")
             {
                 var world = GameObject.Find("World").GetComponent<MonoBehaviours.World>();
                 world.left = world.bottom = -100f;
@@ -140,6 +140,12 @@ namespace Client.Tests
                 if (!audioSwitch.TryGetComponent<MonoBehaviours.AudioSettings>(out _))
                     audioSwitch.AddComponent<UI.SwitchButton>().gameObject.AddComponent<MonoBehaviours.AudioSettings>().type = type;
             }
+            // The passive skills panel: a slot for each slot of the skill set.
+            var passiveSkills = UnityEngine.Object.FindObjectOfType<MainMenu.UI.PassiveSkills.PassiveSkillSetView>();
+            var slots = new MainMenu.UI.PassiveSkills.SkillSlot[new Network.Lobby.Skills.SkillSet().SlotsCount];
+            for (var i = 0; i < slots.Length; i++)
+                slots[i] = passiveSkills.transform.Find("skillSlots" + i).GetComponent<MainMenu.UI.PassiveSkills.SkillSlot>();
+            typeof(MainMenu.UI.PassiveSkills.PassiveSkillSetView).GetField("skillSlots", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(passiveSkills, slots);
         }
 
         private void OnLog(string condition, string stackTrace, LogType type)
