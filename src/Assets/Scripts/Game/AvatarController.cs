@@ -664,11 +664,11 @@ namespace Client.Game
             {
                 if (isLocalAvatar)
                 {
-                    avatarManager.gameManager.GameAudioManager.PlayEnemyDeathSound(character.transform.position, CharacterType);
+                    avatarManager.gameManager.GameAudioManager.PlayLocalPlayerDeathSound(CharacterType);
                 }
                 else
                 {
-                    avatarManager.gameManager.GameAudioManager.PlayLocalPlayerDeathSound(CharacterType);
+                    avatarManager.gameManager.GameAudioManager.PlayEnemyDeathSound(character.transform.position, CharacterType);
                 }
             }
 
