@@ -31,7 +31,7 @@ namespace Client.Tests
         /// <summary>The lobby's options: a test that needs two players in a match sets MatchSize 2 for its time.</summary>
         public readonly LobbyServer.Options LobbyOptions = new LobbyServer.Options { MatchSize = 1 };
         private readonly StateServer stateServer;
-        private readonly RealtimeServer realtimeServer;
+        internal readonly RealtimeServer RealtimeServer;
         public readonly List<string> Exceptions = new List<string>();
         public readonly ILobbyNetwork Lobby;
 
@@ -44,8 +44,8 @@ namespace Client.Tests
             LobbyServer.Start();
             stateServer = new StateServer(new IPEndPoint(IPAddress.Loopback, FreePort()), Application.version, LobbyServer);
             stateServer.Start();
-            realtimeServer = new RealtimeServer(new IPEndPoint(IPAddress.Loopback, 20000), LobbyServer);
-            realtimeServer.Start();
+            RealtimeServer = new RealtimeServer(new IPEndPoint(IPAddress.Loopback, 20000), LobbyServer);
+            RealtimeServer.Start();
             Application.logMessageReceived += OnLog;
             SceneManager.sceneLoaded += LayOutScene;
             Bootstrap.Arguments = new[] { "-lobbyPort", LobbyServer.EndPoint.Port.ToString(), "-stateUrl", stateServer.Url + "state/" };
@@ -59,7 +59,7 @@ namespace Client.Tests
             Application.logMessageReceived -= OnLog;
             SceneManager.sceneLoaded -= LayOutScene;
             EngineLoop.Reset();
-            realtimeServer.Stop();
+            RealtimeServer.Stop();
             stateServer.Stop();
             LobbyServer.Stop();
         }
@@ -90,14 +90,15 @@ namespace Client.Tests
             RunUntilMainMenu();
         }
 
-        public void RunFramesUntil(Func<bool> done)
+        /// <summary>Runs frames of the given length (by default the game's 30 a second) until done.</summary>
+        public void RunFramesUntil(Func<bool> done, float frameTime = 1f / 30f)
         {
             var clock = Stopwatch.StartNew();
             while (!done())
             {
                 Assert.True(Exceptions.Count == 0, string.Join("\n", Exceptions));
                 Assert.True(clock.Elapsed < TimeSpan.FromSeconds(20), "the game did not get there in time: " + Main.CurrentState);
-                EngineLoop.Step(1f / 30f);
+                EngineLoop.Step(frameTime);
                 Thread.Sleep(2);
             }
             Assert.True(Exceptions.Count == 0, string.Join("\n", Exceptions));
@@ -117,6 +118,7 @@ namespace Client.Tests
                 ground.size = new Vector3(200f, 1f, 200f);
                 var camera = new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
                 camera.transform.SetParent(new GameObject("CameraRig").transform);
+                camera.gameObject.AddComponent<MonoBehaviours.CameraShake>();
                 var points = GameObject.Find("PlayerSpawnPoints").transform;
                 for (var zone = 1; zone < 9; zone++)
                 {

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Client.Game;
 using Client.Network;
 using Client.Network.Game;
@@ -33,17 +34,20 @@ namespace Client.Tests
 
         internal int PeerId => Network.LocalPlayer;
 
-        /// <summary>Seeks the match type that the game's Play seeks (MatchMaking.Play), then the game plays: both are matched, and this player joins.</summary>
-        internal MultiplayerGameManager PlayWithTheGame()
+        /// <summary>Seeks the match type that the game's Play seeks (MatchMaking.Play), then the game plays: all are matched, and this player (and the others given) join.</summary>
+        internal MultiplayerGameManager PlayWithTheGame(params RemotePlayer[] others)
         {
-            game.LobbyOptions.MatchSize = 2;
+            game.LobbyOptions.MatchSize = 2 + others.Length;
             try
             {
                 game.RunUntilMainMenu();
-                Lobby.StartMatchMaking(game.Lobby.PlayedMatchCount < 3 ? "TutorialMatch" : "DeathMatch");
+                var players = others.Prepend(this).ToArray();
+                foreach (var player in players)
+                    player.Lobby.StartMatchMaking(game.Lobby.PlayedMatchCount < 3 ? "TutorialMatch" : "DeathMatch");
                 var manager = game.PlayMatch();
-                Network.Connect(Lobby.MatchInfo);
-                game.RunFramesUntil(() => Network.GameNetworkStatus == GameNetworkStatus.Connected && manager.AvatarManager.GetAvatar(PeerId) != null);
+                foreach (var player in players)
+                    player.Network.Connect(player.Lobby.MatchInfo);
+                game.RunFramesUntil(() => players.All(p => p.Network.GameNetworkStatus == GameNetworkStatus.Connected && manager.AvatarManager.GetAvatar(p.PeerId) != null));
                 return manager;
             }
             finally

@@ -62,6 +62,16 @@ namespace GameServer
             }
         }
 
+        internal void Drop(string profileId)
+        {
+            lock (this)
+            {
+                foreach (Player player in players.Values)
+                    if (player.ProfileId == profileId)
+                        player.Peer?.Close();
+            }
+        }
+
         internal void Join(RealtimePeer peer)
         {
             lock (this)

@@ -48,6 +48,16 @@ namespace GameServer
             }
         }
 
+        /// <summary>Closes the player's connection, as a dropped network does; the match goes on without him.</summary>
+        public void Drop(string profileId)
+        {
+            lock (running)
+            {
+                foreach (RealtimeMatch match in running.Values)
+                    match.Drop(profileId);
+            }
+        }
+
         private void Accept()
         {
             while (!stopped)
