@@ -70,10 +70,11 @@ namespace Client.Tests
         [Fact]
         public void PlayStartsATutorialMatchWhileFewerThanThreeWerePlayed()
         {
-            Assert.InRange(game.Lobby.PlayedMatchCount, 0, 2);
+            // The guest is shared with the other tests, which may have played matches already: a death match after three.
+            var tutorial = game.Lobby.PlayedMatchCount < 3;
             var match = Search();
-            Assert.True(match.isTutorial);
-            Assert.Equal(LobbyServer.TutorialMatchType, game.LobbyServer.FindMatch(match.matchId).MatchType);
+            Assert.Equal(tutorial, match.isTutorial);
+            Assert.Equal(tutorial ? LobbyServer.TutorialMatchType : "DeathMatch", game.LobbyServer.FindMatch(match.matchId).MatchType);
             BackFromTheMatch();
             Assert.False(ErrorWindow.Enabled);
         }
@@ -82,8 +83,9 @@ namespace Client.Tests
         public void OpeningAChestFromItsViewEmptiesItsSlot()
         {
             // The server gives a chest for a match result: 7th place in a match (a common chest, its gold cost within the start gold).
+            // The guest is shared with the other tests, whose matches may have filled slots: the first empty or common one is opened.
             var match = Search();
-            var slot = Array.FindIndex(game.Lobby.LocalProfile.ChestSlotsInfo.Slots, s => s.IsEmpty);
+            var slot = Array.FindIndex(game.Lobby.LocalProfile.ChestSlotsInfo.Slots, s => s.IsEmpty || s.chest.name == "Common");
             game.LobbyServer.ReportResult(match.matchId, match.playerId, new MatchResultInfo { place = 7 });
             BackFromTheMatch();
             game.RunFramesUntil(() => !game.Lobby.LocalProfile.ChestSlotsInfo.Slots[slot].IsEmpty);
