@@ -60,7 +60,7 @@ namespace Client.Tests
                     (Vector3 position, Vector3 velocity)? sent = null;
                     remote.Network.SetHandler(PacketKind.AvatarState, packet => sent = ReadFootState(packet, match));
 
-                    // The look axis turns the camera; the joystick pushed up walks the avatar the way the camera looks.
+                    // The look axis turns the camera (until it comes to rest); the joystick pushed up walks the avatar the way the camera looks.
                     var rotation = camera.CameraRotationDeg;
                     CrossPlatformInputManager.SetAxis("Horizontal", 1f);
                     game.RunFramesUntil(() => Mathf.Abs(Mathf.DeltaAngle(rotation, camera.CameraRotationDeg)) > 30f);
