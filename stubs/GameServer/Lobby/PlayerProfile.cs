@@ -117,15 +117,17 @@ namespace GameServer
 
         #region Chests
 
-        /// <summary>Puts a chest into the first free slot; false if every slot holds one.</summary>
+        /// <summary>Puts a chest into the first free slot, its unlock queued after the latest one's; false if every slot holds one.</summary>
         public bool AddChest(ChestInfo chest)
         {
             var slots = Chests.Slots;
+            var last = Chests.GetLastOneInvolved();
+            var start = last.IsEmpty || last.endTime < DateTime.UtcNow ? DateTime.UtcNow : last.endTime;
             for (int i = 0; i < slots.Length; i++)
             {
                 if (!slots[i].IsEmpty)
                     continue;
-                slots[i] = new ChestSlotInfo { SlotNum = i, chest = chest, endTime = DateTime.UtcNow.AddSeconds(chest.crackingTime) };
+                slots[i] = new ChestSlotInfo { SlotNum = i, chest = chest, endTime = start.AddSeconds(chest.crackingTime) };
                 return true;
             }
             return false;
