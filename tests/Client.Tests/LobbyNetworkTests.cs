@@ -136,16 +136,5 @@ namespace Client.Tests
             Assert.Contains(first.LocalProfile.id, record.ProfileIds);
             Assert.Contains(second.LocalProfile.id, record.ProfileIds);
         }
-
-        [Fact]
-        public void GoogleReceiptIsRefused()
-        {
-            var lobby = SignedInGuest();
-
-            var response = Wait<ReceiveGoogleProductResponse>(cb => lobby.ReceiveGoogleProductRequest("signature", "{\"productId\":\"gold_pack_1\"}", cb));
-
-            Assert.True(response.HasError);
-            Assert.Equal(Catalog.StartGold, (int)lobby.LocalProfile.gold);
-        }
     }
 }

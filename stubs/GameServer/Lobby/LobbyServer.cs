@@ -31,6 +31,7 @@ namespace GameServer
             public int MatchSize = 10;
             /// <summary>...or when the first of them has waited this long.</summary>
             public TimeSpan MatchWait = TimeSpan.FromSeconds(3);
+            /// <summary>The length of a weekly event, the running one's too.</summary>
             public TimeSpan WeeklyEventLength = TimeSpan.FromDays(7);
             public string[] Newsfeed = new string[0];
         }
@@ -61,7 +62,7 @@ namespace GameServer
         private sealed class WeeklyEvent
         {
             public int Id;
-            public DateTime End;
+            public DateTime Start;
             public readonly Dictionary<string, float> Scores = new Dictionary<string, float>();
         }
 
@@ -100,7 +101,7 @@ namespace GameServer
             listener = new TcpListener(endPoint);
             this.realtimeEndPoint = realtimeEndPoint;
             this.options = options ?? new Options();
-            weeklyEvent = new WeeklyEvent { Id = 1, End = DateTime.UtcNow + this.options.WeeklyEventLength };
+            weeklyEvent = new WeeklyEvent { Id = 1, Start = DateTime.UtcNow };
         }
 
         public IPEndPoint EndPoint
@@ -574,7 +575,7 @@ namespace GameServer
             return new WeeklyEventInfo
             {
                 id = weekly.Id,
-                endTime = (weekly.End - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds,
+                endTime = (weekly.Start + options.WeeklyEventLength - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds,
                 leaderboardNames = Catalog.WeeklyLeaderboards,
                 leaderboardWeights = Catalog.WeeklyWeights,
                 participants = standings.Select((s, i) => new LeaderboardParticipant
@@ -594,7 +595,7 @@ namespace GameServer
 
         private void RollWeeklyEvent()
         {
-            if (DateTime.UtcNow < weeklyEvent.End)
+            if (DateTime.UtcNow < weeklyEvent.Start + options.WeeklyEventLength)
                 return;
             foreach (var profileId in weeklyEvent.Scores.Keys)
             {
@@ -604,7 +605,7 @@ namespace GameServer
                 profile.LastWeeklyEvent = info;
             }
             var ended = weeklyEvent;
-            weeklyEvent = new WeeklyEvent { Id = ended.Id + 1, End = DateTime.UtcNow + options.WeeklyEventLength };
+            weeklyEvent = new WeeklyEvent { Id = ended.Id + 1, Start = DateTime.UtcNow };
             foreach (var profileId in ended.Scores.Keys)
                 PushProfile(profiles[profileId]);
         }
@@ -681,6 +682,15 @@ namespace GameServer
             }
         }
 
+        public PlayerProfile FindProfile(string profileId)
+        {
+            lock (gate)
+            {
+                PlayerProfile profile;
+                return profileId != null && profiles.TryGetValue(profileId, out profile) ? profile : null;
+            }
+        }
+
         public string DisplayName(string profileId)
         {
             lock (gate)
@@ -693,7 +703,8 @@ namespace GameServer
         /// <summary>
         /// Applies a player's result of a match (place, killsCount, damage, lifeTime as the realtime part saw them) to the profile:
         /// experience, rating, the played-match count, the weekly event score and a chest into a free slot. The result is completed
-        /// in place (experienceInfo, receivedExp, receivedRating, chest, haveNoEmptySlots) and sent to the player's lobby client.
+        /// in place (experienceInfo, receivedExp, receivedRating, chest, haveNoEmptySlots) and sent to the player's lobby client
+        /// after the updated profile, which the menu's result view reads.
         /// </summary>
         public void ReportResult(string matchId, string profileId, MatchResultInfo result)
         {
@@ -726,8 +737,8 @@ namespace GameServer
 
                 if (connections.Any(c => c.Profile == profile))
                 {
-                    Push(profile, "MatchResult", result);
                     PushProfile(profile);
+                    Push(profile, "MatchResult", result);
                 }
                 else
                 {
