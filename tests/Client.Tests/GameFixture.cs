@@ -24,6 +24,7 @@ namespace Client.Tests
     public sealed class GameFixture : IDisposable
     {
         public readonly LobbyServer LobbyServer;
+        public readonly LobbyServer.Options LobbyOptions = new LobbyServer.Options { MatchSize = 1, Newsfeed = new[] { "WeeklyEvent" } };
         private readonly StateServer stateServer;
         private readonly RealtimeServer realtimeServer;
         public readonly List<string> Exceptions = new List<string>();
@@ -34,7 +35,7 @@ namespace Client.Tests
             EngineLoop.Reset();
             Application.printLog = false;
             Application.persistentDataPath = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
-            LobbyServer = new LobbyServer(new IPEndPoint(IPAddress.Loopback, 0), new IPEndPoint(IPAddress.Loopback, 20000), new LobbyServer.Options { MatchSize = 1 });
+            LobbyServer = new LobbyServer(new IPEndPoint(IPAddress.Loopback, 0), new IPEndPoint(IPAddress.Loopback, 20000), LobbyOptions);
             LobbyServer.Start();
             stateServer = new StateServer(new IPEndPoint(IPAddress.Loopback, FreePort()), Application.version, LobbyServer);
             stateServer.Start();
@@ -64,20 +65,21 @@ namespace Client.Tests
             RunFramesUntil(() => Main.CurrentState == Main.State.MainMenu && Lobby.IsAuthorized && Lobby.ProfileReceived);
         }
 
-        public void RunFramesUntil(Func<bool> done)
+        public void RunFramesUntil(Func<bool> done, float frame = 1f / 30f)
         {
             var clock = Stopwatch.StartNew();
             while (!done())
             {
                 Assert.True(Exceptions.Count == 0, string.Join("\n", Exceptions));
                 Assert.True(clock.Elapsed < TimeSpan.FromSeconds(20), "the game did not get there in time: " + Main.CurrentState);
-                EngineLoop.Step(1f / 30f);
+                EngineLoop.Step(frame);
                 Thread.Sleep(2);
             }
             Assert.True(Exceptions.Count == 0, string.Join("\n", Exceptions));
         }
 
-        // Scene data, which the blank scenes lack: the main menu background's image for each background type; the match's camera rig and spawn points.
+        // Scene data, which the blank scenes lack: the main menu background's image for each background type, the places the menu
+        // camera looks at, the reward view's hidden start and the news item's action; the match's camera rig and spawn points.
         private static void LayOutScene(Scene scene, LoadSceneMode mode)
         {
             if (scene.name == "Game")
@@ -99,6 +101,13 @@ namespace Client.Tests
             var settings = (MainMenu.UI.BackSetting[])typeof(MainMenu.UI.Background).GetField("settings", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(background);
             for (var i = 0; i < settings.Length; i++)
                 settings[i].type = (MainMenu.UI.BackType)i;
+            var menuCamera = UnityEngine.Object.FindObjectOfType<MainMenu.MenuCamera>().transform;
+            menuCamera.Find("characterTransform").position = new Vector3(0f, 1f, 5f);
+            menuCamera.Find("chestTransform").position = new Vector3(3f, 0.5f, 5f);
+            Resources.Load<CanvasGroup>("Prefabs/UI/MainMenu/RewardView").blocksRaycasts = false;
+            var news = Resources.Load<MonoBehaviours.NewsItem>("Prefabs/UI/MainMenu/News/WeeklyEvent");
+            news.clickAction = MonoBehaviours.NewsItem.ClickAction.OpenNewsScreen;
+            news.associationTheme = MainMenu.UI.NewsWindow.NewsScreenTheme.WeeklyEvent;
         }
 
         private void OnLog(string condition, string stackTrace, LogType type)

@@ -6,6 +6,7 @@ using Client.MainMenu;
 using Client.MainMenu.UI;
 using Client.Network;
 using Client.Network.Lobby;
+using Client.Network.Profile;
 using Client.UI;
 using GameServer;
 using UnityEngine;
@@ -48,12 +49,36 @@ namespace Client.Tests
             return game.Lobby.MatchInfo;
         }
 
-        // The match loads, and the game goes back to the menu (leaving the match ends it for the guest).
-        private void BackFromTheMatch()
+        // The match loads (the menu's made-up search time passes in long frames), and the game goes back to the menu (leaving the
+        // match ends it for the guest, unless the test has reported the guest's result already, as the realtime server would).
+        private void BackFromTheMatch(MatchInfo match = null, MatchResultInfo result = null)
         {
-            game.RunFramesUntil(() => Main.CurrentState == Main.State.Game);
+            game.RunFramesUntil(() => Main.CurrentState == Main.State.Game, 0.25f);
+            if (result != null)
+                game.LobbyServer.ReportResult(match.matchId, match.playerId, result);
             Main.LoadMainMenu();
             game.RunUntilMainMenu();
+        }
+
+        // The settings' logout key: the menu signs in a new guest, whose profile is the server's start profile.
+        private PlayerProfile NewGuest()
+        {
+            Input.SetKey(KeyCode.L, true);
+            game.RunFramesUntil(() => !game.Lobby.IsAuthorized);
+            Input.SetKey(KeyCode.L, false);
+            game.RunUntilMainMenu();
+            return game.LobbyServer.FindProfile(game.Lobby.LocalProfile.id);
+        }
+
+        private static string Text(Transform view, string path)
+        {
+            return view.Find<ITextMeshProUGUIAdapter>(path).Text;
+        }
+
+        private void Wait(float seconds)
+        {
+            var end = Time.time + seconds;
+            game.RunFramesUntil(() => Time.time >= end);
         }
 
         [Fact]
@@ -125,6 +150,111 @@ namespace Client.Tests
             {
                 Application.logMessageReceived -= record;
             }
+        }
+
+        [Fact]
+        public void LinkingVkInTheSettingsGivesTheProfileTheVkIdAndNameAndLoggingOutSignsInANewGuest()
+        {
+            var profile = NewGuest();
+            var settings = View("Settings(Clone)/Window");
+            Press(View("Head"), "Content/IconSettings");
+            Assert.True(View("Settings(Clone)").gameObject.activeSelf);
+
+            var guestName = profile.DisplayName;
+            Press(settings, "VkLinkButton");
+            game.RunFramesUntil(() => game.Lobby.LocalProfile.linkedAccounts.Contains(LinkedAccount.Vk));
+            Wait(0.1f);
+            Assert.Equal(VkApi.AccessToken.Substring(VkApi.TokenPrefix.Length), profile.VkId);
+            Assert.NotEqual(guestName, profile.DisplayName);
+            Assert.Equal(profile.DisplayName, Text(View("Head"), "Content/PlayerName"));
+            Assert.True(settings.Find<Image>("VkLinkedImage").enabled);
+
+            Press(settings, "VkLinkButton");
+            game.RunUntilMainMenu();
+            Assert.Null(VkApi.AccessToken);
+            Assert.NotEqual(profile.Id, game.Lobby.LocalProfile.id);
+            Assert.StartsWith("Guest", game.Lobby.LocalProfile.displayName);
+            Assert.Empty(game.Lobby.LocalProfile.linkedAccounts);
+        }
+
+        [Fact]
+        public void AChestBoughtInTheShopWithSilverIsOpenedAndShowsItsReward()
+        {
+            var profile = NewGuest();
+            var silver = profile.Silver;
+            Press(View("Head"), "Content/IconGold");
+            var shop = View("Shop");
+            Press(shop, "FrameHead/BoosterPacksButton");
+            game.RunFramesUntil(() => shop.Find("FrameHead/BoosterPacksButton/SelectFrame").gameObject.activeSelf);
+            Press(shop, "FrameBody/Scroll View/Viewport/Content/Common");
+            Assert.Equal("200 " + LocalizationManager.GetLocalizedValue("currencyNameSilver"), Text(shop, "ProductPrice"));
+            Press(shop, "BuyButton");
+            var chestView = View("ChestView");
+            game.RunFramesUntil(() => Text(chestView, "ChestNameLabel") == LocalizationManager.GetLocalizedValue("chest_Common"));
+            Assert.Equal(silver - 200 + 60, profile.Silver);
+
+            Press(chestView, "Group/ButtonOpenFree");
+            game.RunFramesUntil(() => View("RewardView").GetComponent<CanvasGroup>().alpha == 1f);
+            var content = View("RewardView").Find("ContentBg/ViewPort/Content");
+            var reward = content.GetChild(content.childCount - 1);
+            Assert.Equal(LocalizationManager.GetLocalizedValue("vGoodNameSilver"), Text(reward, "Mask/HeadText"));
+            Assert.Equal("x60", Text(reward, "CountText"));
+            Assert.Equal(silver - 140, (int)game.Lobby.LocalProfile.silver);
+        }
+
+        [Fact]
+        public void OnceTheRatingIsOpenItsWindowShowsTheScoreAndLeagueAndALeaguesTooltipItsPoints()
+        {
+            // A match brings a new guest to level 2, where the menu opens the rating.
+            var profile = NewGuest();
+            var match = Search();
+            BackFromTheMatch(match, new MatchResultInfo { place = 1, killsCount = 2 });
+            game.RunFramesUntil(() => !View("Head").Find("Content/RatingBlock/Lock").gameObject.activeSelf);
+            Assert.Equal(1, profile.Possession(RatingSystemInfo.accessItemName));
+
+            Press(View("Head"), "Content/RatingBlock");
+            var map = View("RatingWindow/Map");
+            Assert.True(map.gameObject.activeSelf);
+            Assert.Equal(((int)profile.Rating.score).ToString(), Text(map, "ScoreText"));
+            Assert.True(map.Find("Leagues/Rank0/League0/CurrentMarker").gameObject.activeSelf);
+            Assert.False(map.Find("Leagues/Rank0/League1/CurrentMarker").gameObject.activeSelf);
+            Assert.Equal("99", Text(map, "LeaguesBar/Texts/PointsMax"));
+
+            Press(map, "Leagues/Rank1/League2");
+            Assert.Equal("600 - 749", Text(map, "Tooltip/Text"));
+            Assert.Equal(1f, map.Find("Tooltip").GetComponent<CanvasGroup>().alpha);
+            Wait(3.5f);
+            Assert.Equal(0f, map.Find("Tooltip").GetComponent<CanvasGroup>().alpha);
+        }
+
+        [Fact]
+        public void ALevelsRewardIsTakenFromTheLevelsMap()
+        {
+            // A match brings a new guest to level 2.
+            var profile = NewGuest();
+            var match = Search();
+            BackFromTheMatch(match, new MatchResultInfo { place = 1, killsCount = 2 });
+            Assert.Equal(new[] { 2 }, profile.LevelInfo.availableLevelRewards);
+            var silver = profile.Silver;
+            var gold = profile.Gold;
+
+            game.RunFramesUntil(() => Text(View("Head"), "Content/LevelBlock/LevelText") == "2");
+            Press(View("Head"), "Content/LevelBlock");
+            var levels = View("LevelsMapWindow/ScrollView/Viewport/Content");
+            Assert.False(levels.Find("Level2/Locked").gameObject.activeSelf);
+            Assert.True(levels.Find("Level3/Locked").gameObject.activeSelf);
+            Assert.True(levels.Find("Level2/GetRewardButton").gameObject.activeSelf);
+            Press(levels, "Level2/GetRewardButton");
+            game.RunFramesUntil(() => !levels.Find("Level2/GetRewardButton").gameObject.activeSelf);
+            Assert.Empty(profile.LevelInfo.availableLevelRewards);
+            Assert.Equal(silver + 200, profile.Silver);
+            Assert.Equal(gold + 10, profile.Gold);
+
+            var reward = View("RewardView");
+            game.RunFramesUntil(() => reward.GetComponent<CanvasGroup>().alpha == 1f);
+            Assert.Equal(LocalizationManager.GetLocalizedValue("rewardWindowToRating"), Text(reward, "ContinueButton/Text"));
+            Press(reward, "ContinueButton");
+            Assert.True(View("RatingWindow/Map").gameObject.activeSelf);
         }
     }
 }

@@ -74,7 +74,7 @@ namespace UnityEngine
             if (type == typeof(Object) || type == typeof(GameObject))
                 return GameObject.CreateBlankAsset(Path.GetFileName(path));
             if (typeof(Component).IsAssignableFrom(type) || type.IsInterface)
-                return GameObject.CreateBlankAsset(Path.GetFileName(path)).GetComponent(type);
+                return ((GameObject)Load(path, typeof(GameObject))).GetComponent(type);
             return Placeholder(type, Path.GetFileName(path));
         }
 
