@@ -100,7 +100,11 @@ namespace Client.Tests
             var background = GameObject.Find("BackCanvas").GetComponent<MainMenu.UI.Background>();
             var settings = (MainMenu.UI.BackSetting[])typeof(MainMenu.UI.Background).GetField("settings", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(background);
             for (var i = 0; i < settings.Length; i++)
+            {
                 settings[i].type = (MainMenu.UI.BackType)i;
+                settings[i].image = new GameObject(settings[i].type.ToString()).AddComponent<UnityEngine.UI.Image>();
+                settings[i].image.transform.SetParent(background.transform);
+            }
             var menuCamera = UnityEngine.Object.FindObjectOfType<MainMenu.MenuCamera>().transform;
             menuCamera.Find("characterTransform").position = new Vector3(0f, 1f, 5f);
             menuCamera.Find("chestTransform").position = new Vector3(3f, 0.5f, 5f);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using Client.Lobby;
 using Client.MainMenu;
@@ -9,7 +10,9 @@ using Client.Network.Lobby;
 using Client.Network.Profile;
 using Client.UI;
 using GameServer;
+using Client.MonoBehaviours;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 
@@ -255,6 +258,89 @@ namespace Client.Tests
             Assert.Equal(LocalizationManager.GetLocalizedValue("rewardWindowToRating"), Text(reward, "ContinueButton/Text"));
             Press(reward, "ContinueButton");
             Assert.True(View("RatingWindow/Map").gameObject.activeSelf);
+        }
+
+        [Fact]
+        public void ANewsItemOpensItsNewsScreenAndLeavesTheFeedOnceSeen()
+        {
+            // The server's newsfeed (the fixture's options) holds the item that opens the weekly event's news screen.
+            var feed = View("Newsfeed");
+            game.RunFramesUntil(() => feed.Find("Root/RectMask/Items").childCount > 0);
+            Assert.True(feed.Find("Root").gameObject.activeSelf);
+            Assert.True(View("ButtonsGroup/Messages/Marker").gameObject.activeSelf);
+
+            ((IPointerClickHandler)feed.GetComponent<Newsfeed>()).OnPointerClick(new PointerEventData(null));
+            var news = View("NewsWindow");
+            Assert.True(news.Find("Screens/WeeklyEvent").gameObject.activeSelf);
+            Assert.False(news.Find("Screens/RatingSystem").gameObject.activeSelf);
+            Assert.False(news.Find("Tabs/WeeklyEvent/Marker").gameObject.activeSelf);
+            Assert.False(feed.Find("Root").gameObject.activeSelf);
+        }
+
+        [Fact]
+        public void TheMenuCameraAndBackgroundFollowTheScreenShown()
+        {
+            var menuCamera = UnityEngine.Object.FindObjectOfType<MenuCamera>().transform;
+            var worldCamera = menuCamera.Find("worldCam").GetComponent<Camera>();
+            var background = GameObject.Find("BackCanvas").GetComponent<Background>();
+            var images = ((BackSetting[])typeof(Background).GetField("settings", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(background))
+                .ToDictionary(s => s.type, s => s.image);
+            var blackRect = background.transform.Find("blackRect").GetComponent<Image>();
+
+            // The characters' screen: the camera zooms in on the character, the background darkens.
+            Press(View("ButtonsGroup"), "Characters");
+            Wait(3f);
+            Assert.Equal(30f, worldCamera.fieldOfView, 0);
+            Assert.InRange(blackRect.color.a, 0.3f, 0.5f);
+            Assert.Equal(1f, images[BackType.Character].color.a);
+
+            // Back on the main screen: the camera looks at the character again, as it was.
+            Press(View("Head"), "Content/IconReturn");
+            Wait(3f);
+            Assert.Equal(60f, worldCamera.fieldOfView, 0);
+            var toCharacter = (menuCamera.Find("characterTransform").position - worldCamera.transform.position).normalized;
+            Assert.True(Vector3.Angle(toCharacter, worldCamera.transform.forward) < 1f);
+            Assert.False(blackRect.gameObject.activeSelf);
+
+            // The shop hides the character: the background without him fades in, and back on the main screen out.
+            Press(View("Head"), "Content/IconGold");
+            Wait(3f);
+            Assert.True(images[BackType.NoCharacter].color.a > 0.8f);
+            Assert.False(images[BackType.Character].gameObject.activeSelf);
+            Press(View("Head"), "Content/IconReturn");
+            Wait(3f);
+            Assert.True(images[BackType.Character].color.a > 0.8f);
+        }
+
+        [Fact]
+        public void AfterAMatchTheResultViewShowsThePlaceKillsExperienceFromTheOldValueTheLevelUpAndTheChestWon()
+        {
+            // A first match, its result reported in it: 80 experience (3rd place, 2 kills) and a common chest.
+            NewGuest();
+            var match = Search();
+            BackFromTheMatch(match, new MatchResultInfo { place = 3, killsCount = 2 });
+            // A second match, left alone: the realtime server gives the guest the first place, 80 experience more and a rare chest.
+            Search();
+            BackFromTheMatch();
+            var view = View("MatchRewardView/WindowBg");
+            game.RunFramesUntil(() => Text(view, "PlaceCard/Mask/ValueLabel") == "1");
+            Assert.Equal("0", Text(view, "KillsCard/Mask/ValueLabel"));
+            Assert.Equal("80", Text(view, "LevelObjects/expLabelObj"));
+            Assert.Equal("1", Text(view, "LevelObjects/levelObjLeft/LevelText"));
+            Assert.Equal("2", Text(view, "LevelObjects/levelObjRight/LevelText"));
+
+            // Skipped, the bar fills to 100, and the level-up follows; once approved, the bar goes on from level 2 to 160.
+            Press(view.parent, "Back");
+            game.RunFramesUntil(() => Text(View("LevelUpWindow"), "LevelObject/LevelText") == "2");
+            Press(View("LevelUpWindow"), "ContinueButton");
+            game.RunFramesUntil(() => view.Find("Button").gameObject.activeSelf);
+            Assert.Equal("160", Text(view, "LevelObjects/expLabelObj"));
+            Assert.Equal("2", Text(view, "LevelObjects/levelObjLeft/LevelText"));
+            Assert.True(view.Find("Chest").gameObject.activeSelf);
+
+            // Continue: the chest won, in its slot.
+            Press(view, "Button");
+            Assert.Equal(LocalizationManager.GetLocalizedValue("chest_Rare"), Text(View("ChestView"), "ChestNameLabel"));
         }
     }
 }
