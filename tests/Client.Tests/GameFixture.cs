@@ -78,8 +78,8 @@ namespace Client.Tests
             Assert.True(Exceptions.Count == 0, string.Join("\n", Exceptions));
         }
 
-        // Scene data, which the blank scenes lack: the main menu background's image for each background type, the places the menu
-        // camera looks at, the reward view's hidden start and the news item's action; the match's camera rig and spawn points.
+        // Scene data, which the blank scenes lack: the main menu background's image for each background type, the character's place
+        // that the menu camera looks at, the reward view's hidden start and the news item's action; the match's camera rig and spawn points.
         private static void LayOutScene(Scene scene, LoadSceneMode mode)
         {
             if (scene.name == "Game")
@@ -105,9 +105,7 @@ namespace Client.Tests
                 settings[i].image = new GameObject(settings[i].type.ToString()).AddComponent<UnityEngine.UI.Image>();
                 settings[i].image.transform.SetParent(background.transform);
             }
-            var menuCamera = UnityEngine.Object.FindObjectOfType<MainMenu.MenuCamera>().transform;
-            menuCamera.Find("characterTransform").position = new Vector3(0f, 1f, 5f);
-            menuCamera.Find("chestTransform").position = new Vector3(3f, 0.5f, 5f);
+            UnityEngine.Object.FindObjectOfType<MainMenu.MenuCamera>().transform.Find("characterTransform").position = new Vector3(0f, 1f, 5f);
             Resources.Load<CanvasGroup>("Prefabs/UI/MainMenu/RewardView").blocksRaycasts = false;
             var news = Resources.Load<MonoBehaviours.NewsItem>("Prefabs/UI/MainMenu/News/WeeklyEvent");
             news.clickAction = MonoBehaviours.NewsItem.ClickAction.OpenNewsScreen;

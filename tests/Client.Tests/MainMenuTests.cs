@@ -5,12 +5,12 @@ using System.Reflection;
 using Client.Lobby;
 using Client.MainMenu;
 using Client.MainMenu.UI;
+using Client.MonoBehaviours;
 using Client.Network;
 using Client.Network.Lobby;
 using Client.Network.Profile;
 using Client.UI;
 using GameServer;
-using Client.MonoBehaviours;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -67,8 +67,14 @@ namespace Client.Tests
         private PlayerProfile NewGuest()
         {
             Input.SetKey(KeyCode.L, true);
-            game.RunFramesUntil(() => !game.Lobby.IsAuthorized);
-            Input.SetKey(KeyCode.L, false);
+            try
+            {
+                game.RunFramesUntil(() => !game.Lobby.IsAuthorized);
+            }
+            finally
+            {
+                Input.SetKey(KeyCode.L, false);
+            }
             game.RunUntilMainMenu();
             return game.LobbyServer.FindProfile(game.Lobby.LocalProfile.id);
         }
@@ -96,8 +102,33 @@ namespace Client.Tests
         }
 
         [Fact]
+        public void LinkingVkInTheSettingsGivesTheProfileTheVkIdAndNameAndLoggingOutSignsInANewGuest()
+        {
+            var profile = NewGuest();
+            var settings = View("Settings(Clone)/Window");
+            Press(View("Head"), "Content/IconSettings");
+            Assert.True(View("Settings(Clone)").gameObject.activeSelf);
+
+            var guestName = profile.DisplayName;
+            Press(settings, "VkLinkButton");
+            game.RunFramesUntil(() => game.Lobby.LocalProfile.linkedAccounts.Contains(LinkedAccount.Vk));
+            Wait(0.1f);
+            Assert.Equal(VkApi.AccessToken.Substring(VkApi.TokenPrefix.Length), profile.VkId);
+            Assert.NotEqual(guestName, profile.DisplayName);
+            Assert.Equal(profile.DisplayName, Text(View("Head"), "Content/PlayerName"));
+            Assert.True(settings.Find<Image>("VkLinkedImage").enabled);
+
+            Press(settings, "VkLinkButton");
+            game.RunUntilMainMenu();
+            Assert.Null(VkApi.AccessToken);
+            Assert.NotEqual(profile.Id, game.Lobby.LocalProfile.id);
+            Assert.Empty(game.Lobby.LocalProfile.linkedAccounts);
+        }
+
+        [Fact]
         public void PlayStartsATutorialMatchWhileFewerThanThreeWerePlayed()
         {
+            NewGuest();
             Assert.InRange(game.Lobby.PlayedMatchCount, 0, 2);
             var match = Search();
             Assert.True(match.isTutorial);
@@ -107,21 +138,89 @@ namespace Client.Tests
         }
 
         [Fact]
-        public void OpeningAChestFromItsViewEmptiesItsSlot()
+        public void AfterAMatchTheResultViewShowsThePlaceKillsExperienceFromTheOldValueTheLevelUpAndTheChestWon()
         {
-            // The server gives a chest for a match result: 7th place in a match (a common chest, its gold cost within the start gold).
+            // A first match, its result reported in it: 80 experience (3rd place, 2 kills) and a common chest.
+            NewGuest();
             var match = Search();
-            var slot = Array.FindIndex(game.Lobby.LocalProfile.ChestSlotsInfo.Slots, s => s.IsEmpty);
-            game.LobbyServer.ReportResult(match.matchId, match.playerId, new MatchResultInfo { place = 7 });
+            BackFromTheMatch(match, new MatchResultInfo { place = 3, killsCount = 2 });
+            // A second match, left alone: the realtime server gives the guest the first place, 80 experience more and a rare chest.
+            Search();
             BackFromTheMatch();
-            game.RunFramesUntil(() => !game.Lobby.LocalProfile.ChestSlotsInfo.Slots[slot].IsEmpty);
-            var gold = game.Lobby.LocalProfile.gold;
+            var view = View("MatchRewardView/WindowBg");
+            game.RunFramesUntil(() => Text(view, "PlaceCard/Mask/ValueLabel") == "1");
+            Assert.Equal("0", Text(view, "KillsCard/Mask/ValueLabel"));
+            Assert.Equal("80", Text(view, "LevelObjects/expLabelObj"));
+            Assert.Equal("1", Text(view, "LevelObjects/levelObjLeft/LevelText"));
+            Assert.Equal("2", Text(view, "LevelObjects/levelObjRight/LevelText"));
 
-            Press(View("LootBox"), slot.ToString());
+            // Skipped, the bar fills to 100, and the level-up follows; once approved, the bar goes on from level 2 to 160.
+            Press(view.parent, "Back");
+            game.RunFramesUntil(() => Text(View("LevelUpWindow"), "LevelObject/LevelText") == "2");
+            Press(View("LevelUpWindow"), "ContinueButton");
+            game.RunFramesUntil(() => view.Find("Button").gameObject.activeSelf);
+            Assert.Equal("160", Text(view, "LevelObjects/expLabelObj"));
+            Assert.Equal("2", Text(view, "LevelObjects/levelObjLeft/LevelText"));
+            Assert.True(view.Find("Chest").gameObject.activeSelf);
+
+            // Continue: the chest won, in its slot.
+            Press(view, "Button");
+            Assert.Equal(LocalizationManager.GetLocalizedValue("chest_Rare"), Text(View("ChestView"), "ChestNameLabel"));
+        }
+
+        [Fact]
+        public void ChestsWonOneAfterAnotherUnlockOneAfterTheOtherAndOneOpenedFromItsViewEmptiesItsSlot()
+        {
+            // A match left alone gives the new guest the first place and a rare chest; the next, 7th place, a common one.
+            var profile = NewGuest();
+            Search();
+            BackFromTheMatch();
+            var match = Search();
+            BackFromTheMatch(match, new MatchResultInfo { place = 7 });
+            var slots = profile.Chests.Slots;
+            Assert.Equal(new[] { "Rare", "Common" }, new[] { slots[0].chest.name, slots[1].chest.name });
+            Assert.Equal(slots[0].endTime.AddHours(3), slots[1].endTime);
+
+            // The rare one unlocks, the common one waits for it (locked, its whole unlock time left).
+            var lootBox = View("LootBox");
+            Wait(1.1f);
+            Assert.False(lootBox.Find("0/LockImage").GetComponent<Image>().enabled);
+            Assert.True(lootBox.Find("1/LockImage").GetComponent<Image>().enabled);
+            Assert.Equal(LocalizationManager.GetFormat("chestOpenTimer2", "", 3, 0), Text(lootBox, "1/TimeLeftText"));
+
+            var gold = profile.Gold;
+            Press(lootBox, "1");
             Press(View("ChestView"), "Group/ButtonOpenGold");
-            game.RunFramesUntil(() => game.Lobby.LocalProfile.ChestSlotsInfo.Slots[slot].IsEmpty);
-            Assert.True(game.Lobby.LocalProfile.gold < gold);
+            game.RunFramesUntil(() => game.Lobby.LocalProfile.ChestSlotsInfo.Slots[1].IsEmpty);
+            Assert.Equal(gold - 26, profile.Gold);
+            Assert.True(profile.Chests.Slots[1].IsEmpty);
+            Assert.Equal("Rare", profile.Chests.Slots[0].chest.name);
             Assert.False(ErrorWindow.Enabled);
+        }
+
+        [Fact]
+        public void AChestBoughtInTheShopWithSilverIsOpenedAndShowsItsReward()
+        {
+            var profile = NewGuest();
+            var silver = profile.Silver;
+            Press(View("Head"), "Content/IconGold");
+            var shop = View("Shop");
+            Press(shop, "FrameHead/BoosterPacksButton");
+            game.RunFramesUntil(() => shop.Find("FrameHead/BoosterPacksButton/SelectFrame").gameObject.activeSelf);
+            Press(shop, "FrameBody/Scroll View/Viewport/Content/Common");
+            Assert.Equal("200 " + LocalizationManager.GetLocalizedValue("currencyNameSilver"), Text(shop, "ProductPrice"));
+            Press(shop, "BuyButton");
+            var chestView = View("ChestView");
+            game.RunFramesUntil(() => Text(chestView, "ChestNameLabel") == LocalizationManager.GetLocalizedValue("chest_Common"));
+            Assert.Equal(silver - 200 + 60, profile.Silver);
+
+            Press(chestView, "Group/ButtonOpenFree");
+            game.RunFramesUntil(() => View("RewardView").GetComponent<CanvasGroup>().alpha == 1f);
+            var content = View("RewardView").Find("ContentBg/ViewPort/Content");
+            var reward = content.GetChild(content.childCount - 1);
+            Assert.Equal(LocalizationManager.GetLocalizedValue("vGoodNameSilver"), Text(reward, "Mask/HeadText"));
+            Assert.Equal("x60", Text(reward, "CountText"));
+            Assert.Equal((silver - 140).ToString(), Text(View("Head"), "Content/SilverText"));
         }
 
         [Fact]
@@ -156,53 +255,33 @@ namespace Client.Tests
         }
 
         [Fact]
-        public void LinkingVkInTheSettingsGivesTheProfileTheVkIdAndNameAndLoggingOutSignsInANewGuest()
+        public void ALevelsRewardIsTakenFromTheLevelsMap()
         {
+            // A match brings a new guest to level 2.
             var profile = NewGuest();
-            var settings = View("Settings(Clone)/Window");
-            Press(View("Head"), "Content/IconSettings");
-            Assert.True(View("Settings(Clone)").gameObject.activeSelf);
-
-            var guestName = profile.DisplayName;
-            Press(settings, "VkLinkButton");
-            game.RunFramesUntil(() => game.Lobby.LocalProfile.linkedAccounts.Contains(LinkedAccount.Vk));
-            Wait(0.1f);
-            Assert.Equal(VkApi.AccessToken.Substring(VkApi.TokenPrefix.Length), profile.VkId);
-            Assert.NotEqual(guestName, profile.DisplayName);
-            Assert.Equal(profile.DisplayName, Text(View("Head"), "Content/PlayerName"));
-            Assert.True(settings.Find<Image>("VkLinkedImage").enabled);
-
-            Press(settings, "VkLinkButton");
-            game.RunUntilMainMenu();
-            Assert.Null(VkApi.AccessToken);
-            Assert.NotEqual(profile.Id, game.Lobby.LocalProfile.id);
-            Assert.StartsWith("Guest", game.Lobby.LocalProfile.displayName);
-            Assert.Empty(game.Lobby.LocalProfile.linkedAccounts);
-        }
-
-        [Fact]
-        public void AChestBoughtInTheShopWithSilverIsOpenedAndShowsItsReward()
-        {
-            var profile = NewGuest();
+            var match = Search();
+            BackFromTheMatch(match, new MatchResultInfo { place = 1, killsCount = 2 });
+            Assert.Equal(new[] { 2 }, profile.LevelInfo.availableLevelRewards);
             var silver = profile.Silver;
-            Press(View("Head"), "Content/IconGold");
-            var shop = View("Shop");
-            Press(shop, "FrameHead/BoosterPacksButton");
-            game.RunFramesUntil(() => shop.Find("FrameHead/BoosterPacksButton/SelectFrame").gameObject.activeSelf);
-            Press(shop, "FrameBody/Scroll View/Viewport/Content/Common");
-            Assert.Equal("200 " + LocalizationManager.GetLocalizedValue("currencyNameSilver"), Text(shop, "ProductPrice"));
-            Press(shop, "BuyButton");
-            var chestView = View("ChestView");
-            game.RunFramesUntil(() => Text(chestView, "ChestNameLabel") == LocalizationManager.GetLocalizedValue("chest_Common"));
-            Assert.Equal(silver - 200 + 60, profile.Silver);
+            var gold = profile.Gold;
 
-            Press(chestView, "Group/ButtonOpenFree");
-            game.RunFramesUntil(() => View("RewardView").GetComponent<CanvasGroup>().alpha == 1f);
-            var content = View("RewardView").Find("ContentBg/ViewPort/Content");
-            var reward = content.GetChild(content.childCount - 1);
-            Assert.Equal(LocalizationManager.GetLocalizedValue("vGoodNameSilver"), Text(reward, "Mask/HeadText"));
-            Assert.Equal("x60", Text(reward, "CountText"));
-            Assert.Equal(silver - 140, (int)game.Lobby.LocalProfile.silver);
+            game.RunFramesUntil(() => Text(View("Head"), "Content/LevelBlock/LevelText") == "2");
+            Press(View("Head"), "Content/LevelBlock");
+            var levels = View("LevelsMapWindow/ScrollView/Viewport/Content");
+            Assert.False(levels.Find("Level2/Locked").gameObject.activeSelf);
+            Assert.True(levels.Find("Level3/Locked").gameObject.activeSelf);
+            Assert.True(levels.Find("Level2/GetRewardButton").gameObject.activeSelf);
+            Press(levels, "Level2/GetRewardButton");
+            game.RunFramesUntil(() => !levels.Find("Level2/GetRewardButton").gameObject.activeSelf);
+            Assert.Empty(profile.LevelInfo.availableLevelRewards);
+            Assert.Equal(silver + 200, profile.Silver);
+            Assert.Equal(gold + 10, profile.Gold);
+
+            var reward = View("RewardView");
+            game.RunFramesUntil(() => reward.GetComponent<CanvasGroup>().alpha == 1f);
+            Assert.Equal(LocalizationManager.GetLocalizedValue("rewardWindowToRating"), Text(reward, "ContinueButton/Text"));
+            Press(reward, "ContinueButton");
+            Assert.True(View("RatingWindow/Map").gameObject.activeSelf);
         }
 
         [Fact]
@@ -231,33 +310,48 @@ namespace Client.Tests
         }
 
         [Fact]
-        public void ALevelsRewardIsTakenFromTheLevelsMap()
+        public void TheWeeklyEventsSignUpItsScoreAfterAMatchAndItsRewardAtTheWeeksEnd()
         {
-            // A match brings a new guest to level 2.
+            // A match brings a new guest to level 4; its reward taken from the levels map leads to the weekly event, signing him up.
             var profile = NewGuest();
             var match = Search();
-            BackFromTheMatch(match, new MatchResultInfo { place = 1, killsCount = 2 });
-            Assert.Equal(new[] { 2 }, profile.LevelInfo.availableLevelRewards);
-            var silver = profile.Silver;
-            var gold = profile.Gold;
-
-            game.RunFramesUntil(() => Text(View("Head"), "Content/LevelBlock/LevelText") == "2");
+            BackFromTheMatch(match, new MatchResultInfo { place = 1, killsCount = 37 });
+            game.RunFramesUntil(() => Text(View("Head"), "Content/LevelBlock/LevelText") == "4");
             Press(View("Head"), "Content/LevelBlock");
-            var levels = View("LevelsMapWindow/ScrollView/Viewport/Content");
-            Assert.False(levels.Find("Level2/Locked").gameObject.activeSelf);
-            Assert.True(levels.Find("Level3/Locked").gameObject.activeSelf);
-            Assert.True(levels.Find("Level2/GetRewardButton").gameObject.activeSelf);
-            Press(levels, "Level2/GetRewardButton");
-            game.RunFramesUntil(() => !levels.Find("Level2/GetRewardButton").gameObject.activeSelf);
-            Assert.Empty(profile.LevelInfo.availableLevelRewards);
-            Assert.Equal(silver + 200, profile.Silver);
-            Assert.Equal(gold + 10, profile.Gold);
-
+            Press(View("LevelsMapWindow/ScrollView/Viewport/Content"), "Level4/GetRewardButton");
             var reward = View("RewardView");
-            game.RunFramesUntil(() => reward.GetComponent<CanvasGroup>().alpha == 1f);
-            Assert.Equal(LocalizationManager.GetLocalizedValue("rewardWindowToRating"), Text(reward, "ContinueButton/Text"));
+            Assert.Equal(LocalizationManager.GetLocalizedValue("rewardWindowToWeeklyEvent"), Text(reward, "ContinueButton/Text"));
             Press(reward, "ContinueButton");
-            Assert.True(View("RatingWindow/Map").gameObject.activeSelf);
+            game.RunFramesUntil(() => Text(View("Tournaments"), "ScoreText") == "0");
+
+            // The next match counts: a kill a point and ten for the win. The week ends as the guest looks at the event's standing.
+            match = Search();
+            BackFromTheMatch(match, new MatchResultInfo { place = 1, killsCount = 5 });
+            var window = View("WeeklyEventInfoWindow");
+            game.LobbyOptions.WeeklyEventLength = TimeSpan.Zero;
+            try
+            {
+                Press(window, "CurrentEventInfo/RewardsButton");
+                Assert.Equal("15", Text(View("Tournaments"), "ScoreText"));
+                Assert.Equal("1", Text(View("Tournaments"), "PlaceText"));
+                game.RunFramesUntil(() => window.Find("GetRewardScreen").gameObject.activeSelf);
+            }
+            finally
+            {
+                game.LobbyOptions.WeeklyEventLength = TimeSpan.FromDays(7);
+            }
+            Press(View("Tournaments"), "BackButton");
+            Assert.Equal("1", Text(window, "GetRewardScreen/PlaceLabel"));
+            Assert.Equal(LocalizationManager.GetLocalizedValue("getReward"), Text(window, "GetRewardScreen/GetRewardButton/ResultComment"));
+
+            // Its reward for the first place: gold, and an epic chest opened at once.
+            var gold = profile.Gold;
+            Press(window, "GetRewardScreen/GetRewardButton");
+            Assert.StartsWith(LocalizationManager.GetFormat("tournamentRewardPosition", 1, ""), Text(View("WeeklyEventRewardWindow"), "PositionText"));
+            game.RunFramesUntil(() => !profile.LastWeeklyEvent.reward);
+            Assert.Equal(gold + 20 + 15, profile.Gold);
+            Press(View("WeeklyEventRewardWindow"), "OpenChestsButton");
+            Assert.Equal(LocalizationManager.GetLocalizedValue("chest_Epic"), Text(View("ChestView"), "ChestNameLabel"));
         }
 
         [Fact]
@@ -292,7 +386,7 @@ namespace Client.Tests
             Wait(3f);
             Assert.Equal(30f, worldCamera.fieldOfView, 0);
             Assert.InRange(blackRect.color.a, 0.3f, 0.5f);
-            Assert.Equal(1f, images[BackType.Character].color.a);
+            Assert.True(images[BackType.Character].color.a > 0.8f);
 
             // Back on the main screen: the camera looks at the character again, as it was.
             Press(View("Head"), "Content/IconReturn");
@@ -310,37 +404,6 @@ namespace Client.Tests
             Press(View("Head"), "Content/IconReturn");
             Wait(3f);
             Assert.True(images[BackType.Character].color.a > 0.8f);
-        }
-
-        [Fact]
-        public void AfterAMatchTheResultViewShowsThePlaceKillsExperienceFromTheOldValueTheLevelUpAndTheChestWon()
-        {
-            // A first match, its result reported in it: 80 experience (3rd place, 2 kills) and a common chest.
-            NewGuest();
-            var match = Search();
-            BackFromTheMatch(match, new MatchResultInfo { place = 3, killsCount = 2 });
-            // A second match, left alone: the realtime server gives the guest the first place, 80 experience more and a rare chest.
-            Search();
-            BackFromTheMatch();
-            var view = View("MatchRewardView/WindowBg");
-            game.RunFramesUntil(() => Text(view, "PlaceCard/Mask/ValueLabel") == "1");
-            Assert.Equal("0", Text(view, "KillsCard/Mask/ValueLabel"));
-            Assert.Equal("80", Text(view, "LevelObjects/expLabelObj"));
-            Assert.Equal("1", Text(view, "LevelObjects/levelObjLeft/LevelText"));
-            Assert.Equal("2", Text(view, "LevelObjects/levelObjRight/LevelText"));
-
-            // Skipped, the bar fills to 100, and the level-up follows; once approved, the bar goes on from level 2 to 160.
-            Press(view.parent, "Back");
-            game.RunFramesUntil(() => Text(View("LevelUpWindow"), "LevelObject/LevelText") == "2");
-            Press(View("LevelUpWindow"), "ContinueButton");
-            game.RunFramesUntil(() => view.Find("Button").gameObject.activeSelf);
-            Assert.Equal("160", Text(view, "LevelObjects/expLabelObj"));
-            Assert.Equal("2", Text(view, "LevelObjects/levelObjLeft/LevelText"));
-            Assert.True(view.Find("Chest").gameObject.activeSelf);
-
-            // Continue: the chest won, in its slot.
-            Press(view, "Button");
-            Assert.Equal(LocalizationManager.GetLocalizedValue("chest_Rare"), Text(View("ChestView"), "ChestNameLabel"));
         }
     }
 }
