@@ -18,7 +18,10 @@ using Xunit;
 
 namespace Client.Tests
 {
-    /// <summary>The main menu's jobs through MainMenuManager as Main creates it, signed in as a guest against the server stand-in.</summary>
+    /// <summary>
+    /// The main menu's jobs through MainMenuManager as Main creates it, signed in as a guest against the server stand-in;
+    /// a test that needs a profile of its own signs in a new guest.
+    /// </summary>
     [Collection("Game")]
     public sealed class MainMenuTests
     {
