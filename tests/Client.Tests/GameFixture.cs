@@ -4,10 +4,14 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Threading;
+using System.Reflection;
+using Client.Game;
+using Client.MainMenu.UI;
 using Client.Network.Lobby;
 using GameServer;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Client.Tests
@@ -24,6 +28,8 @@ namespace Client.Tests
     public sealed class GameFixture : IDisposable
     {
         public readonly LobbyServer LobbyServer;
+        /// <summary>The lobby's options: a test that needs two players in a match sets MatchSize 2 for its time; the newsfeed holds
+        /// the news item laid out below.</summary>
         public readonly LobbyServer.Options LobbyOptions = new LobbyServer.Options { MatchSize = 1, Newsfeed = new[] { "WeeklyEvent" } };
         private readonly StateServer stateServer;
         private readonly RealtimeServer realtimeServer;
@@ -45,7 +51,7 @@ namespace Client.Tests
             SceneManager.sceneLoaded += LayOutScene;
             Bootstrap.Arguments = new[] { "-lobbyPort", LobbyServer.EndPoint.Port.ToString(), "-stateUrl", stateServer.Url + "state/" };
             GameObject.Find("Bootstrap").AddComponent<Bootstrap>();
-            Lobby = (ILobbyNetwork)typeof(Main).GetField("lobbyNetwork", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+            Lobby = (ILobbyNetwork)typeof(Main).GetField("lobbyNetwork", BindingFlags.Instance | BindingFlags.NonPublic)
                 .GetValue(UnityEngine.Object.FindObjectOfType<Main>());
         }
 
@@ -65,25 +71,52 @@ namespace Client.Tests
             RunFramesUntil(() => Main.CurrentState == Main.State.MainMenu && Lobby.IsAuthorized && Lobby.ProfileReceived);
         }
 
-        public void RunFramesUntil(Func<bool> done, float frame = 1f / 30f)
+        /// <summary>The menu's Play, then the search button: the game is matched, loads the match, and its player lands (on foot).</summary>
+        internal MultiplayerGameManager PlayMatch()
+        {
+            RunUntilMainMenu();
+            var screen = UnityEngine.Object.FindObjectOfType<MatchSearchingScreen>().transform;
+            screen.Find("openScreenButton").GetComponent<Button>().onClick.Invoke();
+            screen.Find("startSearchingButton").GetComponent<Button>().onClick.Invoke();
+            RunFramesUntil(() => Main.CurrentState == Main.State.Game);
+            var manager = (MultiplayerGameManager)typeof(Main).GetField("gameManager", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(UnityEngine.Object.FindObjectOfType<Main>());
+            RunFramesUntil(() => manager.IsReady && manager.AvatarManager.LocalAvatar?.CurrentState == AvatarController.State.Foot);
+            return manager;
+        }
+
+        /// <summary>Leaves the match for the main menu, as the HUD's exit does.</summary>
+        public void LeaveMatch()
+        {
+            Main.LoadMainMenu();
+            RunUntilMainMenu();
+        }
+
+        public void RunFramesUntil(Func<bool> done, float frameTime = 1f / 30f)
         {
             var clock = Stopwatch.StartNew();
             while (!done())
             {
                 Assert.True(Exceptions.Count == 0, string.Join("\n", Exceptions));
                 Assert.True(clock.Elapsed < TimeSpan.FromSeconds(20), "the game did not get there in time: " + Main.CurrentState);
-                EngineLoop.Step(frame);
+                EngineLoop.Step(frameTime);
                 Thread.Sleep(2);
             }
             Assert.True(Exceptions.Count == 0, string.Join("\n", Exceptions));
         }
 
         // Scene data, which the blank scenes lack: the main menu background's image for each background type, the character's place
-        // that the menu camera looks at, the reward view's hidden start and the news item's action; the match's camera rig and spawn points.
+        // that the menu camera looks at, the reward view's hidden start and the news item's action; the match's map (200 m square
+        // around the origin, flat ground), camera rig and spawn points.
         private static void LayOutScene(Scene scene, LoadSceneMode mode)
         {
-            if (scene.name == "Game")
+            if (scene.name == "Game" || scene.name == "BalanceTest")
             {
+                var world = GameObject.Find("World").GetComponent<MonoBehaviours.World>();
+                world.left = world.bottom = -100f;
+                world.right = world.top = 100f;
+                var ground = new GameObject("Ground").AddComponent<BoxCollider>();
+                ground.transform.position = new Vector3(0f, -0.5f, 0f);
+                ground.size = new Vector3(200f, 1f, 200f);
                 var camera = new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
                 camera.transform.SetParent(new GameObject("CameraRig").transform);
                 var points = GameObject.Find("PlayerSpawnPoints").transform;
@@ -97,12 +130,12 @@ namespace Client.Tests
             }
             if (scene.name != "MainMenu")
                 return;
-            var background = GameObject.Find("BackCanvas").GetComponent<MainMenu.UI.Background>();
-            var settings = (MainMenu.UI.BackSetting[])typeof(MainMenu.UI.Background).GetField("settings", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(background);
+            var background = GameObject.Find("BackCanvas").GetComponent<Background>();
+            var settings = (BackSetting[])typeof(Background).GetField("settings", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(background);
             for (var i = 0; i < settings.Length; i++)
             {
-                settings[i].type = (MainMenu.UI.BackType)i;
-                settings[i].image = new GameObject(settings[i].type.ToString()).AddComponent<UnityEngine.UI.Image>();
+                settings[i].type = (BackType)i;
+                settings[i].image = new GameObject(settings[i].type.ToString()).AddComponent<Image>();
                 settings[i].image.transform.SetParent(background.transform);
             }
             UnityEngine.Object.FindObjectOfType<MainMenu.MenuCamera>().transform.Find("characterTransform").position = new Vector3(0f, 1f, 5f);
@@ -110,6 +143,20 @@ namespace Client.Tests
             var news = Resources.Load<MonoBehaviours.NewsItem>("Prefabs/UI/MainMenu/News/WeeklyEvent");
             news.clickAction = MonoBehaviours.NewsItem.ClickAction.OpenNewsScreen;
             news.associationTheme = MainMenu.UI.NewsWindow.NewsScreenTheme.WeeklyEvent;
+            // The settings window's music and sound switches.
+            var window = Resources.Load<GameObject>("Prefabs/UI/MainMenu/Settings").transform.Find("Window");
+            foreach (var type in new[] { MonoBehaviours.AudioSettings.Type.Music, MonoBehaviours.AudioSettings.Type.SoundEffects })
+            {
+                var audioSwitch = window.Find(type + "Switch").gameObject;
+                if (!audioSwitch.TryGetComponent<MonoBehaviours.AudioSettings>(out _))
+                    audioSwitch.AddComponent<UI.SwitchButton>().gameObject.AddComponent<MonoBehaviours.AudioSettings>().type = type;
+            }
+            // The passive skills panel: a slot for each slot of the skill set.
+            var passiveSkills = UnityEngine.Object.FindObjectOfType<MainMenu.UI.PassiveSkills.PassiveSkillSetView>();
+            var slots = new MainMenu.UI.PassiveSkills.SkillSlot[new Network.Lobby.Skills.SkillSet().SlotsCount];
+            for (var i = 0; i < slots.Length; i++)
+                slots[i] = passiveSkills.transform.Find("skillSlots" + i).GetComponent<MainMenu.UI.PassiveSkills.SkillSlot>();
+            typeof(MainMenu.UI.PassiveSkills.PassiveSkillSetView).GetField("skillSlots", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(passiveSkills, slots);
         }
 
         private void OnLog(string condition, string stackTrace, LogType type)
