@@ -28,8 +28,9 @@ namespace Client.Tests
     public sealed class GameFixture : IDisposable
     {
         public readonly LobbyServer LobbyServer;
-        /// <summary>The lobby's options: a test that needs two players in a match sets MatchSize 2 for its time.</summary>
-        public readonly LobbyServer.Options LobbyOptions = new LobbyServer.Options { MatchSize = 1 };
+        /// <summary>The lobby's options: a test that needs two players in a match sets MatchSize 2 for its time; the newsfeed holds
+        /// the news item laid out below.</summary>
+        public readonly LobbyServer.Options LobbyOptions = new LobbyServer.Options { MatchSize = 1, Newsfeed = new[] { "WeeklyEvent" } };
         private readonly StateServer stateServer;
         internal readonly RealtimeServer RealtimeServer;
         public readonly List<string> Exceptions = new List<string>();
@@ -104,8 +105,9 @@ namespace Client.Tests
             Assert.True(Exceptions.Count == 0, string.Join("\n", Exceptions));
         }
 
-        // Scene data, which the blank scenes lack: the main menu background's image for each background type; the match's map
-        // (200 m square around the origin, flat ground), camera rig and spawn points.
+        // Scene data, which the blank scenes lack: the main menu background's image for each background type, the character's place
+        // that the menu camera looks at, the reward view's hidden start and the news item's action; the match's map (200 m square
+        // around the origin, flat ground), camera rig and spawn points.
         private static void LayOutScene(Scene scene, LoadSceneMode mode)
         {
             if (scene.name == "Game" || scene.name == "BalanceTest")
@@ -133,7 +135,16 @@ namespace Client.Tests
             var background = GameObject.Find("BackCanvas").GetComponent<Background>();
             var settings = (BackSetting[])typeof(Background).GetField("settings", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(background);
             for (var i = 0; i < settings.Length; i++)
+            {
                 settings[i].type = (BackType)i;
+                settings[i].image = new GameObject(settings[i].type.ToString()).AddComponent<Image>();
+                settings[i].image.transform.SetParent(background.transform);
+            }
+            UnityEngine.Object.FindObjectOfType<MainMenu.MenuCamera>().transform.Find("characterTransform").position = new Vector3(0f, 1f, 5f);
+            Resources.Load<CanvasGroup>("Prefabs/UI/MainMenu/RewardView").blocksRaycasts = false;
+            var news = Resources.Load<MonoBehaviours.NewsItem>("Prefabs/UI/MainMenu/News/WeeklyEvent");
+            news.clickAction = MonoBehaviours.NewsItem.ClickAction.OpenNewsScreen;
+            news.associationTheme = MainMenu.UI.NewsWindow.NewsScreenTheme.WeeklyEvent;
             // The settings window's music and sound switches.
             var window = Resources.Load<GameObject>("Prefabs/UI/MainMenu/Settings").transform.Find("Window");
             foreach (var type in new[] { MonoBehaviours.AudioSettings.Type.Music, MonoBehaviours.AudioSettings.Type.SoundEffects })
