@@ -71,14 +71,15 @@ namespace Client.Tests
             RunFramesUntil(() => Main.CurrentState == Main.State.MainMenu && Lobby.IsAuthorized && Lobby.ProfileReceived);
         }
 
-        /// <summary>The menu's Play, then the search button: the game is matched, loads the match, and its player lands (on foot).</summary>
+        /// <summary>The menu's Play, then the search button: the game is matched (the menu's made-up search time passes in long frames),
+        /// loads the match, and its player lands (on foot).</summary>
         internal MultiplayerGameManager PlayMatch()
         {
             RunUntilMainMenu();
             var screen = UnityEngine.Object.FindObjectOfType<MatchSearchingScreen>().transform;
             screen.Find("openScreenButton").GetComponent<Button>().onClick.Invoke();
             screen.Find("startSearchingButton").GetComponent<Button>().onClick.Invoke();
-            RunFramesUntil(() => Main.CurrentState == Main.State.Game);
+            RunFramesUntil(() => Main.CurrentState == Main.State.Game, 0.25f);
             var manager = (MultiplayerGameManager)typeof(Main).GetField("gameManager", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(UnityEngine.Object.FindObjectOfType<Main>());
             RunFramesUntil(() => manager.IsReady && manager.AvatarManager.LocalAvatar?.CurrentState == AvatarController.State.Foot);
             return manager;
