@@ -125,6 +125,10 @@ namespace Client.Tests
                     point.transform.SetParent(points);
                     point.transform.position = new Vector3(zone * 10f, 0f, 0f);
                 }
+                // The HUD's consumable bar holds three slots and its skill bar two (a blank prefab has none).
+                var hud = Resources.Load<Transform>("Prefabs/UI/HUD/Consumables");
+                hud.Find("Consumables").GetChild(2);
+                hud.Find("Skills").GetChild(1);
             }
             if (scene.name != "MainMenu")
                 return;

@@ -66,6 +66,24 @@ namespace Client.Tests
             packet.Send();
         }
 
+        /// <summary>A hit on another avatar, as this player's game sends it (PacketTemplates).</summary>
+        internal void Hit(int victim, int weaponId, int damage)
+        {
+            PacketTemplates.SendHitPacket(Network, PeerId, victim, weaponId, damage, false);
+        }
+
+        /// <summary>An item dropped at a position, as MultiplayerGameManager.RequestItemDrop sends it.</summary>
+        internal void Drop(int itemId, Vector3 position)
+        {
+            var packet = Network.CreatePacket(PacketKind.LootState, PacketDeliveryIntent.Reliable);
+            packet.WriteInt(1 << 16);
+            packet.WriteInt((PeerId * 500 + 500 + dropped++) << 16 | itemId);
+            packet.WriteVector3(position);
+            packet.Send();
+        }
+
+        private int dropped;
+
         public void Dispose()
         {
             Network.Disconnect();

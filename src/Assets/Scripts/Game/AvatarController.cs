@@ -1738,7 +1738,7 @@ namespace Client.Game
                         {
                             ApplyGush(chosenConsumable, consumableUseEndTime + consumableItem.EffectDuration);
                         }
-                        if (consumableItem.target == ConsumableTarget.None)
+                        if (consumableItem.target == ConsumableTarget.Self)
                         {
                             if (isLocalAvatar || IsBot)
                             {

@@ -1,0 +1,94 @@
+using System.Collections.Generic;
+using System.Linq;
+using Client.Game;
+using Client.Game.Items;
+using Client.MonoBehaviours;
+using Client.Network;
+using Client.Network.Game;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Client.Tests
+{
+    /// <summary>Jobs of a match reached by Play, with a second player: the HUD's consumables, mines and the turret, map chests, the grenade.</summary>
+    [Collection("Game")]
+    public sealed class PlayedMatchTests
+    {
+        private readonly GameFixture game;
+
+        public PlayedMatchTests(GameFixture game)
+        {
+            this.game = game;
+        }
+
+        private static ConsumableItemData Data(int itemId) => (ConsumableItemData)Settings.Instance.itemSettings.Items[itemId].data;
+
+        // The other player drops the item 2 m beside the local player, who stands still until he has picked it up.
+        private void PickUp(RemotePlayer remote, MultiplayerGameManager match, int itemId)
+        {
+            var local = match.AvatarManager.LocalAvatar;
+            remote.Drop(itemId, local.character.transform.position + new Vector3(2f, 0f, 0f));
+            game.RunFramesUntil(() => local.Inventory.ContainsKey(itemId) && local.Inventory[itemId] > 0);
+        }
+
+        // A tap on the HUD's slot that shows the item's icon (consumables bar or skills bar).
+        private static void Tap(MultiplayerGameManager match, int itemId)
+        {
+            var bar = match.HUD.canvas.transform.Find("Consumables(Clone)");
+            var slot = bar.Find("Consumables").Cast<Transform>().Concat(bar.Find("Skills").Cast<Transform>())
+                .Single(s => s.gameObject.activeSelf && s.Find("Icon").GetComponent<Image>().sprite.name == Settings.Instance.itemSettings.Items[itemId].data.name);
+            var handler = slot.GetComponent<Handler>();
+            handler.OnPointerDown(new PointerEventData(EventSystem.current));
+            handler.OnPointerUp(new PointerEventData(EventSystem.current));
+        }
+
+        [Fact]
+        public void TheHudsMedkitHealsByItsEffectAfterItsTimeAndMovingInterruptsIt()
+        {
+            using (var remote = new RemotePlayer(game))
+            {
+                var match = remote.PlayWithTheGame();
+                try
+                {
+                    var local = match.AvatarManager.LocalAvatar;
+                    var medkit = match.ItemManager.MedkitItemId;
+                    var data = Data(medkit);
+                    var heals = new List<int>();
+                    remote.Network.SetHandler(PacketKind.Medkit, p => { p.ReadInt(); heals.Add(p.ReadInt()); });
+                    PickUp(remote, match, medkit);
+                    remote.Hit(local.id, match.ItemManager.knifeItemId, (int)data.EffectHealth + 10);
+                    game.RunFramesUntil(() => local.Health == local.MaxHealth - (int)data.EffectHealth - 10);
+                    var health = local.Health;
+
+                    // Moving (the HUD's move joystick) during the use interrupts it: no heal, the medkit kept.
+                    Tap(match, medkit);
+                    game.RunFramesUntil(() => local.CurrentState == AvatarController.State.UsingConsumable);
+                    var joystick = match.HUD.moveJoystick;
+                    joystick.OnPointerDown(new PointerEventData(EventSystem.current) { position = new Vector2(100f, 100f) });
+                    game.RunFramesUntil(() => local.CurrentState == AvatarController.State.Foot);
+                    joystick.OnPointerUp(new PointerEventData(EventSystem.current));
+                    var stop = match.GameTime;
+                    game.RunFramesUntil(() => match.GameTime > stop + data.Time);
+                    Assert.Empty(heals);
+                    Assert.Equal(1, local.Inventory[medkit]);
+                    Assert.Equal(health, local.Health);
+
+                    Tap(match, medkit);
+                    game.RunFramesUntil(() => local.CurrentState == AvatarController.State.UsingConsumable);
+                    var start = match.GameTime;
+                    game.RunFramesUntil(() => local.CurrentState != AvatarController.State.UsingConsumable);
+                    Assert.InRange(match.GameTime - start, data.Time, data.Time + 0.1f);
+                    game.RunFramesUntil(() => local.Health == health + (int)data.EffectHealth);
+                    Assert.Equal((int)data.EffectHealth, heals.Distinct().Single());
+                    Assert.Equal(0, local.Inventory[medkit]);
+                }
+                finally
+                {
+                    game.LeaveMatch();
+                }
+            }
+        }
+    }
+}
