@@ -129,6 +129,15 @@ namespace Client.Tests
                 var hud = Resources.Load<Transform>("Prefabs/UI/HUD/Consumables");
                 hud.Find("Consumables").GetChild(2);
                 hud.Find("Skills").GetChild(1);
+                // A character is on the Player layer, its HitCollider child holds a collider on the PlayerHitCollider layer; a turret's
+                // tower holds its muzzle flash and its shells as its last two children.
+                foreach (CharacterType type in Enum.GetValues(typeof(CharacterType)))
+                {
+                    var character = Resources.Load<MonoBehaviours.Character>("Prefabs/Characters/" + type);
+                    character.gameObject.layer = LayerMask.NameToLayer("Player");
+                    character.transform.Find("HitCollider").GetComponent<SphereCollider>().gameObject.layer = LayerMask.NameToLayer("PlayerHitCollider");
+                }
+                Resources.Load<Transform>("Prefabs/Turret").GetChild(0).GetChild(1);
             }
             if (scene.name != "MainMenu")
                 return;

@@ -25,21 +25,24 @@ namespace Client.Tests
 
         private static ConsumableItemData Data(int itemId) => (ConsumableItemData)Settings.Instance.itemSettings.Items[itemId].data;
 
-        // The other player drops the item 2 m beside the local player, who stands still until he has picked it up.
+        // The other player drops the item 2 m beside the local player, who stands still until he has picked it up (its HUD slot shows).
         private void PickUp(RemotePlayer remote, MultiplayerGameManager match, int itemId)
         {
-            var local = match.AvatarManager.LocalAvatar;
-            remote.Drop(itemId, local.character.transform.position + new Vector3(2f, 0f, 0f));
-            game.RunFramesUntil(() => local.Inventory.ContainsKey(itemId) && local.Inventory[itemId] > 0);
+            remote.Drop(itemId, match.AvatarManager.LocalAvatar.character.transform.position + new Vector3(2f, 0f, 0f));
+            game.RunFramesUntil(() => Slot(match, itemId) != null);
         }
 
-        // A tap on the HUD's slot that shows the item's icon (consumables bar or skills bar).
-        private static void Tap(MultiplayerGameManager match, int itemId)
+        // The HUD's slot that shows the item's icon (consumables bar or skills bar).
+        private static Transform Slot(MultiplayerGameManager match, int itemId)
         {
             var bar = match.HUD.canvas.transform.Find("Consumables(Clone)");
-            var slot = bar.Find("Consumables").Cast<Transform>().Concat(bar.Find("Skills").Cast<Transform>())
-                .Single(s => s.gameObject.activeSelf && s.Find("Icon").GetComponent<Image>().sprite.name == Settings.Instance.itemSettings.Items[itemId].data.name);
-            var handler = slot.GetComponent<Handler>();
+            return bar.Find("Consumables").Cast<Transform>().Concat(bar.Find("Skills").Cast<Transform>())
+                .SingleOrDefault(s => s.gameObject.activeSelf && s.Find("Icon").GetComponent<Image>().sprite.name == Settings.Instance.itemSettings.Items[itemId].data.name);
+        }
+
+        private static void Tap(MultiplayerGameManager match, int itemId)
+        {
+            var handler = Slot(match, itemId).GetComponent<Handler>();
             handler.OnPointerDown(new PointerEventData(EventSystem.current));
             handler.OnPointerUp(new PointerEventData(EventSystem.current));
         }
@@ -83,6 +86,61 @@ namespace Client.Tests
                     game.RunFramesUntil(() => local.Health == health + (int)data.EffectHealth);
                     Assert.Equal((int)data.EffectHealth, heals.Distinct().Single());
                     Assert.Equal(0, local.Inventory[medkit]);
+                }
+                finally
+                {
+                    game.LeaveMatch();
+                }
+            }
+        }
+
+        [Fact]
+        public void AMineAndATurretSetFromTheHudGoOnTheMapAndGoOffAtTheOtherPlayer()
+        {
+            using (var remote = new RemotePlayer(game))
+            {
+                var match = remote.PlayWithTheGame();
+                try
+                {
+                    var local = match.AvatarManager.LocalAvatar;
+                    var other = match.AvatarManager.GetAvatar(remote.PeerId);
+                    var set = new List<int>();
+                    var hits = new List<(int weapon, int damage)>();
+                    remote.Network.SetHandler(PacketKind.Mine, p => set.Add(p.ReadInt()));
+                    remote.Network.SetHandler(PacketKind.AvatarHit, p =>
+                    {
+                        var damage = p.ReadInt() >> 1 & 0x7FFF;
+                        var weapon = p.ReadInt();
+                        p.ReadInt();
+                        if (p.ReadInt() == remote.PeerId)
+                            hits.Add((weapon, damage));
+                    });
+                    var health = other.Health;
+                    foreach (var item in new[] { match.ItemManager.MineItemId, match.ItemManager.TurretItemId })
+                    {
+                        set.Clear();
+                        hits.Clear();
+                        PickUp(remote, match, item);
+                        Tap(match, item);
+                        game.RunFramesUntil(() => set.Count > 0);
+                        var mine = match.mineManager.mines.Single(m => m.id == set[0]);
+                        Assert.Equal(local.id, mine.peer);
+                        Assert.Equal(item, mine.item);
+                        Assert.InRange((mine.transform.position - local.character.transform.position).magnitude, 0.5f, 1.5f);
+                        // Armed after its time (a turret outlives the server's ClientStates); then the other player comes 1 m beside it.
+                        var armed = match.GameTime + Data(item).Time + 0.1f;
+                        game.RunFramesUntil(() => match.GameTime > armed);
+                        Assert.Contains(mine, match.mineManager.mines);
+                        remote.StandAt(new Vector3(mine.transform.position.x + 1f, 1f, mine.transform.position.z), match);
+                        game.RunFramesUntil(() => hits.Count > 0);
+                        remote.StandAt(new Vector3(0f, 1f, 50f), match);
+                        Assert.All(hits, h => Assert.Equal(item, h.weapon));
+                        if (item == match.ItemManager.MineItemId)
+                            Assert.Equal((int)Data(item).EffectHealth, hits.Single().damage);
+                        // The server applies the hits; the game shows the health from its ClientState.
+                        game.RunFramesUntil(() => other.Health == health - hits.Sum(h => h.damage));
+                        health = other.Health;
+                    }
                 }
                 finally
                 {

@@ -1,5 +1,5 @@
 // Stand-in for the game's realtime server: one match. It relays each packet to its target peers, answers Init, Sync and Ping,
-// and sends what only the server decides, as MultiplayerGameManager reads it: ClientState (health, kills), DeathLog and the match result.
+// and sends what only the server decides, as MultiplayerGameManager reads it: ClientState (health, kills, turrets), DeathLog and the match result.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -7,6 +7,7 @@ using System.Linq;
 using System.Threading;
 using Client.Game;
 using Client.Game.Attributes;
+using Client.Game.Items;
 using Client.Lobby;
 using Client.MonoBehaviours;
 using Client.Network.Game;
@@ -136,6 +137,12 @@ namespace GameServer
                         if (healed.Health > 0 && healed.HandledPackets.Add(frame.ReadInt()))
                             healed.Health = Math.Min(healed.MaxHealth, healed.Health + frame.ReadInt());
                         break;
+                    case PacketKind.Mine:
+                        SetMine(frame.ReadInt());
+                        break;
+                    case PacketKind.TurretHit:
+                        HitTurret(frame.ReadInt(), frame.ReadInt(), frame.ReadInt());
+                        break;
                 }
                 Relay(peer, frame);
             }
@@ -195,6 +202,35 @@ namespace GameServer
             }
         }
 
+        #region Mines and turrets
+        // The game destroys a turret that ClientState does not list with some health: the turrets set (Mine packets; a mine's id
+        // holds its item from bit 22 on) are listed with the health that MineManager.SetMine gives one, less the hits on it (TurretHit).
+        private const int TurretHealth = 50;
+        private readonly Dictionary<int, int> turrets = new Dictionary<int, int>();
+
+        private void SetMine(int mineId)
+        {
+            var item = settings.itemSettings.Items[mineId >> 22].data as ConsumableItemData;
+            if (item != null && item.effect == ConsumableEffect.Turret && !turrets.ContainsKey(mineId))
+                turrets[mineId] = TurretHealth;
+        }
+
+        private void HitTurret(int mineId, int shooterId, int damage)
+        {
+            int health;
+            if (turrets.TryGetValue(mineId, out health))
+                turrets[mineId] = Math.Max(0, health - damage);
+        }
+
+        private RealtimeFrame.Writer WriteTurrets(RealtimeFrame.Writer state)
+        {
+            state.Int(turrets.Count);
+            foreach (KeyValuePair<int, int> turret in turrets)
+                state.Int(turret.Key).Int(turret.Value);
+            return state;
+        }
+        #endregion
+
         private void SendResult(Player player, int place)
         {
             if (player.ResultSent)
@@ -223,7 +259,7 @@ namespace GameServer
                     state.Int(0).Int(0);
                 state.Int(0);
             }
-            byte[] stateFrame = state.Int(0).ToArray();
+            byte[] stateFrame = WriteTurrets(state).ToArray();
             var log = new RealtimeFrame.Writer((int)PacketKind.DeathLog, 0).Int(deathLog.Count).Int(deathLog.Count);
             foreach (int entry in deathLog)
                 log.Int(entry);

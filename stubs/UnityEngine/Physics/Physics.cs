@@ -101,7 +101,7 @@ namespace UnityEngine
         // How far a sphere can go down, up to maxDistance, before it touches a collider other than the one left out (a character controller falling).
         internal static float DistanceBelow(Vector3 position, float radius, float maxDistance, Collider except)
         {
-            var hit = Cast(position, Vector3.down, radius, maxDistance, AllLayers).FirstOrDefault(h => h.collider != except);
+            var hit = Cast(position, Vector3.down, radius, maxDistance, AllLayers).FirstOrDefault(h => !Own(h.collider, except));
             return hit.collider != null ? hit.distance : maxDistance;
         }
 
@@ -109,8 +109,17 @@ namespace UnityEngine
         internal static Collider[] Overlapping(Vector3 position, float radius, int layerMask, Collider except)
         {
             return Colliders(layerMask)
-                .Where(c => c != except && (c.ClosestPointOnShape(position) - position).sqrMagnitude <= radius * radius)
+                .Where(c => !Own(c, except) && (c.ClosestPointOnShape(position) - position).sqrMagnitude <= radius * radius)
                 .ToArray();
+        }
+
+        // The collider left out, or one on its object's children (they move with it: a character's hit collider).
+        private static bool Own(Collider collider, Collider except)
+        {
+            for (var t = collider.transform; except != null && t != null; t = t.parent)
+                if (t == except.transform)
+                    return true;
+            return false;
         }
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers)

@@ -138,8 +138,8 @@ namespace Client.Game
                 case ConsumableEffect.Scanning:
                     break;
 
-                case ConsumableEffect.Invisible:
-                case ConsumableEffect.LightObfuscator:
+                case ConsumableEffect.Mine:
+                case ConsumableEffect.Turret:
                     if (consumable.ShowProgress && avatar.isLocalAvatar)
                     {
                         int baseItem = Settings.Instance.itemSettings.Items[avatar.chosenConsumable].baseItem;
