@@ -118,12 +118,17 @@ namespace Client.Tests
                 var camera = new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
                 camera.transform.SetParent(new GameObject("CameraRig").transform);
                 var points = GameObject.Find("PlayerSpawnPoints").transform;
+                var chests = GameObject.Find("ChestSpawnPoints").transform;
                 for (var zone = 1; zone < 9; zone++)
                 {
                     var point = new GameObject("SpawnPoint" + zone).AddComponent<MonoBehaviours.SpawnPoint>();
                     point.zoneId = zone;
                     point.transform.SetParent(points);
                     point.transform.position = new Vector3(zone * 10f, 0f, 0f);
+                    // A map chest's spawn point 4 m behind each player spawn point (out of its open distance).
+                    var chest = new GameObject("Chest").transform;
+                    chest.SetParent(chests);
+                    chest.position = new Vector3(zone * 10f, 0f, -4f);
                 }
                 // The HUD's consumable bar holds three slots and its skill bar two (a blank prefab has none).
                 var hud = Resources.Load<Transform>("Prefabs/UI/HUD/Consumables");

@@ -148,5 +148,63 @@ namespace Client.Tests
                 }
             }
         }
+
+        // Walks (the keyboard's axes) until the local player is within the distance of the point, then stands still.
+        private void WalkTo(MultiplayerGameManager match, Vector3 point, float distance)
+        {
+            var body = match.AvatarManager.LocalAvatar.character.transform;
+            try
+            {
+                game.RunFramesUntil(() =>
+                {
+                    var way = point - body.position;
+                    way.y = 0f;
+                    Input.SetAxis("Horizontal", way.normalized.x);
+                    Input.SetAxis("Vertical", way.normalized.z);
+                    return way.magnitude < distance;
+                });
+            }
+            finally
+            {
+                Input.ResetInputAxes();
+            }
+        }
+
+        [Fact]
+        public void AMapChestOpensBesideTheStillPlayerAfterItsOpenTimeAndWalkingAwayResetsIt()
+        {
+            using (var remote = new RemotePlayer(game))
+            {
+                var match = remote.PlayWithTheGame();
+                try
+                {
+                    var settings = Settings.Instance.chestLootSettings;
+                    var opened = new List<int>();
+                    remote.Network.SetHandler(PacketKind.ChestOpen, p => opened.Add(p.ReadInt()));
+                    var body = match.AvatarManager.LocalAvatar.character.transform;
+                    var chest = match.ChestManager.chests.Values.OrderBy(c => (c.chestBox.transform.position - body.position).sqrMagnitude).First();
+                    var at = chest.chestBox.transform.position;
+
+                    WalkTo(match, at, 1.5f);
+                    var still = Time.time;
+                    game.RunFramesUntil(() => Time.time > still + settings.openTime / 2f);
+                    Assert.InRange(chest.OpenProgress, 0.2f, 0.8f);
+                    WalkTo(match, at + (body.position - at).normalized * 10f, 1f);
+                    Assert.Equal(0f, chest.OpenProgress);
+
+                    WalkTo(match, at, 1.5f);
+                    var loot = match.LootManager.items.Count;
+                    game.RunFramesUntil(() => opened.Count > 0);
+                    Assert.Equal(chest.id, opened[0]);
+                    Assert.DoesNotContain(chest, match.ChestManager.chests.Values);
+                    var amount = settings.chestSettings.First(c => c.rarity == chest.rarity);
+                    Assert.InRange(match.LootManager.items.Count - loot, amount.minAmount, amount.maxAmount);
+                }
+                finally
+                {
+                    game.LeaveMatch();
+                }
+            }
+        }
     }
 }
