@@ -206,5 +206,52 @@ namespace Client.Tests
                 }
             }
         }
+
+        [Fact]
+        public void AGrenadesBlastLeavesAnAvatarAtTheEdgeOfItsRadiusAliveWithItsHealthLoweredByItsDamage()
+        {
+            using (var remote = new RemotePlayer(game))
+            {
+                var match = remote.PlayWithTheGame();
+                try
+                {
+                    var grenade = match.ItemManager.GrenadeItemId;
+                    var data = Data(grenade);
+                    var other = match.AvatarManager.GetAvatar(remote.PeerId);
+                    var hits = new List<int>();
+                    remote.Network.SetHandler(PacketKind.AvatarHit, p =>
+                    {
+                        var damage = p.ReadInt() >> 1 & 0x7FFF;
+                        if (p.ReadInt() == grenade && p.ReadInt() == match.AvatarManager.LocalAvatarId && p.ReadInt() == remote.PeerId)
+                            hits.Add(damage);
+                    });
+                    PickUp(remote, match, grenade);
+                    // The other player stands 3.5 m beside where a throw at full reach ahead lands (the blast's radius is 4 m).
+                    var body = match.AvatarManager.LocalAvatar.character.transform.position;
+                    var blast = body + match.CameraController.DirectionHorizontal * data.ReachDistance;
+                    remote.StandAt(new Vector3(blast.x + 3.5f, 1f, blast.z), match);
+
+                    // A press on the HUD's grenade slot, a drag upwards to full reach, the release.
+                    var handler = Slot(match, grenade).GetComponent<Handler>();
+                    handler.OnPointerDown(new PointerEventData(EventSystem.current));
+                    var frames = 0;
+                    game.RunFramesUntil(() =>
+                    {
+                        handler.OnDrag(new PointerEventData(EventSystem.current) { position = new Vector2(500f, 500f), delta = new Vector2(0f, 1000f) });
+                        return ++frames > 3;
+                    });
+                    handler.OnPointerUp(new PointerEventData(EventSystem.current));
+                    game.RunFramesUntil(() => hits.Count > 0);
+                    Assert.InRange(hits.Single(), (int)data.MinEffectHealth, (int)data.EffectHealth - 1);
+                    // The server applies the hit; the game shows the health from its ClientState.
+                    game.RunFramesUntil(() => other.Health == other.MaxHealth - hits[0]);
+                    Assert.NotEqual(AvatarController.State.Dead, other.CurrentState);
+                }
+                finally
+                {
+                    game.LeaveMatch();
+                }
+            }
+        }
     }
 }
