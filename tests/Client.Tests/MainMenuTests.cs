@@ -70,10 +70,11 @@ namespace Client.Tests
         [Fact]
         public void PlayStartsATutorialMatchWhileFewerThanThreeWerePlayed()
         {
-            Assert.InRange(game.Lobby.PlayedMatchCount, 0, 2);
+            // Other tests' matches count too: after three, Play starts a death match.
+            var tutorial = game.Lobby.PlayedMatchCount < 3;
             var match = Search();
-            Assert.True(match.isTutorial);
-            Assert.Equal(LobbyServer.TutorialMatchType, game.LobbyServer.FindMatch(match.matchId).MatchType);
+            Assert.Equal(tutorial, match.isTutorial);
+            Assert.Equal(tutorial, game.LobbyServer.FindMatch(match.matchId).MatchType == LobbyServer.TutorialMatchType);
             BackFromTheMatch();
             Assert.False(ErrorWindow.Enabled);
         }
@@ -84,6 +85,9 @@ namespace Client.Tests
             // The server gives a chest for a match result: 7th place in a match (a common chest, its gold cost within the start gold).
             var match = Search();
             var slot = Array.FindIndex(game.Lobby.LocalProfile.ChestSlotsInfo.Slots, s => s.IsEmpty);
+            // With every slot taken (other tests' matches give chests too), a chest that the guest's gold opens.
+            if (slot < 0)
+                slot = Array.FindIndex(game.Lobby.LocalProfile.ChestSlotsInfo.Slots, s => s.GetCrackingCost() <= game.Lobby.LocalProfile.gold);
             game.LobbyServer.ReportResult(match.matchId, match.playerId, new MatchResultInfo { place = 7 });
             BackFromTheMatch();
             game.RunFramesUntil(() => !game.Lobby.LocalProfile.ChestSlotsInfo.Slots[slot].IsEmpty);

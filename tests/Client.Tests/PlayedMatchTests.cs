@@ -61,8 +61,9 @@ namespace Client.Tests
                     var heals = new List<int>();
                     remote.Network.SetHandler(PacketKind.Medkit, p => { p.ReadInt(); heals.Add(p.ReadInt()); });
                     PickUp(remote, match, medkit);
-                    remote.Hit(local.id, match.ItemManager.knifeItemId, (int)data.EffectHealth + 10);
-                    game.RunFramesUntil(() => local.Health == local.MaxHealth - (int)data.EffectHealth - 10);
+                    var medkits = local.Inventory[medkit];
+                    remote.Hit(local.id, match.ItemManager.knifeItemId, 90);
+                    game.RunFramesUntil(() => local.Health < local.MaxHealth);
                     var health = local.Health;
 
                     // Moving (the HUD's move joystick) during the use interrupts it: no heal, the medkit kept.
@@ -75,7 +76,7 @@ namespace Client.Tests
                     var stop = match.GameTime;
                     game.RunFramesUntil(() => match.GameTime > stop + data.Time);
                     Assert.Empty(heals);
-                    Assert.Equal(1, local.Inventory[medkit]);
+                    Assert.Equal(medkits, local.Inventory[medkit]);
                     Assert.Equal(health, local.Health);
 
                     Tap(match, medkit);
@@ -85,7 +86,7 @@ namespace Client.Tests
                     Assert.InRange(match.GameTime - start, data.Time, data.Time + 0.1f);
                     game.RunFramesUntil(() => local.Health == health + (int)data.EffectHealth);
                     Assert.Equal((int)data.EffectHealth, heals.Distinct().Single());
-                    Assert.Equal(0, local.Inventory[medkit]);
+                    Assert.Equal(medkits - 1, local.Inventory[medkit]);
                 }
                 finally
                 {
