@@ -123,13 +123,31 @@ namespace Client.Tests
                 camera.transform.SetParent(new GameObject("CameraRig").transform);
                 camera.gameObject.AddComponent<MonoBehaviours.CameraShake>();
                 var points = GameObject.Find("PlayerSpawnPoints").transform;
+                var chests = GameObject.Find("ChestSpawnPoints").transform;
                 for (var zone = 1; zone < 9; zone++)
                 {
                     var point = new GameObject("SpawnPoint" + zone).AddComponent<MonoBehaviours.SpawnPoint>();
                     point.zoneId = zone;
                     point.transform.SetParent(points);
                     point.transform.position = new Vector3(zone * 10f, 0f, 0f);
+                    // A map chest's spawn point 4 m behind each player spawn point (out of its open distance).
+                    var chest = new GameObject("Chest").transform;
+                    chest.SetParent(chests);
+                    chest.position = new Vector3(zone * 10f, 0f, -4f);
                 }
+                // The HUD's consumable bar holds three slots and its skill bar two (a blank prefab has none).
+                var hud = Resources.Load<Transform>("Prefabs/UI/HUD/Consumables");
+                hud.Find("Consumables").GetChild(2);
+                hud.Find("Skills").GetChild(1);
+                // A character is on the Player layer, its HitCollider child holds a collider on the PlayerHitCollider layer; a turret's
+                // tower holds its muzzle flash and its shells as its last two children.
+                foreach (CharacterType type in Enum.GetValues(typeof(CharacterType)))
+                {
+                    var character = Resources.Load<MonoBehaviours.Character>("Prefabs/Characters/" + type);
+                    character.gameObject.layer = LayerMask.NameToLayer("Player");
+                    character.transform.Find("HitCollider").GetComponent<SphereCollider>().gameObject.layer = LayerMask.NameToLayer("PlayerHitCollider");
+                }
+                Resources.Load<Transform>("Prefabs/Turret").GetChild(0).GetChild(1);
             }
             if (scene.name != "MainMenu")
                 return;

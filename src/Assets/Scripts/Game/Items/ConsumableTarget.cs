@@ -5,6 +5,6 @@ namespace Client.Game.Items
 		Self,
 		Point,
 		Direction,
-		None
+		None = Self
 	}
 }
