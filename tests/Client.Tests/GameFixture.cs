@@ -28,12 +28,13 @@ namespace Client.Tests
     public sealed class GameFixture : IDisposable
     {
         public readonly LobbyServer LobbyServer;
-        /// <summary>The lobby's options: a test that needs two players in a match sets MatchSize 2 for its time.</summary>
-        public readonly LobbyServer.Options LobbyOptions = new LobbyServer.Options { MatchSize = 1 };
+        /// <summary>The lobby's options: a test that needs two players in a match sets MatchSize 2 for its time; the newsfeed holds
+        /// the news item laid out below.</summary>
+        public readonly LobbyServer.Options LobbyOptions = new LobbyServer.Options { MatchSize = 1, Newsfeed = new[] { "WeeklyEvent" } };
         /// <summary>The realtime server's options: a test that wants bots sets the match's MatchSize (its places) for its time.</summary>
         public readonly RealtimeServer.Options RealtimeOptions = new RealtimeServer.Options();
         private readonly StateServer stateServer;
-        private readonly RealtimeServer realtimeServer;
+        internal readonly RealtimeServer RealtimeServer;
         public readonly List<string> Exceptions = new List<string>();
         public readonly ILobbyNetwork Lobby;
 
@@ -46,8 +47,8 @@ namespace Client.Tests
             LobbyServer.Start();
             stateServer = new StateServer(new IPEndPoint(IPAddress.Loopback, FreePort()), Application.version, LobbyServer);
             stateServer.Start();
-            realtimeServer = new RealtimeServer(new IPEndPoint(IPAddress.Loopback, 20000), LobbyServer, RealtimeOptions);
-            realtimeServer.Start();
+            RealtimeServer = new RealtimeServer(new IPEndPoint(IPAddress.Loopback, 20000), LobbyServer, RealtimeOptions);
+            RealtimeServer.Start();
             Application.logMessageReceived += OnLog;
             SceneManager.sceneLoaded += LayOutScene;
             Bootstrap.Arguments = new[] { "-lobbyPort", LobbyServer.EndPoint.Port.ToString(), "-stateUrl", stateServer.Url + "state/" };
@@ -61,7 +62,7 @@ namespace Client.Tests
             Application.logMessageReceived -= OnLog;
             SceneManager.sceneLoaded -= LayOutScene;
             EngineLoop.Reset();
-            realtimeServer.Stop();
+            RealtimeServer.Stop();
             stateServer.Stop();
             LobbyServer.Stop();
         }
@@ -72,14 +73,15 @@ namespace Client.Tests
             RunFramesUntil(() => Main.CurrentState == Main.State.MainMenu && Lobby.IsAuthorized && Lobby.ProfileReceived);
         }
 
-        /// <summary>The menu's Play, then the search button: the game is matched, loads the match, and its player lands (on foot).</summary>
+        /// <summary>The menu's Play, then the search button: the game is matched (the menu's made-up search time passes in long frames),
+        /// loads the match, and its player lands (on foot).</summary>
         internal MultiplayerGameManager PlayMatch()
         {
             RunUntilMainMenu();
             var screen = UnityEngine.Object.FindObjectOfType<MatchSearchingScreen>().transform;
             screen.Find("openScreenButton").GetComponent<Button>().onClick.Invoke();
             screen.Find("startSearchingButton").GetComponent<Button>().onClick.Invoke();
-            RunFramesUntil(() => Main.CurrentState == Main.State.Game);
+            RunFramesUntil(() => Main.CurrentState == Main.State.Game, 0.25f);
             var manager = (MultiplayerGameManager)typeof(Main).GetField("gameManager", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(UnityEngine.Object.FindObjectOfType<Main>());
             RunFramesUntil(() => manager.IsReady && manager.AvatarManager.LocalAvatar?.CurrentState == AvatarController.State.Foot);
             return manager;
@@ -92,24 +94,27 @@ namespace Client.Tests
             RunUntilMainMenu();
         }
 
-        public void RunFramesUntil(Func<bool> done)
+        /// <summary>Runs frames of the given length (by default the game's 30 a second) until done.</summary>
+        public void RunFramesUntil(Func<bool> done, float frameTime = 1f / 30f)
         {
             var clock = Stopwatch.StartNew();
             while (!done())
             {
                 Assert.True(Exceptions.Count == 0, string.Join("\n", Exceptions));
                 Assert.True(clock.Elapsed < TimeSpan.FromSeconds(20), "the game did not get there in time: " + Main.CurrentState);
-                EngineLoop.Step(1f / 30f);
+                EngineLoop.Step(frameTime);
                 Thread.Sleep(2);
             }
             Assert.True(Exceptions.Count == 0, string.Join("\n", Exceptions));
         }
 
-        // Scene data, which the blank scenes lack: the main menu background's image for each background type; the match's map
-        // (200 m square around the origin, flat ground), camera rig, spawn points and bot way points (10 m either side of each spawn point).
+        // Scene data, which the blank scenes lack: the main menu background's image for each background type, the character's place
+        // that the menu camera looks at, the reward view's hidden start and the news item's action; the match's map (200 m square
+        // around the origin, flat ground), camera rig, spawn points, bot way points (10 m either side of each spawn point) and a vehicle's
+        // spawn point (7 m from the first player spawn point).
         private static void LayOutScene(Scene scene, LoadSceneMode mode)
         {
-            if (scene.name == "Game")
+            if (scene.name == "Game" || scene.name == "BalanceTest")
             {
                 var world = GameObject.Find("World").GetComponent<MonoBehaviours.World>();
                 world.left = world.bottom = -100f;
@@ -119,8 +124,13 @@ namespace Client.Tests
                 ground.size = new Vector3(200f, 1f, 200f);
                 var camera = new GameObject("Main Camera") { tag = "MainCamera" }.AddComponent<Camera>();
                 camera.transform.SetParent(new GameObject("CameraRig").transform);
+                camera.gameObject.AddComponent<MonoBehaviours.CameraShake>();
+                var vehicle = new GameObject("VehicleSpawnPoint").transform;
+                vehicle.SetParent(GameObject.Find("VehicleSpawnPoints").transform);
+                vehicle.position = new Vector3(5f, 0f, -5f);
                 var points = GameObject.Find("PlayerSpawnPoints").transform;
                 var wayPoints = GameObject.Find("BotWayPoints").transform;
+                var chests = GameObject.Find("ChestSpawnPoints").transform;
                 for (var zone = 1; zone < 9; zone++)
                 {
                     var point = new GameObject("SpawnPoint" + zone).AddComponent<MonoBehaviours.SpawnPoint>();
@@ -133,14 +143,54 @@ namespace Client.Tests
                         wayPoint.SetParent(wayPoints);
                         wayPoint.position = new Vector3(zone * 10f, 0f, side * 10f);
                     }
+                    // A map chest's spawn point 4 m behind each player spawn point (out of its open distance).
+                    var chest = new GameObject("Chest").transform;
+                    chest.SetParent(chests);
+                    chest.position = new Vector3(zone * 10f, 0f, -4f);
                 }
+                // The HUD's consumable bar holds three slots and its skill bar two (a blank prefab has none).
+                var hud = Resources.Load<Transform>("Prefabs/UI/HUD/Consumables");
+                hud.Find("Consumables").GetChild(2);
+                hud.Find("Skills").GetChild(1);
+                // A character is on the Player layer, its HitCollider child holds a collider on the PlayerHitCollider layer; a turret's
+                // tower holds its muzzle flash and its shells as its last two children.
+                foreach (CharacterType type in Enum.GetValues(typeof(CharacterType)))
+                {
+                    var character = Resources.Load<MonoBehaviours.Character>("Prefabs/Characters/" + type);
+                    character.gameObject.layer = LayerMask.NameToLayer("Player");
+                    character.transform.Find("HitCollider").GetComponent<SphereCollider>().gameObject.layer = LayerMask.NameToLayer("PlayerHitCollider");
+                }
+                Resources.Load<Transform>("Prefabs/Turret").GetChild(0).GetChild(1);
             }
             if (scene.name != "MainMenu")
                 return;
             var background = GameObject.Find("BackCanvas").GetComponent<Background>();
             var settings = (BackSetting[])typeof(Background).GetField("settings", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(background);
             for (var i = 0; i < settings.Length; i++)
+            {
                 settings[i].type = (BackType)i;
+                settings[i].image = new GameObject(settings[i].type.ToString()).AddComponent<Image>();
+                settings[i].image.transform.SetParent(background.transform);
+            }
+            UnityEngine.Object.FindObjectOfType<MainMenu.MenuCamera>().transform.Find("characterTransform").position = new Vector3(0f, 1f, 5f);
+            Resources.Load<CanvasGroup>("Prefabs/UI/MainMenu/RewardView").blocksRaycasts = false;
+            var news = Resources.Load<MonoBehaviours.NewsItem>("Prefabs/UI/MainMenu/News/WeeklyEvent");
+            news.clickAction = MonoBehaviours.NewsItem.ClickAction.OpenNewsScreen;
+            news.associationTheme = MainMenu.UI.NewsWindow.NewsScreenTheme.WeeklyEvent;
+            // The settings window's music and sound switches.
+            var window = Resources.Load<GameObject>("Prefabs/UI/MainMenu/Settings").transform.Find("Window");
+            foreach (var type in new[] { MonoBehaviours.AudioSettings.Type.Music, MonoBehaviours.AudioSettings.Type.SoundEffects })
+            {
+                var audioSwitch = window.Find(type + "Switch").gameObject;
+                if (!audioSwitch.TryGetComponent<MonoBehaviours.AudioSettings>(out _))
+                    audioSwitch.AddComponent<UI.SwitchButton>().gameObject.AddComponent<MonoBehaviours.AudioSettings>().type = type;
+            }
+            // The passive skills panel: a slot for each slot of the skill set.
+            var passiveSkills = UnityEngine.Object.FindObjectOfType<MainMenu.UI.PassiveSkills.PassiveSkillSetView>();
+            var slots = new MainMenu.UI.PassiveSkills.SkillSlot[new Network.Lobby.Skills.SkillSet().SlotsCount];
+            for (var i = 0; i < slots.Length; i++)
+                slots[i] = passiveSkills.transform.Find("skillSlots" + i).GetComponent<MainMenu.UI.PassiveSkills.SkillSlot>();
+            typeof(MainMenu.UI.PassiveSkills.PassiveSkillSetView).GetField("skillSlots", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(passiveSkills, slots);
         }
 
         private void OnLog(string condition, string stackTrace, LogType type)

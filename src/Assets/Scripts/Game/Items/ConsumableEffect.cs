@@ -12,9 +12,9 @@ namespace Client.Game.Items
 		Drone,
 		Activate,
 		Grenade,
-		Invisible,
 		Invisible2,
-		LightObfuscator,
-		StealthExplosion
+		StealthExplosion,
+		Invisible = Mine,
+		LightObfuscator = Turret
 	}
 }
