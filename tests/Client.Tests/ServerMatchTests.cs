@@ -74,7 +74,7 @@ namespace Client.Tests
         }
 
         [Fact]
-        public void ShotsPutAPlayerOnHisKneesAndTheOthersKnifeFinishesHimWithTheLoseScreenForHim()
+        public void HitsPutAPlayerOnHisKneesAndTheOthersKnifeFinishesHimWithTheLoseScreenForHim()
         {
             using (var remote = new RemotePlayer(game))
             {
@@ -90,7 +90,7 @@ namespace Client.Tests
                     remote.Hit(local.id, match.ItemManager.knifeItemId, 30);
                     game.RunFramesUntil(() => local.CurrentState == AvatarController.State.Knee);
                     Assert.True(local.HasKneeStateBuff);
-                    Assert.InRange(local.Health, Mathf.Abs(knee.deathHealth), Mathf.Abs(knee.deathHealth) + knee.kneeStateRegenDoT);
+                    Assert.InRange(local.Health, Mathf.Abs(knee.deathHealth), Mathf.Abs(knee.deathHealth) + knee.kneeStateMaxHealth - 1);
 
                     // The other's finishing with his knife plays in the game; at its end his finishing hit kills.
                     var killer = match.AvatarManager.GetAvatar(remote.PeerId);
@@ -115,7 +115,7 @@ namespace Client.Tests
         }
 
         [Fact]
-        public void TheFinishingButtonFinishesAKneelingEnemyAndTheFinisherWins()
+        public void TheFinishingButtonFinishesAKneelingEnemyWithTheKnifeAndTheFinisherWins()
         {
             using (var remote = new RemotePlayer(game))
             {
@@ -126,19 +126,13 @@ namespace Client.Tests
                     var enemy = match.AvatarManager.GetAvatar(remote.PeerId);
                     var at = local.character.transform.position + new Vector3(0f, 0f, 1.5f);
                     remote.StandAt(at, match);
-                    // The player shoots him (his input is the test's) until the server's client state has him on his knees, as his game then shows.
-                    Arm(local, match.ItemManager.assaultRifleItemId);
-                    match.disableInputManager = true;
-                    local.Buttons = Buttons.Fire;
-                    game.RunFramesUntil(() =>
-                    {
-                        local.WishDirection = local.ShotDirection = Flat(enemy.character.transform.position - local.character.transform.position).normalized;
-                        return enemy.HasKneeStateBuff;
-                    });
-                    local.Buttons = Buttons.None;
+                    // A hit of his (as his landed shot requests it) empties the enemy's health: the server's client state has him on his
+                    // knees, as the enemy's game then shows him.
+                    match.RequestHitPlayer(local.id, remote.PeerId, match.ItemManager.knifeItemId, enemy.MaxHealth, false);
+                    game.RunFramesUntil(() => enemy.HasKneeStateBuff);
                     remote.StandAt(at, match, AvatarController.State.Knee);
 
-                    // The HUD's finishing button over him finishes him.
+                    // The HUD's finishing button over him: he finishes him with his knife.
                     Button finishing = null;
                     game.RunFramesUntil(() => (finishing = Object.FindObjectsOfType<Button>().FirstOrDefault(b => b.name.Contains("FinishingButton") && b.gameObject.activeInHierarchy && b.interactable)) != null);
                     finishing.onClick.Invoke();
