@@ -103,7 +103,7 @@ namespace Client.Tests
                 Assert.True(Exceptions.Count == 0, string.Join("\n", Exceptions));
                 Assert.True(clock.Elapsed < TimeSpan.FromSeconds(20), "the game did not get there in time: " + Main.CurrentState);
                 EngineLoop.Step(frameTime);
-                Thread.Sleep(2);
+                Thread.Sleep(1);
             }
             Assert.True(Exceptions.Count == 0, string.Join("\n", Exceptions));
         }

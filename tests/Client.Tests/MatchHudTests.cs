@@ -108,13 +108,14 @@ namespace Client.Tests
 
                     // The realtime connection drops: the window waits for it, then (after 15 s, run in frames of half a second)
                     // offers the way back to the menu.
+                    // (The client analytics keep no more than 128 events a 30 s, so the count is the lobby's.)
                     var window = match.HUD.canvas.transform.Find("ConnectionWindow");
-                    var shown = DevToDev.Analytics.Events.Count(e => e.Name == "DisconnectWindowShow");
+                    var shown = game.LobbyServer.AnalyticsEvents.Count(e => e.name == "DisconnectWindowShow");
                     game.RealtimeServer.Drop(game.Lobby.LocalProfile.id);
                     game.RunFramesUntil(() => window.GetComponent<CanvasGroup>().alpha == 1f);
                     Assert.Equal("Waiting for connection...", window.Find("ConnectionText").GetComponent<ITextMeshProUGUIAdapter>().Text);
                     Assert.False(window.Find("Button").gameObject.activeSelf);
-                    Assert.Equal(shown + 1, DevToDev.Analytics.Events.Count(e => e.Name == "DisconnectWindowShow"));
+                    game.RunFramesUntil(() => game.LobbyServer.AnalyticsEvents.Count(e => e.name == "DisconnectWindowShow") == shown + 1);
                     game.RunFramesUntil(() => window.Find("Button").gameObject.activeSelf, 0.5f);
                     Assert.Equal("You are disconnected", window.Find("ConnectionText").GetComponent<ITextMeshProUGUIAdapter>().Text);
                     window.Find("Button").GetComponent<Button>().onClick.Invoke();

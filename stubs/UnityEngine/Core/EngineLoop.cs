@@ -11,7 +11,7 @@ namespace UnityEngine
     {
         internal static readonly List<GameObject> LiveObjects = new List<GameObject>();
         private static readonly List<KeyValuePair<Object, float>> pendingDestroys = new List<KeyValuePair<Object, float>>();
-        private static readonly Dictionary<string, MethodInfo> messages = new Dictionary<string, MethodInfo>();
+        private static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
         private static readonly Dictionary<Type, Type> concreteTypes = new Dictionary<Type, Type>();
         private static float fixedTimeAccumulator;
 
@@ -55,13 +55,14 @@ namespace UnityEngine
         // and OnBecameInvisible when it leaves it. A blank object has the renderer that a look-up would give it.
         private static void SendVisibility(MonoBehaviour[] behaviours)
         {
+            Plane[][] views = null;
             foreach (var behaviour in behaviours)
             {
                 if (!behaviour || (FindMessage(behaviour.GetType(), "OnBecameVisible") == null && FindMessage(behaviour.GetType(), "OnBecameInvisible") == null))
                     continue;
                 var go = behaviour.gameObject;
                 var seen = go.activeInHierarchy && (go.blank || go.components.OfType<Renderer>().Any(r => r && r.enabled))
-                    && Camera.SeesPoint(go.transform.position);
+                    && Camera.SeesPoint(go.transform.position, views ?? (views = Camera.Views()));
                 if (seen == behaviour.seen)
                     continue;
                 behaviour.seen = seen;
@@ -171,7 +172,7 @@ namespace UnityEngine
 
         private static MethodInfo FindMessage(Type type, string message)
         {
-            var key = type.AssemblyQualifiedName + ":" + message;
+            var key = (type, message);
             if (messages.TryGetValue(key, out var cached))
                 return cached;
             MethodInfo found = null;

@@ -39,10 +39,18 @@ namespace UnityEngine
         /// <summary>Whether a point lies in the view of a live, enabled camera.</summary>
         internal static bool SeesPoint(Vector3 point)
         {
-            foreach (var camera in LiveCameras())
-                if (GeometryUtility.CalculateFrustumPlanes(camera).All(p => p.GetSide(point)))
-                    return true;
-            return false;
+            return SeesPoint(point, Views());
+        }
+
+        /// <summary>The view (frustum planes) of each live, enabled camera.</summary>
+        internal static Plane[][] Views()
+        {
+            return LiveCameras().Select(GeometryUtility.CalculateFrustumPlanes).ToArray();
+        }
+
+        internal static bool SeesPoint(Vector3 point, Plane[][] views)
+        {
+            return views.Any(planes => planes.All(p => p.GetSide(point)));
         }
 
         private float TanHalfFov { get { return Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad); } }
