@@ -47,7 +47,7 @@ namespace Client.Tests
         // The guest's profile as the server stand-in keeps it.
         private PlayerProfile ServerProfile()
         {
-            return Field<Dictionary<string, PlayerProfile>>(game.LobbyServer, "profiles")[game.Lobby.LocalProfile.id];
+            return game.LobbyServer.FindProfile(game.Lobby.LocalProfile.id);
         }
 
         // Gives the guest this much silver on the server, and the menu its profile.
