@@ -14,6 +14,7 @@ using UnityEngine.Events;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
+using static Client.Tests.MainMenuTests;
 
 namespace Client.Tests
 {
@@ -32,16 +33,6 @@ namespace Client.Tests
         private static T Field<T>(object owner, string name)
         {
             return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
-        }
-
-        private static Transform View(string name)
-        {
-            return GameObject.Find("MainCanvas").transform.Find(name);
-        }
-
-        private static void Press(Transform view, string path)
-        {
-            view.Find(path).GetComponent<Button>().onClick.Invoke();
         }
 
         // The guest's profile as the server stand-in keeps it.

@@ -33,12 +33,12 @@ namespace Client.Tests
             game.RunUntilMainMenu();
         }
 
-        private static Transform View(string name)
+        internal static Transform View(string name)
         {
             return GameObject.Find("MainCanvas").transform.Find(name);
         }
 
-        private static void Press(Transform view, string path)
+        internal static void Press(Transform view, string path)
         {
             view.Find(path).GetComponent<Button>().onClick.Invoke();
         }
