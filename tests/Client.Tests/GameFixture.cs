@@ -87,6 +87,17 @@ namespace Client.Tests
             return manager;
         }
 
+        /// <summary>A tutorial match (the first three) lands the player with the easy mode's damage reduction (its buff from the server):
+        /// runs until it has ended, for a test that counts the damage he takes.</summary>
+        internal void RunUntilEasyModeEnds(MultiplayerGameManager match)
+        {
+            if (!match.IsEasyMode)
+                return;
+            var buffs = match.AvatarManager.LocalAvatar.buffs;
+            RunFramesUntil(() => buffs[(int)Game.Buffs.BuffType.DamageReduction].isActive);
+            RunFramesUntil(() => !buffs[(int)Game.Buffs.BuffType.DamageReduction].isActive);
+        }
+
         /// <summary>Leaves the match for the main menu, as the HUD's exit does.</summary>
         public void LeaveMatch()
         {
@@ -152,13 +163,13 @@ namespace Client.Tests
                 var hud = Resources.Load<Transform>("Prefabs/UI/HUD/Consumables");
                 hud.Find("Consumables").GetChild(2);
                 hud.Find("Skills").GetChild(1);
-                // A character is on the Player layer, its HitCollider child holds a collider on the PlayerHitCollider layer; a turret's
-                // tower holds its muzzle flash and its shells as its last two children.
+                // A character and the collider of its HitCollider child are on the Player layer (which the aim's line of sight passes,
+                // InputManager.BestTarget); a turret's tower holds its muzzle flash and its shells as its last two children.
                 foreach (CharacterType type in Enum.GetValues(typeof(CharacterType)))
                 {
                     var character = Resources.Load<MonoBehaviours.Character>("Prefabs/Characters/" + type);
                     character.gameObject.layer = LayerMask.NameToLayer("Player");
-                    character.transform.Find("HitCollider").GetComponent<SphereCollider>().gameObject.layer = LayerMask.NameToLayer("PlayerHitCollider");
+                    character.transform.Find("HitCollider").GetComponent<SphereCollider>().gameObject.layer = LayerMask.NameToLayer("Player");
                 }
                 Resources.Load<Transform>("Prefabs/Turret").GetChild(0).GetChild(1);
             }

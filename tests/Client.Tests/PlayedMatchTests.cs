@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Client.Tests
 {
-    /// <summary>Jobs of a match reached by Play, with a second player: the HUD's consumables, mines and the turret, map chests, the grenade.</summary>
+    /// <summary>Jobs of a match reached by Play, with a second player: the HUD's consumables and active skills, mines and the turret, map chests, the grenade.</summary>
     [Collection("Game")]
     public sealed class PlayedMatchTests
     {
@@ -38,6 +38,32 @@ namespace Client.Tests
             var bar = match.HUD.canvas.transform.Find("Consumables(Clone)");
             return bar.Find("Consumables").Cast<Transform>().Concat(bar.Find("Skills").Cast<Transform>())
                 .SingleOrDefault(s => s.gameObject.activeSelf && s.Find("Icon").GetComponent<Image>().sprite.name == Settings.Instance.itemSettings.Items[itemId].data.name);
+        }
+
+        // The local player's hits on the other player with the weapon, as the other player's game receives them: their damage.
+        private static List<int> Hits(RemotePlayer remote, MultiplayerGameManager match, int weaponId)
+        {
+            var hits = new List<int>();
+            remote.Network.SetHandler(PacketKind.AvatarHit, p =>
+            {
+                var damage = p.ReadInt() >> 1 & 0x7FFF;
+                if (p.ReadInt() == weaponId && p.ReadInt() == match.AvatarManager.LocalAvatarId && p.ReadInt() == remote.PeerId)
+                    hits.Add(damage);
+            });
+            return hits;
+        }
+
+        // The guest owns the active skill (code) and has it in his first skill slot on the server, or takes it out again; the menu gets his profile.
+        // Play then puts the skill on the HUD's skill bar.
+        private int EquipSkill(string code, bool equip = true)
+        {
+            game.RunUntilMainMenu();
+            var profile = game.LobbyServer.FindProfile(game.Lobby.LocalProfile.id);
+            profile.Skills[code].count = 1;
+            profile.SetSkillSlot(code, equip ? 0 : -1);
+            game.Lobby.UpdateProfile();
+            game.RunFramesUntil(() => game.Lobby.LocalProfile.activeSkillSet.GetSkill(0)?.Code == (equip ? code : null));
+            return profile.Skills[code].itemId;
         }
 
         private static void Tap(MultiplayerGameManager match, int itemId)
@@ -219,13 +245,7 @@ namespace Client.Tests
                     var grenade = match.ItemManager.GrenadeItemId;
                     var data = Data(grenade);
                     var other = match.AvatarManager.GetAvatar(remote.PeerId);
-                    var hits = new List<int>();
-                    remote.Network.SetHandler(PacketKind.AvatarHit, p =>
-                    {
-                        var damage = p.ReadInt() >> 1 & 0x7FFF;
-                        if (p.ReadInt() == grenade && p.ReadInt() == match.AvatarManager.LocalAvatarId && p.ReadInt() == remote.PeerId)
-                            hits.Add(damage);
-                    });
+                    var hits = Hits(remote, match, grenade);
                     PickUp(remote, match, grenade);
                     // The other player stands 3.5 m beside where a throw at full reach ahead lands (the blast's radius is 4 m).
                     var body = match.AvatarManager.LocalAvatar.character.transform.position;
@@ -252,6 +272,107 @@ namespace Client.Tests
                 {
                     game.LeaveMatch();
                 }
+            }
+        }
+
+        [Fact]
+        public void AGrenadeTappedWithoutAimFliesToTheOtherPlayerInFrontOffTheStraightLine()
+        {
+            using (var remote = new RemotePlayer(game))
+            {
+                var match = remote.PlayWithTheGame();
+                try
+                {
+                    var grenade = match.ItemManager.GrenadeItemId;
+                    var other = match.AvatarManager.GetAvatar(remote.PeerId);
+                    var hits = Hits(remote, match, grenade);
+                    PickUp(remote, match, grenade);
+                    // The other player 9.5 m away, 18 degrees right of the view; a grenade thrown straight ahead lands 6.6 m from him.
+                    var at = match.AvatarManager.LocalAvatar.character.transform.position
+                        + Quaternion.Euler(0f, 18f, 0f) * match.CameraController.DirectionHorizontal * 9.5f;
+                    remote.StandAt(new Vector3(at.x, 1f, at.z), match);
+                    game.RunFramesUntil(() => Vector3.Distance(other.character.transform.position, new Vector3(at.x, other.character.transform.position.y, at.z)) < 0.1f);
+
+                    Tap(match, grenade);
+                    game.RunFramesUntil(() => hits.Count > 0);
+                    Assert.Equal((int)Data(grenade).EffectHealth, hits.Single());
+                }
+                finally
+                {
+                    game.LeaveMatch();
+                }
+            }
+        }
+
+        [Fact]
+        public void StompFromTheSkillBarHitsTheOtherPlayerInItsRadiusOnceAndThePlayerShootsAgain()
+        {
+            var stomp = EquipSkill("skill_Stomp");
+            try
+            {
+                using (var remote = new RemotePlayer(game))
+                {
+                    var match = remote.PlayWithTheGame();
+                    try
+                    {
+                        var local = match.AvatarManager.LocalAvatar;
+                        var other = match.AvatarManager.GetAvatar(remote.PeerId);
+                        var hits = Hits(remote, match, stomp);
+                        var at = local.character.transform.position + new Vector3(3f, 0f, 0f);
+                        remote.StandAt(new Vector3(at.x, 1f, at.z), match);
+                        game.RunFramesUntil(() => Mathf.Abs(other.character.transform.position.x - at.x) < 0.1f);
+
+                        Tap(match, stomp);
+                        game.RunFramesUntil(() => hits.Count > 0);
+                        var later = match.GameTime + 0.5f;
+                        game.RunFramesUntil(() => match.GameTime > later);
+                        Assert.Equal((int)Data(stomp).EffectHealth, hits.Single());
+                        Assert.Equal(AvatarController.WeaponType.Shoot, local.CurWeaponType);
+                    }
+                    finally
+                    {
+                        game.LeaveMatch();
+                    }
+                }
+            }
+            finally
+            {
+                EquipSkill("skill_Stomp", false);
+            }
+        }
+
+        [Fact]
+        public void ShieldFromTheSkillBarTakesTheOtherPlayersNextHitBeforeTheHealth()
+        {
+            var shield = EquipSkill("skill_Shield");
+            try
+            {
+                using (var remote = new RemotePlayer(game))
+                {
+                    var match = remote.PlayWithTheGame();
+                    try
+                    {
+                        var local = match.AvatarManager.LocalAvatar;
+                        var buff = Data(shield).buff;
+                        game.RunUntilEasyModeEnds(match);
+                        Tap(match, shield);
+                        // The buff comes from the server's ClientState.
+                        game.RunFramesUntil(() => local.buffs[(int)buff].isActive);
+                        var health = local.Health;
+                        remote.Hit(local.id, match.ItemManager.knifeItemId, 50);
+                        game.RunFramesUntil(() => local.buffs[(int)buff].amount == Data(shield).buffAmount - 50);
+                        Assert.Equal(health, local.Health);
+                        Assert.True(local.buffs[(int)buff].isActive);
+                    }
+                    finally
+                    {
+                        game.LeaveMatch();
+                    }
+                }
+            }
+            finally
+            {
+                EquipSkill("skill_Shield", false);
             }
         }
     }

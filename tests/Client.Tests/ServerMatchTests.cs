@@ -83,6 +83,7 @@ namespace Client.Tests
                     var match = remote.PlayWithTheGame();
                     var local = match.AvatarManager.LocalAvatar;
                     var knee = Settings.Instance.kneeStateSettings;
+                    game.RunUntilEasyModeEnds(match);
                     remote.StandAt(local.character.transform.position + Vector3.right, match);
                     remote.Hit(local.id, match.ItemManager.knifeItemId, local.MaxHealth - 10);
                     game.RunFramesUntil(() => local.Health == 10);
@@ -161,6 +162,7 @@ namespace Client.Tests
                 {
                     var match = remote.PlayWithTheGame();
                     var local = match.AvatarManager.LocalAvatar;
+                    game.RunUntilEasyModeEnds(match);
                     remote.Hit(local.id, match.ItemManager.knifeItemId, 20);
                     game.RunFramesUntil(() => local.Health == local.MaxHealth - 20);
 

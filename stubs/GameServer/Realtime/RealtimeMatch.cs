@@ -38,6 +38,7 @@ namespace GameServer
             public int Bots;
             public int BotDeathLog;
             public readonly SortedDictionary<BuffType, int> Buffs = new SortedDictionary<BuffType, int>();
+            public readonly Dictionary<BuffType, float> BuffAmounts = new Dictionary<BuffType, float>();
             public int Kills;
             public int Damage;
             public int KillerWeapon;
@@ -170,6 +171,9 @@ namespace GameServer
                     case PacketKind.GiveArmor:
                         GiveArmor(players[peer.Id], frame.ReadInt(), frame.ReadInt());
                         break;
+                    case PacketKind.ApplyBuff:
+                        ApplyBuff(players[peer.Id], frame.ReadInt(), frame.ReadInt());
+                        break;
                     case PacketKind.BotDeathLog:
                         ReadBotDeathLog(players[peer.Id], frame);
                         break;
@@ -220,17 +224,29 @@ namespace GameServer
                     player.Peer.Send(frame);
         }
 
-        // A hit: the armour takes what the shot's armour piercing (in %) leaves to it, as far as it lasts (AvatarController.ProcessHit); the rest
+        // A hit: the shooter's berserk raises it and the victim's damage reduction lowers it by their shares; the victim's shield takes it first,
+        // then the armour what the shot's armour piercing (in %) leaves to it, as far as it lasts (AvatarController.ProcessHit); the rest
         // lowers the health. At 0 a player goes down on his knees, unless he is on them already, finishing or in a vehicle: then he dies.
         private void Hit(int shooterId, int victimId, int weaponId, int damage, int piercing)
         {
             Player victim, shooter;
             if (!players.TryGetValue(victimId, out victim) || victim.Health <= 0)
                 return;
+            bool byPlayer = players.TryGetValue(shooterId, out shooter);
+            if (byPlayer && shooter.Buffs.ContainsKey(BuffType.Berserk))
+                damage += (int)(damage * shooter.BuffAmounts[BuffType.Berserk]);
+            if (victim.Buffs.ContainsKey(BuffType.DamageReduction))
+                damage -= (int)(damage * victim.BuffAmounts[BuffType.DamageReduction]);
+            if (victim.Buffs.ContainsKey(BuffType.Shield))
+            {
+                int shieldTaken = Math.Min((int)victim.BuffAmounts[BuffType.Shield], damage);
+                victim.BuffAmounts[BuffType.Shield] -= shieldTaken;
+                damage -= shieldTaken;
+            }
             int armorTaken = Math.Min(victim.Armor, damage - damage * piercing / 100);
             victim.Armor -= armorTaken;
             damage -= armorTaken;
-            if (players.TryGetValue(shooterId, out shooter) && shooter != victim)
+            if (byPlayer && shooter != victim)
                 shooter.Damage += Math.Min(damage, victim.Health);
             victim.Health -= damage;
             if (victim.Health > 0)
@@ -250,6 +266,7 @@ namespace GameServer
             Player victim = players[victimId];
             victim.Health = 0;
             victim.Buffs.Clear();
+            victim.BuffAmounts.Clear();
             victim.KillerWeapon = weaponId;
             victim.LifeTime = clock.ElapsedMilliseconds * 0.001f;
             AddDeath(victimId, killerId);
@@ -343,7 +360,17 @@ namespace GameServer
                     state.Int(0).Int(0);
                 state.Int(player.Buffs.Count);
                 foreach (KeyValuePair<BuffType, int> buff in player.Buffs)
-                    state.Int((int)buff.Key << 16 | buff.Value).Float(1f).Float(BuffAmount(buff.Key));
+                {
+                    state.Int((int)buff.Key << 16 | buff.Value);
+                    if (buff.Value > 0)
+                        state.Float(1f).Float(BuffAmount(player, buff.Key));
+                }
+                // A buff that has ended is listed once with no ticks left (the game then ends it), and dropped.
+                foreach (BuffType ended in player.Buffs.Where(b => b.Value == 0).Select(b => b.Key).ToArray())
+                {
+                    player.Buffs.Remove(ended);
+                    player.BuffAmounts.Remove(ended);
+                }
             }
             byte[] stateFrame = WriteTurrets(state).ToArray();
             var log = new RealtimeFrame.Writer((int)PacketKind.DeathLog, 0).Int(deathLog.Count).Int(deathLog.Count);
@@ -415,13 +442,27 @@ namespace GameServer
                 killer.Buffs[BuffType.FinishingAdrenaline] = (int)knee.adrenalineBuffTime;
         }
 
-        private float BuffAmount(BuffType buff)
+        private float BuffAmount(Player player, BuffType buff)
         {
+            float amount;
+            if (player.BuffAmounts.TryGetValue(buff, out amount))
+                return amount;
             return buff == BuffType.KneeStateRegen ? settings.kneeStateSettings.kneeStateRegenDoT : settings.kneeStateSettings.adrenalineBuffAmount;
         }
 
+        // ApplyBuff: the client's packet number (sent more than once) and the item, whose buff the player gets for its ticks with its amount.
+        private void ApplyBuff(Player player, int packetNumber, int itemId)
+        {
+            ItemData item = settings.itemSettings.Items[itemId].data;
+            if (player.Health > 0 && player.HandledPackets.Add(packetNumber))
+            {
+                player.Buffs[item.buff] = item.buffTicks;
+                player.BuffAmounts[item.buff] = item.buffAmount;
+            }
+        }
+
         // Once a second each buff ticks: the knee state regains its health and ends with the ticks or at its top (the player rises with
-        // kneeStateMaxHealth); the adrenaline heals by its amount up to MaxHealth.
+        // kneeStateMaxHealth); the adrenaline heals by its amount up to MaxHealth; the items' buffs (ApplyBuff) only last.
         private void TickBuffs()
         {
             if (clock.ElapsedMilliseconds < nextBuffTick)
@@ -430,10 +471,9 @@ namespace GameServer
             Settings.KneeStateSettings knee = settings.kneeStateSettings;
             foreach (Player player in players.Values)
             {
-                foreach (BuffType buff in player.Buffs.Keys.ToArray())
+                foreach (BuffType buff in player.Buffs.Where(b => b.Value > 0).Select(b => b.Key).ToArray())
                 {
                     int ticks = player.Buffs[buff] - 1;
-                    player.Buffs[buff] = ticks;
                     if (buff == BuffType.KneeStateRegen)
                     {
                         player.Health += knee.kneeStateRegenDoT;
@@ -443,10 +483,9 @@ namespace GameServer
                             ticks = 0;
                         }
                     }
-                    else
+                    else if (buff == BuffType.FinishingAdrenaline)
                         player.Health = Math.Min(player.MaxHealth, player.Health + (int)knee.adrenalineBuffAmount);
-                    if (ticks == 0)
-                        player.Buffs.Remove(buff);
+                    player.Buffs[buff] = ticks;
                 }
             }
         }

@@ -11,10 +11,10 @@ namespace Client.Game.Items
 		Puddle,
 		Drone,
 		Activate,
-		Grenade,
 		Invisible2,
 		StealthExplosion,
 		Invisible = Mine,
-		LightObfuscator = Turret
+		LightObfuscator = Turret,
+		Grenade = Damage
 	}
 }

@@ -1127,7 +1127,7 @@ namespace Client.Game
                                 else
                                 {
                                     Vector3 avatarForward = gameManager.AvatarManager.LocalAvatar.character.transform.forward;
-                                    if (BestTarget(new Vector2(avatarForward.x, avatarForward.z), gameManager.AvatarManager.LocalAvatarId, out Vector3 dir, out Vector3 target))
+                                    if (BestTarget(gameManager.AvatarManager.LocalAvatar.character.center.position, gameManager.AvatarManager.LocalAvatarId, out Vector3 dir, out Vector3 target, avatarForward))
                                     {
                                         dir.y = 0.0f;
                                         float distance = dir.magnitude;

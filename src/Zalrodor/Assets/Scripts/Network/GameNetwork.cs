@@ -185,6 +185,12 @@ namespace Client.Network.Game
                     for (int i = 0; i < players.Length; i++)
                     {
                         players[i] = new PlayerInfo { peerId = packet.ReadInt(), name = packet.ReadString(), characterType = (CharacterType)packet.ReadInt() };
+                        // The local player plays with his profile's skills.
+                        if (players[i].peerId == LocalPlayer)
+                        {
+                            players[i].activeSkillSet = lobbyNetwork.LocalProfile.activeSkillSet;
+                            players[i].passiveSkillSet = lobbyNetwork.LocalProfile.passiveSkillSet;
+                        }
                     }
                     MatchPlayers = players;
                     GameNetworkStatus = GameNetworkStatus.Connected;
