@@ -24,6 +24,13 @@ namespace GameServer
         private const int InVehicleState = 2;
         private const int FinishingState = 10;
 
+        // A buff on a player: its ticks left (one a second) and its amount.
+        private sealed class Buff
+        {
+            public int Ticks;
+            public float Amount;
+        }
+
         private sealed class Player
         {
             public string ProfileId;
@@ -37,8 +44,7 @@ namespace GameServer
             public int VehicleId;
             public int Bots;
             public int BotDeathLog;
-            public readonly SortedDictionary<BuffType, int> Buffs = new SortedDictionary<BuffType, int>();
-            public readonly Dictionary<BuffType, float> BuffAmounts = new Dictionary<BuffType, float>();
+            public readonly SortedDictionary<BuffType, Buff> Buffs = new SortedDictionary<BuffType, Buff>();
             public int Kills;
             public int Damage;
             public int KillerWeapon;
@@ -232,15 +238,16 @@ namespace GameServer
             Player victim, shooter;
             if (!players.TryGetValue(victimId, out victim) || victim.Health <= 0)
                 return;
+            Buff berserk, reduction, shield;
             bool byPlayer = players.TryGetValue(shooterId, out shooter);
-            if (byPlayer && shooter.Buffs.ContainsKey(BuffType.Berserk))
-                damage += (int)(damage * shooter.BuffAmounts[BuffType.Berserk]);
-            if (victim.Buffs.ContainsKey(BuffType.DamageReduction))
-                damage -= (int)(damage * victim.BuffAmounts[BuffType.DamageReduction]);
-            if (victim.Buffs.ContainsKey(BuffType.Shield))
+            if (byPlayer && shooter.Buffs.TryGetValue(BuffType.Berserk, out berserk))
+                damage += (int)(damage * berserk.Amount);
+            if (victim.Buffs.TryGetValue(BuffType.DamageReduction, out reduction))
+                damage -= (int)(damage * reduction.Amount);
+            if (victim.Buffs.TryGetValue(BuffType.Shield, out shield))
             {
-                int shieldTaken = Math.Min((int)victim.BuffAmounts[BuffType.Shield], damage);
-                victim.BuffAmounts[BuffType.Shield] -= shieldTaken;
+                int shieldTaken = Math.Min((int)shield.Amount, damage);
+                shield.Amount -= shieldTaken;
                 damage -= shieldTaken;
             }
             int armorTaken = Math.Min(victim.Armor, damage - damage * piercing / 100);
@@ -256,7 +263,7 @@ namespace GameServer
             else
             {
                 victim.Health = Math.Abs(settings.kneeStateSettings.deathHealth);
-                victim.Buffs[BuffType.KneeStateRegen] = (int)settings.kneeStateSettings.kneeStateTime;
+                victim.Buffs[BuffType.KneeStateRegen] = new Buff { Ticks = (int)settings.kneeStateSettings.kneeStateTime, Amount = settings.kneeStateSettings.kneeStateRegenDoT };
             }
         }
 
@@ -266,7 +273,6 @@ namespace GameServer
             Player victim = players[victimId];
             victim.Health = 0;
             victim.Buffs.Clear();
-            victim.BuffAmounts.Clear();
             victim.KillerWeapon = weaponId;
             victim.LifeTime = clock.ElapsedMilliseconds * 0.001f;
             AddDeath(victimId, killerId);
@@ -359,18 +365,15 @@ namespace GameServer
                 else
                     state.Int(0).Int(0);
                 state.Int(player.Buffs.Count);
-                foreach (KeyValuePair<BuffType, int> buff in player.Buffs)
+                foreach (KeyValuePair<BuffType, Buff> buff in player.Buffs)
                 {
-                    state.Int((int)buff.Key << 16 | buff.Value);
-                    if (buff.Value > 0)
-                        state.Float(1f).Float(BuffAmount(player, buff.Key));
+                    state.Int((int)buff.Key << 16 | buff.Value.Ticks);
+                    if (buff.Value.Ticks > 0)
+                        state.Float(1f).Float(buff.Value.Amount);
                 }
                 // A buff that has ended is listed once with no ticks left (the game then ends it), and dropped.
-                foreach (BuffType ended in player.Buffs.Where(b => b.Value == 0).Select(b => b.Key).ToArray())
-                {
+                foreach (BuffType ended in player.Buffs.Where(b => b.Value.Ticks == 0).Select(b => b.Key).ToArray())
                     player.Buffs.Remove(ended);
-                    player.BuffAmounts.Remove(ended);
-                }
             }
             byte[] stateFrame = WriteTurrets(state).ToArray();
             var log = new RealtimeFrame.Writer((int)PacketKind.DeathLog, 0).Int(deathLog.Count).Int(deathLog.Count);
@@ -439,15 +442,7 @@ namespace GameServer
             Settings.KneeStateSettings knee = settings.kneeStateSettings;
             Hit(killerId, victimId, (int)DamageSource.Finishing, Math.Abs(knee.deathHealth) + knee.kneeStateMaxHealth, 100);
             if (players.TryGetValue(killerId, out killer) && killer.Health > 0)
-                killer.Buffs[BuffType.FinishingAdrenaline] = (int)knee.adrenalineBuffTime;
-        }
-
-        private float BuffAmount(Player player, BuffType buff)
-        {
-            float amount;
-            if (player.BuffAmounts.TryGetValue(buff, out amount))
-                return amount;
-            return buff == BuffType.KneeStateRegen ? settings.kneeStateSettings.kneeStateRegenDoT : settings.kneeStateSettings.adrenalineBuffAmount;
+                killer.Buffs[BuffType.FinishingAdrenaline] = new Buff { Ticks = (int)knee.adrenalineBuffTime, Amount = knee.adrenalineBuffAmount };
         }
 
         // ApplyBuff: the client's packet number (sent more than once) and the item, whose buff the player gets for its ticks with its amount.
@@ -455,10 +450,7 @@ namespace GameServer
         {
             ItemData item = settings.itemSettings.Items[itemId].data;
             if (player.Health > 0 && player.HandledPackets.Add(packetNumber))
-            {
-                player.Buffs[item.buff] = item.buffTicks;
-                player.BuffAmounts[item.buff] = item.buffAmount;
-            }
+                player.Buffs[item.buff] = new Buff { Ticks = item.buffTicks, Amount = item.buffAmount };
         }
 
         // Once a second each buff ticks: the knee state regains its health and ends with the ticks or at its top (the player rises with
@@ -471,21 +463,20 @@ namespace GameServer
             Settings.KneeStateSettings knee = settings.kneeStateSettings;
             foreach (Player player in players.Values)
             {
-                foreach (BuffType buff in player.Buffs.Where(b => b.Value > 0).Select(b => b.Key).ToArray())
+                foreach (KeyValuePair<BuffType, Buff> buff in player.Buffs.Where(b => b.Value.Ticks > 0))
                 {
-                    int ticks = player.Buffs[buff] - 1;
-                    if (buff == BuffType.KneeStateRegen)
+                    buff.Value.Ticks--;
+                    if (buff.Key == BuffType.KneeStateRegen)
                     {
                         player.Health += knee.kneeStateRegenDoT;
-                        if (ticks == 0 || player.Health >= knee.kneeStateMaxHealth + Math.Abs(knee.deathHealth))
+                        if (buff.Value.Ticks == 0 || player.Health >= knee.kneeStateMaxHealth + Math.Abs(knee.deathHealth))
                         {
                             player.Health = knee.kneeStateMaxHealth;
-                            ticks = 0;
+                            buff.Value.Ticks = 0;
                         }
                     }
-                    else if (buff == BuffType.FinishingAdrenaline)
+                    else if (buff.Key == BuffType.FinishingAdrenaline)
                         player.Health = Math.Min(player.MaxHealth, player.Health + (int)knee.adrenalineBuffAmount);
-                    player.Buffs[buff] = ticks;
                 }
             }
         }
