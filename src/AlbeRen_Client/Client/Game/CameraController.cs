@@ -237,9 +237,9 @@ namespace Client.Game
 				cameraAngle = Mathf.LerpAngle(cameraAngle, localAvatarInfo.cameraHeightOffset, Time.deltaTime * 10);
 			
 			float angle = Mathf.Atan2(localAvatarInfo.wishDirection.x, localAvatarInfo.wishDirection.z) * Mathf.Rad2Deg;
-			camera.transform.rotation = cameraLookRotation * Quaternion.Euler(viewKickVector);
-			camera.transform.localPosition = Settings.Instance.cameraSettings.mainCamOffset * cameraHeightMultiplier + CameraShake.positionOffset;
 			camera.transform.localRotation = Quaternion.Euler(viewKickVector);
+			camera.transform.localPosition = Settings.Instance.cameraSettings.mainCamOffset * cameraHeightMultiplier + CameraShake.positionOffset;
+			camera.transform.rotation = cameraLookRotation * Quaternion.Euler(viewKickVector);
 
 			if (!disableBinocularMode && Time.time - lastMoveTime > Settings.Instance.cameraSettings.binocularModeDelayTime)
 			{
@@ -493,7 +493,7 @@ namespace Client.Game
 			int step = 5;
 
 			Vector3 startRay = targetFocusPos;
-			float camDistance = Vector3.Distance(offset, targetFocusPos);
+			float camDistance = offset.magnitude;
 
 			int angleCount = 360 / Mathf.Abs(step);
 			for (int i = 1; i < angleCount; ++i)
