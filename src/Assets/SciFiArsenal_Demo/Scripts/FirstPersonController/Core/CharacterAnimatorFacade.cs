@@ -430,7 +430,7 @@ namespace Client.Game
 
         private void Update()
         {
-            var isWeaponActive = character.currentWeapon.gameObject.activeSelf;
+            var isWeaponActive = character.currentWeapon != null && character.currentWeapon.gameObject.activeSelf;
         }
 
         private void ShowWeaponOnBack()
