@@ -194,7 +194,7 @@ namespace Client.Game.Airdrop
             for (var i = minAirdropAvailableSpawnPoint; i < airdropSpawnPoints.Length; i++)
             {
                 var spawnPoint = airdropSpawnPoints[i];
-                if (!zone.IsPointInGreenZone(spawnPoint))
+                if (zone.IsPointInGreenZone(spawnPoint))
                 {
                     ++spawnPointsOutsideGreen;
                     continue;
