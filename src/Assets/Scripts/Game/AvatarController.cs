@@ -963,7 +963,7 @@ namespace Client.Game
                         decelerate = velocity * attributes.GetCalculatedValue(AttributeType.DecelerationInReadiness);
                         break;
                 }
-                velocity -= decelerate + heavyMalus;
+                velocity -= decelerate;
             }
             if (inAim)
             {
@@ -1342,6 +1342,7 @@ namespace Client.Game
             }
 
             bool stateChanges = (prevState != CurrentState);
+            State oldState = prevState;
             prevState = CurrentState;
 
             Audible =
@@ -1352,7 +1353,7 @@ namespace Client.Game
 
             if (stateChanges)
             {
-                if (prevState == State.Knee && currentState == State.Foot)
+                if (isLocalAvatar && oldState == State.Knee && currentState == State.Foot)
                 {
                     avatarManager.gameManager.LocalPlayerStandup();
                 }
