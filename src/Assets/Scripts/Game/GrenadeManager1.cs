@@ -184,7 +184,7 @@ namespace Client.Game
             var projectileObject = InstantiateProjectile(itemId, avatarId);
             var projectile = new Projectile
                              {
-                                 id = ++index | (avatarId << 8) | (itemId << 16),
+                                 id = (++index & 0xFF) | (avatarId << 8) | (itemId << 16),
                                  itemId = itemId,
                                  peer = avatarId,
                                  startTime = consumable.Time + gameManager.GameTime,
@@ -299,7 +299,7 @@ namespace Client.Game
                     }
 
                     var projectileAvatar = gameManager.AvatarManager.GetAvatar(projectile.peer);
-                    if (gameManager.AvatarManager.LocalAvatar != null && projectileAvatar.peerId == gameManager.AvatarManager.LocalAvatar.peerId &&
+                    if (gameManager.AvatarManager.LocalAvatar != null && projectileAvatar != null && projectileAvatar.peerId == gameManager.AvatarManager.LocalAvatar.peerId &&
                         !projectile.explosionSent)
                     {
                         ProcessExplosion(projectile);
