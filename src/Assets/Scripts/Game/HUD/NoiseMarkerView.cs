@@ -67,6 +67,7 @@ namespace Client.Game.HUD
                 if ((byte)noise.type >> 4 != index)
                 {
                     marker.root.SetActive(false);
+                    count++;
                     continue;
                 }
 
@@ -79,7 +80,7 @@ namespace Client.Game.HUD
                 if (attenuation > 1)
                     attenuation = 1;
                 
-                attenuation = Mathf.InverseLerp(Settings.Instance.audibilitySettings.minArcLength,
+                attenuation *= Mathf.InverseLerp(Settings.Instance.audibilitySettings.minArcLength,
                     Settings.Instance.audibilitySettings.maxArcLength, noise.arcLength);
 
                 marker.material.SetFloat("_Attenuation", 1 - attenuation);
