@@ -826,7 +826,8 @@ namespace Client.MainMenu
 
             rewardView.onBackClick = () =>
             {
-                HideRewardView();
+                if (chestsQueue.Count > 0) OpenChests();
+                else HideRewardView();
             };
             if (chest3d.IsVisible) chest3d.Hide();
             chestView.HeaderOnly = true;
