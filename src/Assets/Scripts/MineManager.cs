@@ -121,6 +121,7 @@ namespace Client.Game
                 {
                     mine.activationEffect.gameObject.SetActive(false);
                     mine.detonationEffect.gameObject.SetActive(false);
+                    mine.transform.gameObject.SetActive(false);
 
                     foreach (MeshRenderer mr in mine.meshRenderers)
                         mr.enabled = false;
@@ -358,7 +359,6 @@ namespace Client.Game
 
             mine.activationEffect.gameObject.SetActive(false);
             mine.detonationEffect.gameObject.SetActive(false);
-            mine.transform.gameObject.SetActive(false);
 
             Settings.SpawnChanceSettings item = Settings.Instance.itemSettings.Items[mine.item];
             ConsumableItemData consumable = (ConsumableItemData)item.data;
@@ -381,6 +381,7 @@ namespace Client.Game
             }
             else
             {
+                mine.transform.gameObject.SetActive(false);
                 minePool[item.baseItem].Push(mine);
             }
 
@@ -479,6 +480,10 @@ namespace Client.Game
             mine.transform.localPosition = position;
 
             ConsumableItemData consumable = (ConsumableItemData)Settings.Instance.itemSettings.Items[item].data;
+            if (consumable.effect == ConsumableEffect.Turret)
+            {
+                mine.health = 50;
+            }
             mine.isVisible = consumable.Skill || consumable.effect == ConsumableEffect.Puddle;
 
             mines.Add(mine);
@@ -686,7 +691,7 @@ namespace Client.Game
 
                     AvatarController mineOwner = gameManager.AvatarManager.GetAvatar(mine.peer);
 
-                    if (gameManager.AvatarManager.LocalAvatar != null &&
+                    if (gameManager.AvatarManager.LocalAvatar != null && mineOwner != null &&
                         mineOwner.peerId == gameManager.AvatarManager.LocalAvatar.peerId)
                     {
                         float finalDmg = mine.attributes.GetCalculatedValue(AttributeType.WeaponBulletDamage);
