@@ -838,7 +838,7 @@ namespace Client.Game {
 							}
 					}
 
-					var canFire = isAvatarVisible && UnityEngine.Mathf.Abs(meToEnemy.y) < 1f && (avatarNoticeable || from.Velocity.sqrMagnitude > 0.25f || from.Buttons == Buttons.Fire || from.Buttons == Buttons.Melee);
+					var canFire = isAvatarVisible && UnityEngine.Mathf.Abs(meToPlayer.y) < 1f && (avatarNoticeable || from.Velocity.sqrMagnitude > 0.25f || from.Buttons == Buttons.Fire || from.Buttons == Buttons.Melee);
 					canFire = canFire && !from.buffs[((int)Buffs.BuffType.Invisibility)].isActive;
 
 					var audibilityWalking = from.Velocity.magnitude > Client.MonoBehaviours.Settings.Instance.audibilitySettings.audiblePlayerSpeed && sqrDistance < 40 && !from.buffs[((int)Buffs.BuffType.Invisibility)].isActive;
