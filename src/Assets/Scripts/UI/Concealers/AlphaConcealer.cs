@@ -14,6 +14,8 @@ namespace Client.UI.Concealers
         float defaultAlpha;
         float minAlpha;
 
+        float alphaFault;
+
         public AlphaConcealer(GameObject gameObject, bool isVisible) : base(gameObject, isVisible)
         {
             BindGameObjects(isVisible);
@@ -82,6 +84,7 @@ namespace Client.UI.Concealers
             else
             {
                 canvasGroup.alpha = GetNextAlpha();
+                animationCompleted = Mathf.Abs(canvasGroup.alpha - finalAlpha) < alphaFault;
             }
 
             return false;
@@ -110,6 +113,7 @@ namespace Client.UI.Concealers
 
         void SetFault()
         {
+            alphaFault = Mathf.Abs(defaultAlpha - minAlpha) * 0.0025f;
         }
     }
 }
