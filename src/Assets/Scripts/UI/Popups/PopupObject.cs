@@ -219,13 +219,14 @@ namespace Client.UI.Popups
             ApplyPivot();
             ApplyAnchors();
             ApplyAnchoredPosition();
-            ApplyScale();
             ApplySize();
+            if (scale != 1.0f)
+                ApplyScale();
         }
 
         void ApplyScale()
         {
-            if (transform.localScale.x == scale)
+            if ((transform as RectTransform).sizeDelta == defaultSize * scale)
                 return;
             (transform as RectTransform).sizeDelta = defaultSize * scale;
         }
