@@ -291,7 +291,7 @@ namespace Client.Game
                                     }
                                     else
                                     {
-                                        int armorPiercingValue = (int)avatar.attributes.GetCalculatedValue(AttributeType.ArmorPiercing);
+                                        int armorPiercingValue = (int)shooter.attributes.GetCalculatedValue(AttributeType.ArmorPiercing);
                                         gameManager.RequestHitBot(avatar.id, shooterId, weaponId, (int)damage, armorPiercingValue, buffApplied);
                                     }
                                 }
