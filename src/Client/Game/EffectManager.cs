@@ -134,6 +134,11 @@ namespace Client.Game
                     }
                     else
                     {
+                        if (activeEffect.effect.transform == null)
+                        {
+                            queue.Dequeue();
+                            continue;
+                        }
                         for (int i = 0; i < activeEffect.effect.particleSystems.Length; i++)
                         {
                             activeEffect.effect.particleSystems[i].Stop();
