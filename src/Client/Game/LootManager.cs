@@ -431,7 +431,7 @@ namespace Client.Game
                 }
             }
 
-            pickupTargets.Sort((PickupTarget first, PickupTarget second) => (int)(second.distance - first.distance));
+            pickupTargets.Sort((PickupTarget first, PickupTarget second) => first.distance.CompareTo(second.distance));
 
             if (emptyInventory)
             {
