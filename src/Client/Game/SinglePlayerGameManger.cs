@@ -385,7 +385,7 @@ namespace Client.Game
                   if(buff.isActive)
                   {
                      int ticksRemaining = buff.remainingTicks;
-                     ticksRemaining -= (int)(1f / buff.period);
+                     ticksRemaining -= Mathf.Max(1, (int)(1f / buff.period));
                      ticksRemaining = Mathf.Max(0, ticksRemaining);
 
                      client.SetBuffDuration(buff.buffType, ticksRemaining, buff.period, buff.amount);
