@@ -220,7 +220,7 @@ namespace Client.Game.Zone {
                 return true;
 
             if (new Vector2(info.nextZone.center.x + mapOffset.x, info.nextZone.center.y + mapOffset.z).SqrDistance(
-                new Vector2(position.x, position.z)) > info.nextZone.radius * info.nextZone.radius)
+                new Vector2(position.x, position.z)) <= info.nextZone.radius * info.nextZone.radius)
                 return true;
 
             return false;
