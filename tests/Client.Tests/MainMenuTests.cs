@@ -172,6 +172,29 @@ namespace Client.Tests
         }
 
         [Fact]
+        public void ExperiencePastTheLastLevelIsSkippedToTheMaxLevel()
+        {
+            // 400 kills give more experience than the last level needs; skipping the bar stops at the last level.
+            NewGuest();
+            var match = Search();
+            BackFromTheMatch(match, new MatchResultInfo { place = 1, killsCount = 400 });
+            var view = View("MatchRewardView/WindowBg");
+            game.RunFramesUntil(() => Text(view, "PlaceCard/Mask/ValueLabel") == "1");
+            Press(view.parent, "Back");
+            Assert.Equal("10", Text(view, "LevelObjects/levelObjRight/LevelText"));
+
+            // The level-ups one after another, then the result view goes on to its chest.
+            game.RunFramesUntil(() =>
+            {
+                var levelUp = View("LevelUpWindow");
+                if (levelUp.gameObject.activeSelf)
+                    Press(levelUp, "ContinueButton");
+                return view.Find("Button").gameObject.activeSelf;
+            });
+            Press(view, "Button");
+        }
+
+        [Fact]
         public void ChestsWonOneAfterAnotherUnlockOneAfterTheOtherAndOneOpenedFromItsViewEmptiesItsSlot()
         {
             // A match left alone gives the new guest the first place and a rare chest; the next, 7th place, a common one.

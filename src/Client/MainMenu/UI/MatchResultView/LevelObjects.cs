@@ -124,7 +124,7 @@ namespace Client.MainMenu.UI.MatchResultView
 
 		public void Skip()
 		{
-			while (expToApply != 0f)
+			while (expToApply != 0f && !maxLevelReached)
 			{
 				Set(profileLevelInfo, levelsInfo, (int)expToApply);
 				progressbar.ApplyInstantly();
