@@ -343,6 +343,7 @@ namespace Client.MainMenu.UI.MatchResultView
 			{
 				animation.gameObject.SetActive(false);
 			}
+			chestObject.SetActive(false);
 			levelObjects.HideInstantly();
 		}
 	}
