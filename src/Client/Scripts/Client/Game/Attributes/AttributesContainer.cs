@@ -68,13 +68,13 @@ namespace Client.Game.Attributes
             }
         }
 
-        internal void RemoveModifiers(ItemData data)
+        internal void RemoveModifiers(ItemData data, float multiplier = 1f)
         {
             if (data.baseAttributeValues != null && data.baseAttributeValues.Length != 0)
             {
                 foreach (AttributeValue attributeValue in data.baseAttributeValues)
                 {
-                    RemoveBaseAttributeValue(attributeValue.attributeType, attributeValue.value);
+                    RemoveBaseAttributeValue(attributeValue.attributeType, attributeValue.value * multiplier);
                 }
             }
 
@@ -82,7 +82,7 @@ namespace Client.Game.Attributes
             {
                 foreach (AttributeValue attributeValue in data.relativeModifiers)
                 {
-                    RemoveRelativeMultiplier(attributeValue.attributeType, attributeValue.value / 100f);
+                    RemoveRelativeMultiplier(attributeValue.attributeType, attributeValue.value / 100f * multiplier);
                 }
             }
 
@@ -90,7 +90,7 @@ namespace Client.Game.Attributes
             {
                 foreach (AttributeValue attributeValue in data.absoluteModifiers)
                 {
-                    RemoveAbsoluteMultiplier(attributeValue.attributeType, attributeValue.value);
+                    RemoveAbsoluteMultiplier(attributeValue.attributeType, attributeValue.value * multiplier);
                 }
             }
         }
