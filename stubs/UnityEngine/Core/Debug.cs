@@ -16,6 +16,9 @@ namespace UnityEngine
     {
         private static readonly object printLock = new object();
 
+        // The player stand-in runs as a development build, as the editor does.
+        public static bool isDebugBuild => true;
+
         public static void Log(object message)
         {
             Write(message, null, LogType.Log);

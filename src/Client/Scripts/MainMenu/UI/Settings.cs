@@ -240,7 +240,7 @@ namespace Client.MainMenu.UI
         
         internal void Update()
         {
-            if (Input.GetKeyDown(KeyCode.L))
+            if (Debug.isDebugBuild && Input.GetKeyDown(KeyCode.L))
             {
                 mainMenuManager.lobbyNetwork.Logout();
                 Main.LoadMainMenu();
