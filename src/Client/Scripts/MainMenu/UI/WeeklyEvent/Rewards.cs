@@ -51,8 +51,8 @@ namespace Client.MainMenu.UI.WeeklyEvent
 			}
 
 			contentParent.sizeDelta = new Vector2(paddingLeft + i * (rewardObjWidth + spacing), contentParent.sizeDelta.y);
-			var selectRewardPosition = paddingLeft + selectIndex * rewardObjWidth;
-			scrollRectPosition = 1 - selectRewardPosition / contentParent.sizeDelta.y;
+			var selectRewardPosition = paddingLeft + selectIndex * (rewardObjWidth + spacing);
+			scrollRectPosition = 1 - selectRewardPosition / contentParent.sizeDelta.x;
 
 			if (scrollRectPosition < 0.2f)
 			{
