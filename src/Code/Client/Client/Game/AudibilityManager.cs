@@ -93,7 +93,7 @@ namespace Client.Game
                 
                 if ((int)noise.type >> 4 != noiseTypeFlag) { continue; }
 
-                if (Mathf.DeltaAngle(noise.angle, noiseAngle) - maxAngle/2 - noise.arcLength/2 <= 0)
+                if (Mathf.Abs(Mathf.DeltaAngle(noise.angle, noiseAngle)) - maxAngle/2 - noise.arcLength/2 <= 0)
                 {
                     if (noise.arcLength > maxAngle) { return; }
 
