@@ -29,8 +29,11 @@ namespace Client.Game.Items
             Transform lootRing = Object.Instantiate(effect, instance.transform);
             lootRing.transform.position += new Vector3(0, 0.1f, 0);
             var item = instance.GetComponent<Item>(); 
-            item.ResetParticleMaterial();
-            item.SetRarity(rarity);
+            if (item != null)
+            {
+                item.ResetParticleMaterial();
+                item.SetRarity(rarity);
+            }
             return instance;
         }
     }
