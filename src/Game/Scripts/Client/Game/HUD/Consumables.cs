@@ -557,7 +557,7 @@ namespace Client.Game.HUD
             for (int i = 0; i < skillSlots.Length; ++i)
             {
                 Slot slot = skillSlots[i];
-                if (slot.itemId == itemId)
+                if (slot.itemId == itemId && slot.amount > 0)
                 {
                     slot.version = version;
                     return;
