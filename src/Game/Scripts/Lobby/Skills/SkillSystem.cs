@@ -90,7 +90,7 @@ namespace Client.Network.Lobby.Skills
 
 		private int hasSkillVersion;
 		private Skill hasSkillTarget;
-		private int hasSlotVersion = 0;
+		private int hasSlotVersion = -1;
 		private bool hasSkill = false;
 		private bool hasSlot = false;
 
@@ -188,7 +188,7 @@ namespace Client.Network.Lobby.Skills
 			get { return skills.Length; }
 		}
 
-		private int emptySlotCountVersion = 0;
+		private int emptySlotCountVersion = -1;
 		private int emptySlotsCount = 0;
 
 		public int EmptySlotsCount
