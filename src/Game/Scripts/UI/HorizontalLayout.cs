@@ -17,7 +17,7 @@ namespace Client.UI
 			{
 				RectTransform child = (RectTransform) rectTransform.GetChild(i);
 				child.anchorMin = child.anchorMax = new Vector2(0.0f, 1.0f);
-				float w = child.sizeDelta.x * (1.0f - child.pivot.x);
+				float w = child.sizeDelta.x * child.pivot.x;
 				float anchored = posX + spacing + w;
 				child.anchoredPosition = new Vector2(anchored, -(1.0f - child.pivot.y) * child.rect.height);
 				posX = anchored + child.sizeDelta.x - w;
