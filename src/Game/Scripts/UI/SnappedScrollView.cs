@@ -83,6 +83,7 @@ namespace Client.UI
 					var curX = content.anchoredPosition.x;
 					targetContentPosition.x = -elem.anchoredPosition.x;
 					velocity = Mathf.Sign(targetContentPosition.x - curX);
+					isSnapping = true;
 					activeImage = skillImg;
 					listener?.OnElementActive(activeImage);
 				}
