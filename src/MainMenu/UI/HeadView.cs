@@ -56,7 +56,6 @@ namespace Client.MainMenu.UI
 			this.mainMenuManager = mainMenuManager;
 
 			//UI
-			Transform.FindChildComponent<Button>("Content/IconSettings").onClick.AddListener(OnSettingsButtonClick);
 
 			blickAnimationPlayer = Transform.GetComponentInChildren<BlickAnimationPlayer>();
 			blickAnimationPlayer.Reset();
