@@ -26,9 +26,12 @@ namespace Client.MainMenu.UI.PassiveSkills
 
         public void SetSkillSet(SkillSet skillSet, int vGoodsVersion)
         {
-            SkillSetVersion = skillSet.Version;
+            SkillSetVersion = skillSet?.Version ?? SkillSetVersion;
             VGoodsVersion = vGoodsVersion;
-            inventoryView.Init(skillSet.SlotsCount, skillSet.EmptySlotsCount);
+            if (skillSet != null)
+            {
+                inventoryView.Init(skillSet.SlotsCount, skillSet.EmptySlotsCount);
+            }
             var emptySlotSkills = GetRandomSkills(skillSet);
 
             if (skillSet == null)
@@ -38,6 +41,8 @@ namespace Client.MainMenu.UI.PassiveSkills
                     var skill = emptySlotSkills.Dequeue();
                     skillSlots[slotNum].SetSkill(skill);
                 }
+
+                return;
             }
 
             for (var i = 0; i < skillSlots.Length; i++)
@@ -48,13 +53,13 @@ namespace Client.MainMenu.UI.PassiveSkills
                     var oldSkillOnSlot = skillSlots[i].CurrentSkill;
                     if (oldSkillOnSlot != null && !oldSkillOnSlot.isEquipped &&
                         !skillSet.HasSkill(oldSkillOnSlot) &&
-                        (oldSkillOnSlot.count > 0 || emptySlotSkills.Peek().count <= 0))
+                        (oldSkillOnSlot.count > 0 || emptySlotSkills.Count == 0 || emptySlotSkills.Peek().count <= 0))
                     {
                         skill = oldSkillOnSlot;
                     }
                     else
                     {
-                        skill = emptySlotSkills.Dequeue();
+                        skill = emptySlotSkills.Count > 0 ? emptySlotSkills.Dequeue() : null;
                     }
                 }
 
