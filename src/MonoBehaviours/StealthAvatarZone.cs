@@ -17,7 +17,11 @@ namespace Client.MonoBehaviours
 			}
 			else
 			{
-				var component = transform.parent.GetComponent<StealthAvatarZoneParent>() ?? transform.parent.gameObject.AddComponent<StealthAvatarZoneParent>();
+				var component = transform.parent.GetComponent<StealthAvatarZoneParent>();
+				if (component == null)
+				{
+					component = transform.parent.gameObject.AddComponent<StealthAvatarZoneParent>();
+				}
 
 				id = component.Id;
 			}
