@@ -85,7 +85,12 @@ namespace Client
             {
                 var skinObject = (GameObject)resourceRequest.asset;
                 if (!skinObject)
+                {
                     Debug.LogWarning("Skin gameObject doesn't found; " + operation.skinName);
+                    OperationQueue.RemoveAt(0);
+                    ResetCurrentOperationProgress();
+                    return;
+                }
                 ProcessMeshData(skinObject.transform.GetComponentInChildren<SkinnedMeshRenderer>());
                 CreateRendererObject(operation);
                 OperationQueue.RemoveAt(0);
