@@ -43,7 +43,7 @@ namespace Client.Game.HUD
             }
             set
             {
-                if (target == null)
+                if (value == null)
                 {
                     HideRound();
                 }
