@@ -432,8 +432,14 @@ namespace Client
                     }
                 }
             }
-            if (currentState == State.Game && !matchManager.IsReady)
+            if (currentState == State.Game && matchManager.InitMessageRecieved && !matchManager.IsReady)
             {
+                if (!connected)
+                {
+                    Debug.Log("Connected after " + (Time.time - startWaitTime) + " seconds");
+                    connected = true;
+                    startWaitTime = Time.time;
+                }
                 if (Time.time - startWaitTime >= initMatchTimeout)
                 {
                     Debug.LogWarning("Init match timeout!");
