@@ -12,7 +12,6 @@ namespace Client.MainMenu
         
         internal void PlayCharacterUnlocked()
         {
-            Object.Instantiate(Resources.Load<GameObject>("Prefabs/Audio/MainMenu/UI/CharacterUnlocked"));
             PlayAndDestroy("CharacterUnlocked");
         }
 
