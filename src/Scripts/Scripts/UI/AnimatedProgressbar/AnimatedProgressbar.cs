@@ -79,7 +79,7 @@ namespace Client.UI.AnimatedProgressbar
                 value = rightBorder;
 
             var diff = rightBorder - leftBorder;
-            var val = (value - leftBorder)/diff;
+            var val = diff == 0 ? 0f : (value - leftBorder)/diff;
             Set(val);
         }
 
