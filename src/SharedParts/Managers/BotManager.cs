@@ -1202,7 +1202,7 @@ namespace Client.Game
                 }
                 else if (sqrMagnToPoint > 8 * 8 && sqrMagnToPoint < 60 * 60 && distFromSafeZone < safeRadius)
                 {
-                    if (sqrMagnToPoint >= 30 ||
+                    if (sqrMagnToPoint >= 30 * 30 ||
                         Physics.Linecast(localPos + new Vector3(0, 1, 0), p + new Vector3(0, 1, 0), 1))
                     {
                         spawnPointsBuffer.Add(p);
@@ -1484,7 +1484,7 @@ namespace Client.Game
                                     bot.avatarController.Equipment.EquipItem(itemInstance.Value.itemId);
                                     bot.avatarController.CalculateAttributes();
                                     bot.avatarController.ResetWeapon(false);
-                                    gameManager.LootManager.RemoveLootInstance(bot.targetItemIntance);
+                                    gameManager.LootManager.RemoveLootInstance(itemInstance.Key);
 
                                     bot.targetItemIntance = -1;
                                     bot.tacticTimer = 99;
@@ -1504,7 +1504,7 @@ namespace Client.Game
                                     bot.avatarController.Equipment.EquipItem(itemInstance.Value.itemId, EquipmentSlotType.SecondaryWeapon);
                                     bot.avatarController.CalculateAttributes();
                                     bot.avatarController.ResetWeapon(false);
-                                    gameManager.LootManager.RemoveLootInstance(bot.targetItemIntance);
+                                    gameManager.LootManager.RemoveLootInstance(itemInstance.Key);
                                     bot.targetItemIntance = -1;
                                     bot.tacticTimer = 99;
                                     bot.wantItem = false;
@@ -1520,7 +1520,7 @@ namespace Client.Game
                                     {
                                         bot.avatarController.Inventory[newItemPrototypeIndex] = 3;
                                     }
-                                    gameManager.LootManager.RemoveLootInstance(bot.targetItemIntance);
+                                    gameManager.LootManager.RemoveLootInstance(itemInstance.Key);
                                     break;
                                 }
                                 else
@@ -1534,7 +1534,7 @@ namespace Client.Game
                             {
                                 bot.wantItem = false;
                                 bot.avatarController.Inventory[itemInstance.Value.itemId] = 3;
-                                gameManager.LootManager.RemoveLootInstance(bot.targetItemIntance);
+                                gameManager.LootManager.RemoveLootInstance(itemInstance.Key);
                                 bot.targetItemIntance = -1;
                                 bot.tacticTimer = 99;
                                 break;
