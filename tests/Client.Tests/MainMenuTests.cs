@@ -424,8 +424,8 @@ namespace Client.Tests
 
             // The shop hides the character: the background without him fades in, and back on the main screen out.
             Press(View("Head"), "Content/IconGold");
-            Wait(3f);
-            Assert.True(images[BackType.NoCharacter].color.a > 0.8f);
+            Wait(3.5f);
+            Assert.Equal(1f, images[BackType.NoCharacter].color.a);
             Assert.False(images[BackType.Character].gameObject.activeSelf);
             Press(View("Head"), "Content/IconReturn");
             Wait(3f);

@@ -65,14 +65,14 @@ namespace Client.MainMenu.UI {
             }
 
             float prevOpacity = backgrounds[currentType].color.a;
-            float currentStep = Mathf.Lerp(prevOpacity, 1, Time.deltaTime * changeSpeed) - prevOpacity;
+            float currentStep = Mathf.Max(Mathf.Lerp(prevOpacity, 1, Time.deltaTime * changeSpeed) - prevOpacity, 1f / 255f);
             for(int i = 0; i < backgrounds.Length; i++) {
                 Image img = backgrounds[i];
                 var prevColor = img.color;
 
                 int sign = (i == currentType) ? 1 : -1;
                 var alpha = Mathf.Clamp01(prevColor.a + sign * currentStep);
-                img.color = new Color32(255, 255, 255, (byte)(255 * alpha));
+                img.color = new Color(1, 1, 1, alpha);
 
                 bool isActive = alpha != 0;
                 if(img.gameObject.activeSelf != isActive) {
@@ -87,7 +87,8 @@ namespace Client.MainMenu.UI {
             }
 
             float alpha = Mathf.Lerp(blackRect.color.a, this.blackRectOpacity, Time.deltaTime * changeSpeed);
-            blackRect.color = new Color32(0, 0, 0, (byte)(255 * alpha));
+            alpha = Mathf.MoveTowards(blackRect.color.a, this.blackRectOpacity, Mathf.Max(Mathf.Abs(alpha - blackRect.color.a), 1f / 255f));
+            blackRect.color = new Color(0, 0, 0, alpha);
             if(blackRect.color.a == 0) {
                 blackRect.gameObject.SetActive(false);
             }
