@@ -1,5 +1,7 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Net.Sockets;
 using System.Text;
@@ -296,7 +298,7 @@ namespace Client.Network.Lobby
                 {
                     try
                     {
-                        writer.WriteLine(JsonUtility.ToJson(request));
+                        writer.WriteLine("{\"id\":" + request.id + ",\"type\":" + ToJsonValue(request.type) + ",\"data\":" + ToJsonValue(request.data) + "}");
                         sent = true;
                     }
                     catch (Exception)
@@ -433,12 +435,65 @@ namespace Client.Network.Lobby
 
         private bool PartChanged(string part, object value)
         {
-            var json = JsonUtility.ToJson(value);
+            var json = ToJsonValue(value);
             string last;
             if (receivedParts.TryGetValue(part, out last) && last == json)
                 return false;
             receivedParts[part] = json;
             return true;
+        }
+
+        private static string ToJsonValue(object value)
+        {
+            if (value == null)
+                return "null";
+            if (value is string || value is Enum || value is char)
+                return Quote(value.ToString());
+            if (value is bool)
+                return (bool)value ? "true" : "false";
+            if (value.GetType().IsPrimitive || value is decimal)
+                return Convert.ToString(value, CultureInfo.InvariantCulture);
+            var sb = new StringBuilder();
+            var dictionary = value as IDictionary;
+            if (dictionary != null)
+            {
+                sb.Append('{');
+                foreach (DictionaryEntry entry in dictionary)
+                {
+                    if (sb.Length > 1)
+                        sb.Append(',');
+                    sb.Append(Quote(Convert.ToString(entry.Key, CultureInfo.InvariantCulture))).Append(':').Append(ToJsonValue(entry.Value));
+                }
+                return sb.Append('}').ToString();
+            }
+            var enumerable = value as IEnumerable;
+            if (enumerable != null)
+            {
+                sb.Append('[');
+                foreach (var item in enumerable)
+                {
+                    if (sb.Length > 1)
+                        sb.Append(',');
+                    sb.Append(ToJsonValue(item));
+                }
+                return sb.Append(']').ToString();
+            }
+            return JsonUtility.ToJson(value);
+        }
+
+        private static string Quote(string s)
+        {
+            var sb = new StringBuilder("\"");
+            foreach (var c in s)
+            {
+                if (c == '"' || c == '\\')
+                    sb.Append('\\').Append(c);
+                else if (c < ' ')
+                    sb.Append("\\u").Append(((int)c).ToString("x4"));
+                else
+                    sb.Append(c);
+            }
+            return sb.Append('"').ToString();
         }
 
         private void ApplyProfile(ProfileData data)
