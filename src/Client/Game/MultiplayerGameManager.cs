@@ -1272,12 +1272,12 @@ namespace Client.Game
             }
             else if (shooterId >= 200)
             {
-                int victimPiercing = 50;
+                int shooterPiercing = 50;
                 BotManager.BotController owner = BotManager.bots.Find(b => b.avatarController.id == shooterId);
                 if (owner != null)
                 {
-                    victimPiercing = (int)owner.avatarController.attributes.GetCalculatedValue(AttributeType.ArmorPiercing);
-                    victimPiercing = Mathf.Clamp(victimPiercing, 0, 100);
+                    shooterPiercing = (int)owner.avatarController.attributes.GetCalculatedValue(AttributeType.ArmorPiercing);
+                    shooterPiercing = Mathf.Clamp(shooterPiercing, 0, 100);
                     if (owner.avatarController.peerId == AvatarManager.LocalAvatarId)
                     {
                         if (weaponId == -6) // finishing (this the same in BotSimParams)
@@ -1288,7 +1288,7 @@ namespace Client.Game
                         {
                             if (Settings.Instance.itemSettings.Items[weaponId].data.slot == SlotType.PrimaryWeapon)
                             {
-                                PacketTemplates.SendBotHitPacket(gameNetwork, victimInstance, shooterId, (int)(float)damage, victimPiercing, owner.avatarController.Equipment.PeekItem(EquipmentSlotType.PrimaryWeapon), buffApplied);
+                                PacketTemplates.SendBotHitPacket(gameNetwork, victimInstance, shooterId, damage, shooterPiercing, owner.avatarController.Equipment.PeekItem(EquipmentSlotType.PrimaryWeapon), buffApplied);
                             }
                             else
                             {
