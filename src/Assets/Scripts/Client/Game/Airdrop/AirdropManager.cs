@@ -190,16 +190,16 @@ namespace Client.Game.Airdrop
         private void RefreshSpawnPoints()
         {
             ZoneInfoProcessor zone = gameManager.ZoneInfoProcessor;
-            int spawnPointsOutsideGreen = 0;
+            int spawnPointsInGreen = 0;
             for (var i = minAirdropAvailableSpawnPoint; i < airdropSpawnPoints.Length; i++)
             {
                 var spawnPoint = airdropSpawnPoints[i];
                 if (zone.IsPointInGreenZone(spawnPoint))
                 {
-                    ++spawnPointsOutsideGreen;
+                    ++spawnPointsInGreen;
                     continue;
                 }
-                if (spawnPointsOutsideGreen > 0)
+                if (spawnPointsInGreen > 0)
                 {
                     airdropSpawnPoints[i] = airdropSpawnPoints[minAirdropAvailableSpawnPoint];
                     airdropSpawnPoints[minAirdropAvailableSpawnPoint] = spawnPoint;
