@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (UnityEngine): Debug, LogType and the log callback. Each message is printed and raised on Application.logMessageReceived.
+// Stand-in for the Unity engine (UnityEngine): Debug (a development build's), LogType and the log callback. Each message is printed and raised on Application.logMessageReceived.
 using System;
 
 namespace UnityEngine
