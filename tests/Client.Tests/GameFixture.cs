@@ -172,6 +172,8 @@ namespace Client.Tests
                     character.transform.Find("HitCollider").GetComponent<SphereCollider>().gameObject.layer = LayerMask.NameToLayer("Player");
                 }
                 Resources.Load<Transform>("Prefabs/Turret").GetChild(0).GetChild(1);
+                // The vehicle's two damage points, from which its crush reaches the players near it.
+                Resources.Load<GameObject>("Prefabs/Vehicles/Suv").transform.Find("DamagePoints").GetChild(1);
             }
             if (scene.name != "MainMenu")
                 return;

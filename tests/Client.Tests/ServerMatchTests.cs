@@ -200,6 +200,7 @@ namespace Client.Tests
         [Fact]
         public void ACrashAtSpeedLowersTheVehiclesHealthOnTheHud()
         {
+            game.RealtimeOptions.MatchSize = Settings.Instance.totalPlayerCount;
             try
             {
                 game.RunUntilMainMenu();
@@ -225,9 +226,23 @@ namespace Client.Tests
                 game.RunFramesUntil(() => vehicle.health == health);
                 var bar = (RectTransform)Object.FindObjectsOfType<Client.MonoBehaviours.ProgressBar.ProgressBarBehaviour>().Single(b => b.name == "CarHPProgressbar").transform.Find("Filler");
                 game.RunFramesUntil(() => Mathf.Abs(bar.anchorMax.x - health / (float)settings.maxHealth) < 1e-4f);
+
+                // Driven at 4 m/s onto a bot, it crushes the bot once a crush interval, by its speed squared.
+                game.RunFramesUntil(() => match.BotManager.bots.Count == 1);
+                match.BotManager.bots[0].aloneTimer = 0f; // (a bot alone for 10 s leaves the match; the vehicle reaches this one now)
+                var bot = match.BotManager.bots[0].avatarController;
+                var botHealth = bot.Health;
+                vehicle.rigidBody.velocity = new Vector3(0f, 0f, 4f);
+                game.RunFramesUntil(() =>
+                {
+                    vehicle.gameObject.transform.position = bot.character.transform.position;
+                    return bot.Health != botHealth;
+                });
+                Assert.Equal(botHealth - (int)(16f * settings.crushDamageFactor), bot.Health);
             }
             finally
             {
+                game.RealtimeOptions.MatchSize = 0;
                 game.LeaveMatch();
             }
         }

@@ -223,11 +223,11 @@ namespace Client.Game.Vehicle {
                                 damagePoints[i].position, Settings.Instance.vehicleSettings.crushRadius,
                                 (int) (sqrSpeed * Settings.Instance.vehicleSettings.crushDamageFactor),
                                 0, false);
-                            vehicleManager.gameManager.BotManager.ExplodeBots(driverId, center.position,
-                                Settings.Instance.vehicleSettings.crushRadius,
-                                (int) (sqrSpeed * Settings.Instance.vehicleSettings.crushDamageFactor),
-                                Buffs.BuffType.None, 0f, 0f, 0, 0f);
                         }
+                        vehicleManager.gameManager.BotManager.ExplodeBots(driverId, center.position,
+                            Settings.Instance.vehicleSettings.crushRadius,
+                            (int) (sqrSpeed * Settings.Instance.vehicleSettings.crushDamageFactor),
+                            Buffs.BuffType.None, 0f, 0f, 0, 0f);
                     }
                 }
             }
