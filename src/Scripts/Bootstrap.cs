@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Net;
+using System.Security.Cryptography.X509Certificates;
 using Client.Analytics;
 using Client.Network.Game;
 using Client.Network.Lobby;
@@ -9,7 +10,8 @@ using UnityEngine;
 namespace Client
 {
     // The first scene's start object: points Main at the servers a setting gives (command-line arguments, as a Unity player
-    // takes them: -lobbyProxy, -lobbyPort, -realtimeProxy, -stateUrl, -stateServerStack), adds Main and hands it the network
+    // takes them: -lobbyProxy, -lobbyPort, -lobbyCertificate (a certificate file that the lobby's is trusted by instead of the system's),
+    // -realtimeProxy, -stateUrl, -stateServerStack), adds Main and hands it the network
     // clients, which send the game's analytics to the lobby and to the client analytics (DevToDev).
     public class Bootstrap : MonoBehaviour
     {
@@ -25,7 +27,9 @@ namespace Client
             var analytics = new ClientAnalytics();
             analytics.AddClientAnalytics(new DevToDevAnalytics("", ""));
             analytics.Start();
-            var lobby = new LobbyNetwork(int.Parse(GetArgument("-lobbyPort", "20001"), CultureInfo.InvariantCulture), analytics);
+            var certificate = GetArgument("-lobbyCertificate", null);
+            var lobby = new LobbyNetwork(int.Parse(GetArgument("-lobbyPort", "20001"), CultureInfo.InvariantCulture), analytics,
+                certificate == null ? null : X509CertificateLoader.LoadCertificateFromFile(certificate));
             Main.InitNetworkInterfaces(lobby, new GameNetwork(lobby), GetArgument("-stateServerStack", "local"));
         }
 

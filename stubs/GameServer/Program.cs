@@ -1,9 +1,11 @@
 // Stand-in for the game's servers: starts the lobby, the realtime server and the state server on 127.0.0.1 with one command,
-// prints the addresses it listens on and runs until it is killed.
+// prints the addresses it listens on, writes the lobby's certificate to lobby-certificate.pem in the current folder (the game is
+// given it to trust: -lobbyCertificate) and runs until it is killed.
 //   dotnet run --project stubs/GameServer -- [--lobby-port 20001] [--realtime-port 20000] [--state-port 20080]
 //       [--version <the game's version>] [--match-size 10] [--match-wait <seconds>] [--weekly-event-hours 168] [--news a,b]
 //       [--realtime-match-size <places; bots fill those the players leave empty; 0: no bots>]
 using System;
+using System.IO;
 using System.Net;
 using System.Threading;
 
@@ -60,7 +62,8 @@ namespace GameServer
                 return 1;
             }
 
-            Console.WriteLine("Lobby server (JSON lines over TCP): " + lobby.EndPoint);
+            File.WriteAllText("lobby-certificate.pem", lobby.Certificate.ExportCertificatePem());
+            Console.WriteLine("Lobby server (JSON lines over TLS): " + lobby.EndPoint + ", its certificate: " + Path.GetFullPath("lobby-certificate.pem"));
             Console.WriteLine("Realtime server: " + realtime.EndPoint);
             Console.WriteLine("State server: " + state.Url + "state/  (analytics events: " + state.Url + "analytics/)");
             Console.WriteLine("Game version: " + version);

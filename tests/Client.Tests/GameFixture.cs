@@ -51,7 +51,9 @@ namespace Client.Tests
             RealtimeServer.Start();
             Application.logMessageReceived += OnLog;
             SceneManager.sceneLoaded += LayOutScene;
-            Bootstrap.Arguments = new[] { "-lobbyPort", LobbyServer.EndPoint.Port.ToString(), "-stateUrl", stateServer.Url + "state/" };
+            var certificate = Path.Combine(Directory.CreateDirectory(Application.persistentDataPath).FullName, "lobby-certificate.pem");
+            File.WriteAllText(certificate, LobbyServer.Certificate.ExportCertificatePem());
+            Bootstrap.Arguments = new[] { "-lobbyPort", LobbyServer.EndPoint.Port.ToString(), "-lobbyCertificate", certificate, "-stateUrl", stateServer.Url + "state/" };
             GameObject.Find("Bootstrap").AddComponent<Bootstrap>();
             Lobby = (ILobbyNetwork)typeof(Main).GetField("lobbyNetwork", BindingFlags.Instance | BindingFlags.NonPublic)
                 .GetValue(UnityEngine.Object.FindObjectOfType<Main>());

@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using Client;
 using Client.Lobby;
@@ -56,7 +58,7 @@ namespace Client.Tests
 
         private LobbyNetwork SignedInGuest()
         {
-            var lobby = new LobbyNetwork(server.EndPoint.Port);
+            var lobby = new LobbyNetwork(server.EndPoint.Port, null, server.Certificate);
             RunFramesUntil(() => lobby.NetworkStatus == LobbyNetworkStatus.Connected);
             Assert.False(Wait<LoginResponse>(lobby.LoginGuest).HasError);
             lobby.UpdateProfile();
@@ -86,6 +88,56 @@ namespace Client.Tests
             Assert.True(lobby.LocalProfile.ChestSlotsInfo.Slots[0].IsEmpty);
             Assert.True(lobby.LocalProfile.charactersInfo.GetCharacterInfo(Catalog.StartCharacter).isBought);
             Assert.NotEqual(lobby.LocalProfile.id, SignedInGuest().LocalProfile.id);
+        }
+
+        [Fact]
+        public void TheSignInCannotBeReadOnItsWayToTheLobby()
+        {
+            // The network between the game and the lobby: it passes on what each side sends, and keeps a copy.
+            var relay = new TcpListener(IPAddress.Loopback, 0);
+            relay.Start();
+            var seen = new MemoryStream();
+            new Thread(() =>
+            {
+                using (var game = relay.AcceptTcpClient())
+                using (var lobbyServer = new TcpClient("127.0.0.1", server.EndPoint.Port))
+                {
+                    new Thread(() => Relay(lobbyServer.GetStream(), game.GetStream(), seen)) { IsBackground = true }.Start();
+                    Relay(game.GetStream(), lobbyServer.GetStream(), seen);
+                }
+            }) { IsBackground = true }.Start();
+
+            var lobby = new LobbyNetwork(((IPEndPoint)relay.LocalEndpoint).Port, null, server.Certificate);
+            RunFramesUntil(() => lobby.NetworkStatus == LobbyNetworkStatus.Connected);
+            Assert.False(Wait<LoginResponse>(lobby.LoginGuest).HasError);
+            lobby.UpdateProfile();
+            RunFramesUntil(() => lobby.ProfileReceived);
+            relay.Stop();
+
+            string text;
+            lock (seen)
+                text = Encoding.UTF8.GetString(seen.ToArray());
+            Assert.DoesNotContain("LoginGuest", text);
+            Assert.DoesNotContain(lobby.LocalProfile.id, text);
+        }
+
+        private static void Relay(Stream from, Stream to, MemoryStream seen)
+        {
+            var buffer = new byte[4096];
+            int count;
+            try
+            {
+                while ((count = from.Read(buffer, 0, buffer.Length)) > 0)
+                {
+                    lock (seen)
+                        seen.Write(buffer, 0, count);
+                    to.Write(buffer, 0, count);
+                }
+            }
+            catch (IOException)
+            {
+                // one side went away
+            }
         }
 
         [Fact]

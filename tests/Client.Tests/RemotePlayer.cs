@@ -22,7 +22,7 @@ namespace Client.Tests
         internal RemotePlayer(GameFixture game)
         {
             this.game = game;
-            Lobby = new LobbyNetwork(game.LobbyServer.EndPoint.Port);
+            Lobby = new LobbyNetwork(game.LobbyServer.EndPoint.Port, null, game.LobbyServer.Certificate);
             game.RunFramesUntil(() => Lobby.NetworkStatus == LobbyNetworkStatus.Connected);
             LoginResponse login = null;
             Lobby.LoginGuest(response => login = response);

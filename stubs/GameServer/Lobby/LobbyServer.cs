@@ -1,4 +1,5 @@
-// Stand-in for the game's lobby server: JSON lines over TCP on 127.0.0.1, as LobbyNetwork (the game's lobby client) speaks them.
+// Stand-in for the game's lobby server: JSON lines over TLS on 127.0.0.1, as LobbyNetwork (the game's lobby client) speaks them,
+// with a self-signed certificate for the address it listens on, made at its start (Certificate: the game is given it to trust).
 // A request is {"id":n,"type":"...","data":{...}}; the answer has the same id and type, "error" (null when done) and "data";
 // messages of the server's own (Profile, MatchFound, MatchResult) have id 0. Profiles, sessions, matches, the weekly event and
 // the analytics events are kept in memory. Google receipts are always refused; VK tokens only come from the VK sign-in stand-in.
@@ -7,7 +8,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using Client.Game;
@@ -99,10 +103,21 @@ namespace GameServer
         public LobbyServer(IPEndPoint endPoint, IPEndPoint realtimeEndPoint, Options options = null)
         {
             listener = new TcpListener(endPoint);
+            using (var key = ECDsa.Create(ECCurve.NamedCurves.nistP256))
+            {
+                var request = new CertificateRequest("CN=" + endPoint.Address, key, HashAlgorithmName.SHA256);
+                var names = new SubjectAlternativeNameBuilder();
+                names.AddIpAddress(endPoint.Address);
+                request.CertificateExtensions.Add(names.Build());
+                Certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
+            }
             this.realtimeEndPoint = realtimeEndPoint;
             this.options = options ?? new Options();
             weeklyEvent = new WeeklyEvent { Id = 1, Start = DateTime.UtcNow };
         }
+
+        /// <summary>The certificate the server shows, with its private key.</summary>
+        public X509Certificate2 Certificate { get; }
 
         public IPEndPoint EndPoint
         {
@@ -184,11 +199,7 @@ namespace GameServer
                     return;
                 }
                 client.NoDelay = true;
-                var connection = new Connection
-                {
-                    Client = client,
-                    Writer = new StreamWriter(client.GetStream(), new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" }
-                };
+                var connection = new Connection { Client = client };
                 lock (gate)
                 {
                     connections.Add(connection);
@@ -201,7 +212,10 @@ namespace GameServer
         {
             try
             {
-                var reader = new StreamReader(connection.Client.GetStream(), new UTF8Encoding(false));
+                var stream = new SslStream(connection.Client.GetStream());
+                stream.AuthenticateAsServer(Certificate);
+                connection.Writer = new StreamWriter(stream, new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" };
+                var reader = new StreamReader(stream, new UTF8Encoding(false));
                 string line;
                 while ((line = reader.ReadLine()) != null)
                     Handle(connection, line);

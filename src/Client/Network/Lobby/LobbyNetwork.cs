@@ -3,7 +3,9 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 using Client.Analytics;
@@ -20,7 +22,8 @@ using Object = UnityEngine.Object;
 namespace Client.Network.Lobby
 {
     /// <summary>
-    /// The lobby client: JSON lines over TCP to the lobby server at Main.currentLobbyProxyIp.
+    /// The lobby client: JSON lines over TLS to the lobby server at Main.currentLobbyProxyIp, whose certificate must be for that
+    /// address and trusted by the system's roots or, where one is given, by the trusted certificate.
     /// A request is {"id":n,"type":"...","data":{...}}; its answer carries the same id, with "error" and "data";
     /// the server's own messages (Profile, MatchFound, MatchResult) carry id 0.
     /// The socket is read on a background thread; answers and events are handled in Update of a hidden object.
@@ -80,6 +83,7 @@ namespace Client.Network.Lobby
         }
 
         private readonly int port;
+        private readonly X509ChainPolicy chainPolicy;
         private readonly ClientAnalytics analytics;
         private readonly Thread thread;
         private readonly ManualResetEvent closedEvent = new ManualResetEvent(false);
@@ -129,10 +133,15 @@ namespace Client.Network.Lobby
         public event Action OnCharactersInfoUpdated;
         public event Action OnRatingSystemInfoUpdated;
 
-        public LobbyNetwork(int port, ClientAnalytics analytics = null)
+        public LobbyNetwork(int port, ClientAnalytics analytics = null, X509Certificate2 trustedCertificate = null)
         {
             this.port = port;
             this.analytics = analytics;
+            if (trustedCertificate != null)
+            {
+                chainPolicy = new X509ChainPolicy { TrustMode = X509ChainTrustMode.CustomRootTrust };
+                chainPolicy.CustomTrustStore.Add(trustedCertificate);
+            }
             var dispatcherObject = new GameObject("LobbyNetwork");
             dispatcherObject.hideFlags = HideFlags.HideInHierarchy;
             Object.DontDestroyOnLoad(dispatcherObject);
@@ -152,7 +161,12 @@ namespace Client.Network.Lobby
                 {
                     client.Connect(Main.currentLobbyProxyIp, port);
                     client.NoDelay = true;
-                    var stream = client.GetStream();
+                    var stream = new SslStream(client.GetStream());
+                    stream.AuthenticateAsClient(new SslClientAuthenticationOptions
+                    {
+                        TargetHost = Main.currentLobbyProxyIp.ToString(),
+                        CertificateChainPolicy = chainPolicy
+                    });
                     var reader = new StreamReader(stream, new UTF8Encoding(false));
                     lock (sendLock)
                     {
@@ -169,7 +183,7 @@ namespace Client.Network.Lobby
                 }
                 catch (Exception)
                 {
-                    // refused, reset or closed: try again below
+                    // refused, reset, closed or not trusted: try again below
                 }
                 bool wasConnected;
                 lock (sendLock)
